@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace MxWiFiApLibWrap
+namespace MxDeviceMgmtLib
 {
     /// <summary>
     /// Appends timestamped lines to a UTF-16 text file, creating the folder as needed. The file is

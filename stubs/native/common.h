@@ -1,0 +1,18 @@
+/* Shared helpers of the native stand-ins: every stand-in keeps its state as plain text files
+ * in the one folder named by the STUB_STATE environment variable (see stubs/README.md). */
+#ifndef STUB_COMMON_H
+#define STUB_COMMON_H
+#include <stddef.h>
+
+/* Full path of a file in the state folder ("./state" when STUB_STATE is unset). */
+const char *stub_path(const char *name, char *buf, size_t size);
+/* Reads a whole state file into a new buffer (caller frees); NULL when it is missing. */
+char *stub_read(const char *name);
+/* Replaces a state file with the given text, creating its folder; 0 on success. */
+int stub_write(const char *name, const char *text);
+/* Finds "key=value" (or "key value") on a line of a state file; copies value, returns 1 if found. */
+int stub_get(const char *name, const char *key, char *value, size_t size);
+/* Sets "key=value" in a state file, keeping its other lines; 0 on success. */
+int stub_set(const char *name, const char *key, const char *value);
+
+#endif
