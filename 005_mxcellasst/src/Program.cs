@@ -358,25 +358,25 @@ namespace mx_cell_asst
 
 			switch (asstSvcStatus)
 			{
-				case SVC_STATUS.Pp_start:
+				case SVC_STATUS.SVC_STATUS_START:
 					Console.WriteLine("Starting...");
 					break;
-				case SVC_STATUS.Module_on:
+				case SVC_STATUS.SVC_STATUS_POWERON:
 					Console.WriteLine("Power on module...");
 					break;
-				case SVC_STATUS.Module_init:
+				case SVC_STATUS.SVC_STATUS_INITIAL_MODULE:
 					Console.WriteLine("Initial module...");
 					break;
-				case SVC_STATUS.Module_connect:
+				case SVC_STATUS.SVC_STATUS_CONNECT:
 					Console.WriteLine("Connect...");
 					break;
-				case SVC_STATUS.Ready:
+				case SVC_STATUS.SVC_STATUS_CHECK_ALIVE:
 					Console.WriteLine("Module Ready");
 					break;
-				case SVC_STATUS.Module_off:
+				case SVC_STATUS.SVC_STATUS_POWEROFF:
 					Console.WriteLine("Power off module");
 					break;
-				case SVC_STATUS.Module_stopped:
+				case SVC_STATUS.SVC_STATUS_STOP:
 					Console.WriteLine("Stopped");
 					break;
 
@@ -922,7 +922,7 @@ namespace mx_cell_asst
 					Console.WriteLine("  ModemPort 2    : {0}", info.modemPort2);
 				Console.WriteLine("  WWAN           : {0}", info.wwanAdapter);
 				Console.WriteLine("  GPS port       : {0}", info.gpsPort);
-				Console.WriteLine("  USB port       : {0}_{1}", info.usbInfo.root, info.usbInfo.hub);
+				Console.WriteLine("  USB port       : {0}", info.usbPort);
 				Console.WriteLine("  SlotInterface  : {0}", info.slotInterface);
 				Console.WriteLine("  SIM Slot Count : {0}", info.sim_slot_count);
 				Console.WriteLine("  SIM switch     : {0}", info.sim_switch_method);
@@ -1009,24 +1009,24 @@ namespace mx_cell_asst
 				string sim_status = string.Empty;
 				string pin_status = string.Empty;
 
-				// TIMEOUT and WRONG_PIN both mark the SIM as Error. OK and READY both count as
+				// Error and Incorrect_PIN both mark the SIM as Error. Unlock_PIN_OK and Ready both count as
 				// passing. Any other value leaves both fields empty.
 				SIM_STATUS chk_sim_status = MxModemControl.CheckSimReady(moduleInfo, pinCode);
 				switch (chk_sim_status)
 				{
-					case SIM_STATUS.TIMEOUT:
+					case SIM_STATUS.Error:
 						sim_status = "Error";
 						pin_status = "Error";
 						break;
-					case SIM_STATUS.OK:
+					case SIM_STATUS.Unlock_PIN_OK:
 						sim_status = "OK";
 						pin_status = "PASS";
 						break;
-					case SIM_STATUS.WRONG_PIN:
+					case SIM_STATUS.Incorrect_PIN:
 						sim_status = "Error";
 						pin_status = "Incorrect PIN";
 						break;
-					case SIM_STATUS.READY:
+					case SIM_STATUS.Ready:
 						sim_status = "OK";
 						pin_status = "PASS";
 						break;

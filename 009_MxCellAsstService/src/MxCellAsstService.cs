@@ -192,22 +192,22 @@ namespace MxCellAsstService
             // SVC_CUSTOM_CMD value may share that code unless both actions are wanted.
             switch ((SVC_CUSTOM_CMD)command)
             {
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_RECONNECT:
+                case SVC_CUSTOM_CMD.Re_Connect:
                     CustomCmd_ReConnect();
                     break;
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_RECHECKALIVE:
+                case SVC_CUSTOM_CMD.Re_CheckAlive:
                     CustomCmd_ReCheckAlive();
                     break;
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_RECONNECT_CHECKALIVE:
+                case SVC_CUSTOM_CMD.Re_Connect_CheckAlive:
                     CustomCmd_ReConnectCheckAlive();
                     break;
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_STOP_CHECKALIVE:
+                case SVC_CUSTOM_CMD.Stop_CheckAlive:
                     CustomCmd_StopCheckAlive();
                     break;
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_START_CHECKALIVE:
+                case SVC_CUSTOM_CMD.Start_CheckAlive:
                     CustomCmd_StartCheckAlive();
                     break;
-                case SVC_CUSTOM_CMD.SVC_CUSTOM_CMD_SET_POWEROFFMODULE_DISABLE:
+                case SVC_CUSTOM_CMD.Set_PowerOffModule_Disable:
                     CustomCmd_SetPowerOffModuleDisable();
                     break;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mfg;
 using System.Security.Cryptography.X509Certificates;
 
 using Newtonsoft.Json;
@@ -14,11 +13,7 @@ using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
 using MxDeviceMgmtLib;
-using MxDeviceMgmtLib.DeviceInfo;
-using MxDeviceMgmtLib.Commands;
-using MxDeviceMgmtLib.Utils;
-using MxCellMgmtLib.Utils;
-using static MxCellMgmtLib.Utils.YamlUtil;
+using static MxDeviceMgmtLib.DeviceInfo;
 
 namespace MxCellMgmtLib
 {

@@ -1,10 +1,8 @@
-using ComPortAccess;
 using MxCellMgmtLib;
 using MxDeviceMgmtLib;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static MxDeviceMgmtLib.MxDevice;
 
 namespace MxCellMgmtLib {
 	public partial class MxDeviceProfile {

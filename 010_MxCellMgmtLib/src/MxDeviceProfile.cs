@@ -1,5 +1,5 @@
 using MxCellMgmtLib;
-using MxDeviceMgmtLib.DeviceInfo;
+using static MxDeviceMgmtLib.DeviceInfo;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

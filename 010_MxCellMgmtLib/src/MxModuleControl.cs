@@ -33,12 +33,12 @@ namespace MxCellMgmtLib
             {
                 result = ComPortAccess.WriteAtCmdToComPort(port, atCmd, ref ret);
                 count++;
-            } while (result != AT_STATUS.AT_SUCCESS && count < 3);
-            if (result == AT_STATUS.AT_OPEN_PORT_ERROR)
+            } while (result != AT_STATUS.OK && count < 3);
+            if (result == AT_STATUS.OPEN_PORT_FAIL)
             {
                 return "AT ERROR: Open port fail!";
             }
-            else if (result == AT_STATUS.AT_READ_PORT_ERROR)
+            else if (result == AT_STATUS.OUTPUT_ERROR)
             {
                 return "AT ERROR: COM port output error!";
             }
@@ -55,17 +55,17 @@ namespace MxCellMgmtLib
             int count = 1;
             AT_STATUS result;
             result = ComPortAccess.WriteAtCmdToComPort(port1, atCmd, ref ret);
-            while (result != AT_STATUS.AT_SUCCESS && count < 3)
+            while (result != AT_STATUS.OK && count < 3)
             {
                 Thread.Sleep(100);
                 result = ComPortAccess.WriteAtCmdToComPort(port1, atCmd, ref ret);
                 count++;
             }
-            if (result == AT_STATUS.AT_OPEN_PORT_ERROR)
+            if (result == AT_STATUS.OPEN_PORT_FAIL)
             {
                 count = 1;
                 AT_STATUS result2 = ComPortAccess.WriteAtCmdToComPort(port2, atCmd, ref ret);
-                while (result2 != AT_STATUS.AT_SUCCESS && count < 3)
+                while (result2 != AT_STATUS.OK && count < 3)
                 {
                     Thread.Sleep(100);
                     result2 = ComPortAccess.WriteAtCmdToComPort(port2, atCmd, ref ret);
@@ -73,12 +73,12 @@ namespace MxCellMgmtLib
                 }
                 // If port2 fails with anything other than an open error, the text returned is
                 // whatever was last read into ret.
-                if (result2 == AT_STATUS.AT_OPEN_PORT_ERROR)
+                if (result2 == AT_STATUS.OPEN_PORT_FAIL)
                 {
                     return "AT ERROR: Open port fail!";
                 }
             }
-            else if (result == AT_STATUS.AT_READ_PORT_ERROR)
+            else if (result == AT_STATUS.OUTPUT_ERROR)
             {
                 return "AT ERROR: COM port output error!";
             }

@@ -6,7 +6,7 @@ namespace MxWirelessSignalLib {
     public class MxNetshControl {
         public Logger logger = new Logger();
 
-        string netshPath = string.Format("{0}\\netsh.exe", Environment.SystemDirectory);
+        string netshPath = System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe");
 
         public MxNetshControl () {
 
