@@ -154,3 +154,13 @@ int SetupDiGetDeviceRegistryProperty(DevSet *set, SP_DEVINFO_DATA *data, uint32_
         *type = REG_SZ;
     return put_utf16(s, buffer, size, required);
 }
+
+/* The device's hardware key, read with advapi32's RegQueryValueEx (stubs/native/advapi32.c):
+ * here a heap copy of its one value "PortName" (empty when the device has no port). */
+void *SetupDiOpenDevRegKey(DevSet *set, SP_DEVINFO_DATA *data, uint32_t scope, uint32_t profile,
+                           uint32_t keyType, uint32_t sam)
+{
+    char v[256];
+    const char *line = (const char *)data->Reserved;
+    return strdup(line && field(line, "port", v, sizeof v) ? v : "");
+}
