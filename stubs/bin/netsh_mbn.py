@@ -38,6 +38,19 @@ def signal(modem):
     return '%d%%' % percent, '%d (%d dBm)' % (rssi, -113 + 2 * rssi)
 
 
+def ready(modem):
+    """The SIM of the active slot as the modem stand-in sees it (stubs/README.md, ComPortAccessLib)."""
+    slot = modem.get('slot') or '1'
+    if not modem.get('sim' + slot):
+        return 'SIM not inserted'
+    return 'Device locked' if modem.get('pin' + slot) and modem.get('unlocked') != slot else 'Initialized'
+
+
+def registered(modem):
+    """Radio on, SIM ready and a provider: the module is on a network."""
+    return modem.get('+CFUN', '1') in ('', '1') and ready(modem) == 'Initialized' and bool(modem.get('provider'))
+
+
 def profiles(dev, kind):
     folder = stubstate.path('mbn/%s/%s' % (dev['modem'], kind))
     return sorted(f[:-4] for f in os.listdir(folder) if f.endswith('.xml')) if os.path.isdir(folder) else []
@@ -72,16 +85,17 @@ if verb == 'show' and what in ('interface', 'interfaces'):
         print('There %s %d interface%s on the system:\n' % (('is', len(found), '') if len(found) == 1
                                                             else ('are', len(found), 's')))
     for name, dev, modem in found:
-        state = modem.get('state', 'Not connected')
+        state = 'Connected' if modem.get('state') == 'Connected' and registered(modem) else 'Not connected'
         percent, rssi = signal(modem)
         print(lines(('Name', name), ('Description', dev['name']), ('GUID', '{%s}' % uuid.uuid5(uuid.NAMESPACE_OID, dev['id'])),
-                    ('Physical Address', modem.get('mac', '00:00:00:00:00:00')),
+                    ('Instance Id', dev['id']),
                     ('Device type', 'Mobile Broadband device is embedded in the system'),
-                    ('Cellular class', 'GSM'), ('State', state), ('Device Id', modem.get('imei', '')),
-                    ('Subscriber Id', modem.get('imsi', '')), ('SIM ICC Id', modem.get('iccid', '')),
+                    ('Cellular class', 'GSM'), ('State', state), ('Ready state', ready(modem)),
+                    ('Radio state', 'On' if modem.get('+CFUN', '1') in ('', '1') else 'Off'),
+                    ('SIM ICC Id', modem.get('sim' + (modem.get('slot') or '1'), '')),
                     ('Manufacturer', modem.get('manufacturer', dev.get('manufacturer', ''))),
                     ('Model', modem.get('model', '')), ('Firmware Version', modem.get('firmware', '')),
-                    ('Provider Name', modem.get('provider', '')), ('Roaming', 'Not roaming'),
+                    ('Provider Name', modem.get('provider', '') if registered(modem) else ''), ('Roaming', 'Not roaming'),
                     ('Signal', percent), ('RSSI / RSCP', rssi)))
 elif verb == 'show' and what == 'signal':
     for name, dev, modem in found:
@@ -105,7 +119,7 @@ elif verb == 'show' and what == 'profilestate':
     name, dev, modem = found[0]
     if not read_profile(dev, 'profile', opts.get('name', '')):
         fail('Profile "%s" is not found on interface %s.' % (opts.get('name', ''), name))
-    connected = modem.get('state') == 'Connected' and modem.get('profile') == opts['name']
+    connected = modem.get('state') == 'Connected' and registered(modem) and modem.get('profile') == opts['name']
     print(lines(('Interface name', name), ('Profile name', opts['name']),
                 ('Internet connectivity state', 'Connected' if connected else 'Not connected'),
                 ('Service availability state', 'Available')))
@@ -132,6 +146,8 @@ elif verb == 'connect' and found:
     if not read_profile(dev, 'profile', opts.get('name', '')):
         fail('Connection request failed with error 0x80070490: profile "%s" is not found on interface %s.'
              % (opts.get('name', ''), name))
+    if not registered(modem):
+        fail('Connection request failed with error 0x8054820A: the interface %s has no network service.' % name)
     stubstate.set_kv('modems/' + dev['modem'], state='Connected', profile=opts['name'])
     print('Connection request is successfully completed.')
 elif verb == 'disconnect' and found:
