@@ -1,29 +1,29 @@
 /* Stand-in for the two calls of Windows' user32.dll that 003 makes on its form: ShowWindow and
- * SetForegroundWindow. Under Mono a form's handle is its X11 client window; the calls act on the
- * top-level window holding it, on the display Mono draws on (libX11 is already loaded by Mono). */
+ * SetForegroundWindow. Under Mono a form's handle is its X11 client window; the calls map, raise
+ * and focus the top-level window holding it, through the libX11 that Mono has already loaded. */
 #include <dlfcn.h>
-#include <X11/Xlib.h>
+#include <stddef.h>
 
-static void *x11(const char *name)
+typedef unsigned long Window;
+typedef int (*x_fn)();
+
+static x_fn x11(const char *name)
 {
     static void *lib;
     if (!lib)
         lib = dlopen("libX11.so.6", RTLD_LAZY);
-    return lib ? dlsym(lib, name) : NULL;
+    return (x_fn)dlsym(lib, name);
 }
-#define X(f) ((__typeof__(f) *)x11(#f))
 
 /* Opens the display and finds the child of the root window that holds hWnd. */
-static Display *top_level(void *hWnd, Window *top)
+static void *top_level(void *hWnd, Window *top)
 {
-    Display *dpy = X(XOpenDisplay)(NULL);
+    void *dpy = ((void *(*)(const char *))x11("XOpenDisplay"))(NULL);
     Window w = (Window)hWnd, root, parent, *children;
     unsigned int n;
-    if (!dpy)
-        return NULL;
-    for (*top = w; X(XQueryTree)(dpy, w, &root, &parent, &children, &n); w = parent) {
+    for (*top = w; dpy && x11("XQueryTree")(dpy, w, &root, &parent, &children, &n); w = parent) {
         if (children)
-            X(XFree)(children);
+            x11("XFree")(children);
         *top = w;
         if (parent == root || !parent)
             break;
@@ -31,37 +31,27 @@ static Display *top_level(void *hWnd, Window *top)
     return dpy;
 }
 
-/* Returns whether the window was visible before; a nCmdShow of 0 (SW_HIDE) hides it, any
- * other shows and raises it. */
+/* Shows and raises the window (the program passes SW_RESTORE); nonzero once done. */
 int ShowWindow(void *hWnd, int nCmdShow)
 {
     Window top;
-    XWindowAttributes a;
-    Display *dpy = top_level(hWnd, &top);
+    void *dpy = top_level(hWnd, &top);
     if (!dpy)
         return 0;
-    X(XGetWindowAttributes)(dpy, top, &a);
-    if (nCmdShow == 0)
-        X(XUnmapWindow)(dpy, top);
-    else
-        X(XMapRaised)(dpy, top);
-    X(XCloseDisplay)(dpy);
-    return a.map_state != IsUnmapped;
+    x11("XMapRaised")(dpy, top);
+    x11("XCloseDisplay")(dpy);
+    return 1;
 }
 
-/* Raises the window and gives it the input focus once it is viewable. */
+/* Raises the window and gives it the input focus; nonzero once done. */
 int SetForegroundWindow(void *hWnd)
 {
     Window top;
-    XWindowAttributes a;
-    Display *dpy = top_level(hWnd, &top);
+    void *dpy = top_level(hWnd, &top);
     if (!dpy)
         return 0;
-    X(XRaiseWindow)(dpy, top);
-    X(XSync)(dpy, False);
-    X(XGetWindowAttributes)(dpy, top, &a);
-    if (a.map_state == IsViewable)
-        X(XSetInputFocus)(dpy, top, RevertToParent, CurrentTime);
-    X(XCloseDisplay)(dpy);
-    return a.map_state == IsViewable;
+    x11("XRaiseWindow")(dpy, top);
+    x11("XSetInputFocus")(dpy, top, 2 /* RevertToParent */, 0L /* CurrentTime */);
+    x11("XCloseDisplay")(dpy);
+    return 1;
 }
