@@ -282,6 +282,15 @@ namespace MxMFULibrary
         #endregion
 
         #region Struct
+        /// <summary>
+        /// The results of the packet methods.
+        /// </summary>
+        public enum MxMFBuffStatus
+        {
+            BUFF_OK,
+            BUFF_ERROR
+        }
+
         public struct Config
         {
             public string ModelName;
