@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>mx-lanbypass-ctl (006) over MxLBPLibrary (015) against the MCU stand-in.</summary>
+    public class LanBypassTests
+    {
+        // The program reads its profile from the current folder, which StubState.Run makes the state folder.
+        static StubState NewState()
+        {
+            var s = new StubState();
+            string profile = "MxLBPprofile/MxLBPprofile[DEMO-1000].json";
+            s[profile] = File.ReadAllText(Path.Combine(StubState.Root, "bin", profile));
+            return s;
+        }
+
+        [Fact]
+        public void MenuReadsAndSetsTheModes()
+        {
+            using (var s = NewState())
+            {
+                s["mcu"] = "version=V1.2.3.456\n";
+                string output = s.Run("mx-lanbypass-ctl", "", "0\n2\n0\n-1\n1\n1\n2\n1\n4\n1\n5\n2\n6\n1\n7\nx\n-1\n").Out;
+
+                Assert.Contains("Current Relay Mode is Connect.", output);
+                Assert.Contains("Set OK.", output);
+                Assert.Equal(2, Regex.Matches(output, "Current Relay Mode is By Pass.").Count);
+                Assert.Contains("Current WDT Reset Mode is Reset.", output);
+                Assert.Contains("Current WDT Relay Mode is Disconnect.", output);
+                Assert.Contains("Current App WDT Reset Mode is Reset.", output);
+                Assert.Contains("Current App WDT Relay Mode is By Pass.", output);
+                Assert.Contains("Current Power Off Relay Mode is Disconnect.", output);
+                Assert.Contains("Current Power Off Relay Mode is By Pass.", output);
+                Assert.Contains("MCU Firmware Version is V1.2.3.456", output);
+                Assert.Contains("[ERROR] Wrong action!", output);
+                foreach (string line in new[] { "relay_mode=2", "wdt_reset_mode=1", "wdt_relay_mode=1",
+                    "app_wdt_reset_mode=1", "app_wdt_relay_mode=2", "power_off_relay_mode=2" })
+                    Assert.Contains(line + "\n", s["mcu"]);
+            }
+        }
+
+        [Fact]
+        public void AppWdtEnableKicksUntilDisable()
+        {
+            using (var s = NewState())
+            {
+                var psi = new ProcessStartInfo("/bin/sh", "\"" + Path.Combine(StubState.Root, "stubs", "run") + "\" mx-lanbypass-ctl")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = s.Dir };
+                using (var p = Process.Start(psi))
+                {
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    p.StandardInput.Write("3\n1\n2\n");
+                    p.StandardInput.Flush();
+                    Thread.Sleep(4500);
+                    Assert.Contains("app_wdt_mode=1\n", s["mcu"]);
+                    Assert.Contains("app_wdt_timeout=2\n", s["mcu"]);
+                    Assert.Matches("kicks=[234]\n", s["mcu"]);
+                    p.StandardInput.Write("3\n0\n");
+                    p.StandardInput.Flush();
+                    Thread.Sleep(1500);
+                    string after = Kicks(s);
+                    Thread.Sleep(2000);
+                    Assert.Equal(after, Kicks(s));
+                    p.StandardInput.Write("-1\n");
+                    p.StandardInput.Close();
+                    Assert.True(p.WaitForExit(20000));
+                    Assert.Contains("Current App WDT Timeout is 2 sec", output.Result);
+                    Assert.Contains("Current App WDT Mode is Disable.", output.Result);
+                }
+            }
+        }
+
+        static string Kicks(StubState s)
+        {
+            return Regex.Match(s["mcu"], "kicks=\\d+").Value;
+        }
+
+        [Fact]
+        public void AbsentModuleEndsBeforeTheMenu()
+        {
+            using (var s = NewState())
+            {
+                s["gpio/1280"] = "8";
+                string output = s.Run("mx-lanbypass-ctl", "", "-1\n").Out;
+                Assert.Contains("This model does not support this function", output);
+                Assert.DoesNotContain("MENU", output);
+            }
+        }
+    }
+}
