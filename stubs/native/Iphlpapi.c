@@ -59,10 +59,11 @@ uint32_t IcmpSendEcho2Ex(uint16_t *handle, void *event, void *apc, void *apcCont
                          void *replyBuffer, uint32_t replySize, uint32_t timeout)
 {
     uint8_t packet[65536];
+    uint16_t id = htons((uint16_t)getpid()), seq = htons(++*handle);
     struct sockaddr_in src = { .sin_family = AF_INET, .sin_addr.s_addr = source };
     struct sockaddr_in dst = { .sin_family = AF_INET, .sin_addr.s_addr = destination };
     int s = socket(AF_INET, SOCK_RAW, IPPROTO_ICMP), ttl = options && options->Ttl ? options->Ttl : 128;
-    if (!handle || s < 0 || replySize < sizeof(ICMP_ECHO_REPLY) + size || bind(s, (struct sockaddr *)&src, sizeof src)) {
+    if (s < 0 || replySize < sizeof(ICMP_ECHO_REPLY) + size || bind(s, (struct sockaddr *)&src, sizeof src)) {
         if (s >= 0)
             close(s);
         errno = IP_GENERAL_FAILURE;
@@ -72,8 +73,8 @@ uint32_t IcmpSendEcho2Ex(uint16_t *handle, void *event, void *apc, void *apcCont
     struct icmphdr *req = (struct icmphdr *)packet;
     memset(req, 0, sizeof *req);
     req->type = ICMP_ECHO;
-    req->un.echo.id = htons((uint16_t)getpid());
-    req->un.echo.sequence = htons(++*handle);
+    req->un.echo.id = id;
+    req->un.echo.sequence = seq;
     memcpy(packet + sizeof *req, data, size);
     req->checksum = checksum(packet, sizeof *req + size);
     long start = now_ms();
@@ -84,11 +85,10 @@ uint32_t IcmpSendEcho2Ex(uint16_t *handle, void *event, void *apc, void *apcCont
             break;
         ssize_t n = recv(s, packet, sizeof packet, 0);
         struct iphdr *ip = (struct iphdr *)packet;
-        if (n < (ssize_t)sizeof *ip || n < ip->ihl * 4 + (ssize_t)sizeof *req)
+        if (n < (ssize_t)sizeof *ip || n < ip->ihl * 4 + (ssize_t)sizeof(struct icmphdr))
             continue;
         struct icmphdr *rep = (struct icmphdr *)(packet + ip->ihl * 4);
-        if (rep->type != ICMP_ECHOREPLY || ip->saddr != destination || rep->un.echo.id != req->un.echo.id ||
-            rep->un.echo.sequence != htons(*handle))
+        if (rep->type != ICMP_ECHOREPLY || ip->saddr != destination || rep->un.echo.id != id || rep->un.echo.sequence != seq)
             continue;
         ICMP_ECHO_REPLY *r = replyBuffer;
         uint16_t got = (uint16_t)(n - ip->ihl * 4 - sizeof *rep);
