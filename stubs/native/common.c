@@ -70,7 +70,8 @@ int stub_get(const char *name, const char *key, char *value, size_t size)
     int found = 0;
     if (!text)
         return 0;
-    for (char *line = strtok(text, "\r\n"); line; line = strtok(NULL, "\r\n")) {
+    char *save;
+    for (char *line = strtok_r(text, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save)) {
         const char *v;
         if (key_matches(line, key, &v)) {
             snprintf(value, size, "%s", v);
@@ -88,8 +89,9 @@ int stub_set(const char *name, const char *key, const char *value)
     size_t cap = (text ? strlen(text) : 0) + strlen(key) + strlen(value) + 4;
     char *out = calloc(cap, 1);
     int done = 0;
+    char *save;
     if (text)
-        for (char *line = strtok(text, "\r\n"); line; line = strtok(NULL, "\r\n")) {
+        for (char *line = strtok_r(text, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save)) {
             const char *v;
             if (key_matches(line, key, &v)) {
                 if (done)
