@@ -1,0 +1,141 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using ComPortAccessLibWrap;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// mx-cell-asst (005) over MxCellMgmtLib (010) and ComPortAccessLib (001): one Telit FN990 in
+    /// socket M.2B_1 (USB port 4): modems on COM5 and COM6, NMEA on COM7, its adapter the veth
+    /// "Cellular" (10.77.0.2, peer 10.77.0.1); SIM 1 ready, SIM 2 locked by PIN 1234.
+    /// </summary>
+    public class CellAsstTests
+    {
+        static readonly string Ini = Path.Combine(StubState.Root, "bin", "CellularConfig.ini");
+        const string Loc = "|location=0000.0014.0000.004.000.000.000.000.000|manufacturer=Telit|modem=m1\n";
+
+        static CellAsstTests()
+        {
+            if (!Directory.Exists("/sys/class/net/Cellular"))
+                Process.Start("/bin/sh", "-c \"ip link add Cellular type veth peer name cellpeer; ip addr add 10.77.0.2/24 dev Cellular;" +
+                    " ip addr add 10.77.0.1/24 dev cellpeer; ip link set Cellular up; ip link set cellpeer up\"").WaitForExit();
+        }
+
+        /// <summary>The machine above, its profile (SIM 1, PIN 0000) and check-alive target in the config, and a rescan.</summary>
+        static StubState Machine(string modem = "", string target = "10.77.0.1")
+        {
+            var s = new StubState();
+            s["devices"] = "class=Modem|name=Telit FN990 Modem|port=COM5" + Loc + "class=Modem|name=Telit FN990 Modem #2|port=COM6" + Loc +
+                "class=Ports|name=Telit FN990 NMEA (COM7)|port=COM7" + Loc + "class=Net|name=Telit FN990 Adapter|ifname=Cellular" + Loc;
+            s["modems/m1"] = "manufacturer=Telit\nmodel=FN990A28\nsim1=89886920000000000011\nsim2=89886920000000000022\npin2=1234\n" +
+                "provider=Demo Telecom\nsignal=72\nreboot_seconds=1\n" + modem;
+            s["modems/m1.nmea"] = "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47\n$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A\n";
+            File.WriteAllText(Ini, "[Cellular1 Profile]\nInternet APN=internet\nSIM slot=1\nPin code=0000\nIP method=ipv4\n" +
+                "[CheckAliveConfig]\nTargetHost=" + target + "\nPingTimeout=1\n");
+            Assert.Contains("Modem             : Telit FN990 Modem, Telit FN990 Modem #2", s.Run("mx-cell-asst", "rescan").Out);
+            return s;
+        }
+
+        [Theory]
+        [InlineData("module_info", "Curr SIM slot     : 1")]
+        [InlineData("status -i Cellular", "Cellular status: Connected")]
+        [InlineData("signal -i Cellular", "Cellular signal strength: 72% (Level: Good)")]
+        [InlineData("sim_status -i Cellular", "SIM status:\n+CPIN: READY")]
+        [InlineData("switch_sim -i Cellular", "Current SIM slot: 1")]
+        [InlineData("switch_sim -i 5G -s 3", "SIM slot index error.")]
+        [InlineData("gps_off -i Cellular", "GPS data is off.")]
+        [InlineData("reboot -i Cellular", "Reboot finished.")]
+        [InlineData("cellular_diag -i Cellular", "| Ping Result: Pass")]
+        [InlineData("unlock_pin -i Cellular2 -p 1234", "Interface Error!")]
+        public void VerbPrintsWhatTheModuleHolds(string args, string expected)
+        {
+            using (var s = Machine("state=Connected\n"))
+                Assert.Contains(expected, s.Run("mx-cell-asst", args).Out.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void RescanWritesTheModuleAndModuleInfoRescansWhenItIsGone()
+        {
+            using (var s = Machine())
+            {
+                foreach (var line in new[] { "CellName=Cellular", "Port1=5", "Port2=6", "GPS Port=7", "Slot interface=M.2B_1", "SIM switch method=AT CMD", "Model=FN990" })
+                    Assert.Contains(line, File.ReadAllText(Ini));
+                s["devices"] = "";
+                Assert.Contains("Total Cellular Count: 0", s.Run("mx-cell-asst", "module_info").Out);
+                Assert.Contains("Count=0", File.ReadAllText(Ini));
+                Assert.Contains("Interface Error!", s.Run("mx-cell-asst", "status -i Cellular").Out);
+            }
+        }
+
+        [Fact]
+        public void AtCommandIsCutFromBetweenTheSingleQuotes()
+        {
+            using (var s = Machine())
+            {
+                Assert.Contains("\nOK", s.Run("mx-cell-asst", "at -a \"'at+cgdcont=1,\\\"IP\\\",\\\"internet\\\"'\" -p 5").Out);
+                Assert.Contains("+CGDCONT: 1,\"IP\",\"internet\"", s.Run("mx-cell-asst", "at -p 6 -a \"'AT+CGDCONT?'\"").Out);
+                Assert.Contains("AT ERROR: Open port fail!", s.Run("mx-cell-asst", "at -p 8 -a \"'AT'\"").Out);
+            }
+        }
+
+        [Fact]
+        public void SwitchSimRebootsIntoTheOtherSimAndOnlyTheRightPinIsSaved()
+        {
+            using (var s = Machine())
+            {
+                var watch = Stopwatch.StartNew();
+                Assert.Contains("SIM status:\n+CPIN: SIM PIN", s.Run("mx-cell-asst", "switch_sim -i Cellular -s 2").Out.Replace("\r", ""));
+                Assert.True(watch.ElapsedMilliseconds > 2000, "waited for the ports to vanish and return");
+                Assert.Contains("slot=2", s["modems/m1"]);
+                Assert.Contains("SIM slot=2", File.ReadAllText(Ini));
+
+                Assert.Contains("Incorrect PIN", s.Run("mx-cell-asst", "unlock_pin -i Cellular -p 4321").Out);
+                Assert.Contains("Pin code=0000", File.ReadAllText(Ini));
+                Assert.Contains("Unlock PIN OK", s.Run("mx-cell-asst", "unlock_pin -i 5G -p 1234").Out);
+                Assert.Contains("Pin code=1234", File.ReadAllText(Ini));
+                Assert.Contains("+CPIN: READY", s.Run("mx-cell-asst", "sim_status -i Cellular").Out);
+            }
+        }
+
+        [Fact]
+        public void DiagnosisShowsWrongPinAndFailedPing()
+        {
+            using (var s = Machine("slot=2\n", "10.77.0.9"))
+            {
+                string table = s.Run("mx-cell-asst", "cellular_diag -i Cellular").Out;
+                Assert.Contains("| PIN: 0000                  | Verified Incorrect PIN ", table);
+                Assert.Contains("| Ping Result: Fail ", table);
+            }
+        }
+
+        [Fact]
+        public void GpsOnStartsTheNmeaSentencesAndGpsOffStopsThem()
+        {
+            using (var s = Machine())
+            {
+                Assert.Contains("GPS data can be obtained from COM 7", s.Run("mx-cell-asst", "gps_on -i Cellular").Out);
+                Assert.Equal(2, ComPortAccess.ReadGpsData(7));
+                s.Run("mx-cell-asst", "gps_off -i Cellular");
+                Assert.Equal(0, ComPortAccess.ReadGpsData(7));
+            }
+        }
+
+        [Fact]
+        public void LibraryPicksTheFirstModemPortOrAsksForOne()
+        {
+            using (var s = Machine())
+            {
+                Assert.Equal(5, ComPortAccess.AutoSelectModemComPort());
+                Assert.Equal(5, ComPortAccess.RescanModem());
+                Console.SetIn(new StringReader("6\n\n"));
+                Assert.Equal(6, ComPortAccess.SelectModemComPort());
+                Assert.Equal(7, ComPortAccess.SetPortNum(7));
+                s["devices"] = "";
+                Assert.Equal(-1, ComPortAccess.AutoSelectModemComPort());
+                Assert.Equal(-1, ComPortAccess.RescanModem());
+            }
+        }
+    }
+}
