@@ -293,7 +293,7 @@ namespace MxWiFiApLibWrap
         }
         private bool RunNetshCmd(string netshArg, ref string outStr)
         {
-            var netshFileName = string.Format("{0}\\netsh.exe", Environment.SystemDirectory);
+            var netshFileName = System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe");
             Process procNetsh = new Process();
 
             procNetsh.StartInfo.FileName = netshFileName;

@@ -333,7 +333,7 @@ namespace MxWiFiApLibWrap
                     break;
             }
 
-            var exeName = string.Format(@"{0}\sc.exe", Environment.SystemDirectory);
+            var exeName = System.IO.Path.Combine(Environment.SystemDirectory, "sc.exe");
 
             System.Diagnostics.Process exam = new System.Diagnostics.Process();
             exam.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;

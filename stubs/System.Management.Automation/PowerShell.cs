@@ -1,0 +1,241 @@
+// Stand-in for PowerShell's System.Management.Automation: PowerShell.Invoke runs the pipelines the
+// code sends (Get-PnpDevice, Get-NetAdapter, Get-Service, Set-Service, Start-/Stop-/Restart-Service,
+// then Where-Object{...} and Select-Object -Property ...) over the state folder $STUB_STATE: the
+// device list `devices`, the network interfaces of this machine and `services/<Name>` (stubs/README.md).
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace System.Management.Automation
+{
+    public class PSMemberInfo
+    {
+        public string Name { get; set; }
+        public object Value { get; set; }
+    }
+
+    public class PSMemberInfoCollection<T> : KeyedCollection<string, T> where T : PSMemberInfo
+    {
+        public PSMemberInfoCollection() : base(StringComparer.OrdinalIgnoreCase) { }
+        protected override string GetKeyForItem(T item) { return item.Name; }
+    }
+
+    public class PSObject
+    {
+        public PSMemberInfoCollection<PSMemberInfo> Members { get; } = new PSMemberInfoCollection<PSMemberInfo>();
+    }
+
+    public class PSDataCollection<T> : Collection<T> { }
+
+    public class ErrorRecord
+    {
+        readonly string message;
+        public ErrorRecord(string message) { this.message = message; }
+        public override string ToString() { return message; }
+    }
+
+    public sealed class PSDataStreams
+    {
+        public PSDataCollection<ErrorRecord> Error { get; } = new PSDataCollection<ErrorRecord>();
+    }
+
+    public sealed class PowerShell : IDisposable
+    {
+        readonly List<string> scripts = new List<string>();
+        public PSDataStreams Streams { get; } = new PSDataStreams();
+
+        public static PowerShell Create() { return new PowerShell(); }
+        public PowerShell AddScript(string script) { scripts.Add(script); return this; }
+        public void Dispose() { }
+
+        public Collection<PSObject> Invoke()
+        {
+            var output = new Collection<PSObject>();
+            foreach (string script in scripts)
+            {
+                try
+                {
+                    foreach (var item in Run(script))
+                    {
+                        var o = new PSObject();
+                        foreach (var p in item)
+                            o.Members.Add(new PSMemberInfo { Name = p.Key, Value = p.Value });
+                        output.Add(o);
+                    }
+                }
+                catch (InvalidOperationException e)
+                {
+                    Streams.Error.Add(new ErrorRecord(e.Message));
+                }
+            }
+            return output;
+        }
+
+        // One pipeline: a cmdlet, then Where-Object and Select-Object stages; objects are property maps.
+        static List<Dictionary<string, string>> Run(string script)
+        {
+            var items = new List<Dictionary<string, string>>();
+            foreach (string stage in script.Split('|').Select(s => s.Trim()).Where(s => s != ""))
+            {
+                Match m;
+                if ((m = Regex.Match(stage, @"^Where-Object\s*\{(.*)\}$", RegexOptions.IgnoreCase)).Success)
+                    items = items.Where(o => new Filter(m.Groups[1].Value, o).Test()).ToList();
+                else if ((m = Regex.Match(stage, @"^Select-Object\s+-Property\s+(.*)$", RegexOptions.IgnoreCase)).Success)
+                {
+                    var names = m.Groups[1].Value.Split(',').Select(s => s.Trim()).ToList();
+                    items = items.Select(o => names.ToDictionary(n => n, n => o.TryGetValue(n, out string v) ? v : null)).ToList();
+                }
+                else
+                    items = Cmdlet(stage);
+            }
+            return items;
+        }
+
+        static List<Dictionary<string, string>> Cmdlet(string stage)
+        {
+            var words = Regex.Matches(stage, "\"[^\"]*\"|'[^']*'|\\S+").Cast<Match>().Select(w => w.Value.Trim('"', '\'')).ToList();
+            var args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 1; i + 1 < words.Count; i += 2)
+                args[words[i]] = words[i + 1];
+            string name = args.TryGetValue("-Name", out string n) ? n : null;
+            switch (words[0].ToLowerInvariant())
+            {
+                case "get-pnpdevice":
+                    return Devices().Where(d => d.Get("class") != "Net" || Directory.Exists(Sys(d.Get("ifname"))))
+                        .Select(d => Map("Class", d.Get("class"), "FriendlyName", d.Get("name"), "InstanceId", d.Get("id"),
+                            "Status", d.Get("status") ?? "OK", "Manufacturer", d.Get("manufacturer"))).ToList();
+                case "get-netadapter":
+                    return Devices().Where(d => d.Get("class") == "Net" && (d.Get("service") != null || Directory.Exists(Sys(d.Get("ifname")))))
+                        .Select(d => Map("Name", d.Get("ifname") ?? d.Get("name"), "InterfaceDescription", d.Get("name"),
+                            "Status", (d.Get("service") != null ? ApUp(d.Get("service")) : Read(Sys(d.Get("ifname")) + "/operstate") == "up") ? "Up" : "Disconnected",
+                            "MacAddress", (d.Get("mac") ?? Read(Sys(d.Get("ifname")) + "/address") ?? "").ToUpperInvariant().Replace(':', '-'))).ToList();
+                case "get-service":
+                    var svc = Service(name);
+                    return new List<Dictionary<string, string>> { Map("Name", name, "DisplayName", svc.Get("DisplayName") ?? name,
+                        "Status", svc.Get("Status") ?? "Stopped", "StartType", svc.Get("StartType") ?? "Manual") };
+                case "set-service":
+                    Service(name);
+                    SetKey("services/" + name, "StartType", args["-StartupType"]);
+                    break;
+                case "start-service":
+                case "stop-service":
+                case "restart-service":
+                    Service(name);
+                    SetKey("services/" + name, "Status", words[0].StartsWith("Stop", StringComparison.OrdinalIgnoreCase) ? "Stopped" : "Running");
+                    break;
+                default:
+                    throw new InvalidOperationException("The term '" + words[0] + "' is not recognized as the name of a cmdlet, function, script file, or operable program.");
+            }
+            return new List<Dictionary<string, string>>();
+        }
+
+        // The Wi-Fi Direct virtual adapter is up while its service runs or an in-process AP (MxWiFiApLib) is started.
+        static bool ApUp(string service)
+        {
+            return Service(service).Get("Status") == "Running" || Fields(Read(State("wifiap")), '\n').Get("Status") == "Started";
+        }
+
+        static Dictionary<string, string> Service(string name)
+        {
+            string text = Read(State("services/" + name));
+            if (text == null)
+                throw new InvalidOperationException("Cannot find any service with service name '" + name + "'.");
+            return Fields(text, '\n');
+        }
+
+        static IEnumerable<Dictionary<string, string>> Devices()
+        {
+            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).Where(l => l != "").ToList();
+            for (int i = 0; i < lines.Count; i++)
+            {
+                var d = Fields(lines[i], '|');
+                if (!d.ContainsKey("id"))
+                    d["id"] = "ROOT\\" + d.Get("class").ToUpperInvariant() + "\\" + i.ToString("D4");
+                string down = d.Get("modem") == null ? null : Fields(Read(State("modems/" + d["modem"])), '\n').Get("down_until");
+                if (down == null || long.Parse(down) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                    yield return d;
+            }
+        }
+
+        static Dictionary<string, string> Map(params string[] kv)
+        {
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < kv.Length; i += 2)
+                d[kv[i]] = kv[i + 1];
+            return d;
+        }
+
+        static Dictionary<string, string> Fields(string text, char separator)
+        {
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string f in (text ?? "").Split(separator).Where(f => f.Contains('=')))
+                d[f.Substring(0, f.IndexOf('=')).Trim()] = f.Substring(f.IndexOf('=') + 1).Trim();
+            return d;
+        }
+
+        static void SetKey(string file, string key, string value)
+        {
+            var lines = File.ReadAllLines(State(file)).Where(l => !l.StartsWith(key + "=")).ToList();
+            lines.Add(key + "=" + value);
+            File.WriteAllLines(State(file), lines);
+        }
+
+        static string State(string name) { return Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE") ?? "state", name); }
+        static string Sys(string ifname) { return "/sys/class/net/" + (ifname ?? "?"); }
+        static string Read(string path) { return File.Exists(path) ? File.ReadAllText(path).Trim() : null; }
+
+        // A Where-Object condition: $_.Prop -eq|-like 'value', joined by -and / -or, with parentheses.
+        class Filter
+        {
+            readonly List<string> tokens;
+            readonly Dictionary<string, string> item;
+            int pos;
+
+            public Filter(string text, Dictionary<string, string> item)
+            {
+                tokens = Regex.Matches(text, @"[()]|'[^']*'|""[^""]*""|[^\s()]+").Cast<Match>().Select(t => t.Value).ToList();
+                this.item = item;
+            }
+
+            public bool Test() { return Or(); }
+
+            bool Or()
+            {
+                bool v = And();
+                while (pos < tokens.Count && tokens[pos].Equals("-or", StringComparison.OrdinalIgnoreCase)) { pos++; v = And() | v; }
+                return v;
+            }
+
+            bool And()
+            {
+                bool v = Term();
+                while (pos < tokens.Count && tokens[pos].Equals("-and", StringComparison.OrdinalIgnoreCase)) { pos++; v = Term() & v; }
+                return v;
+            }
+
+            bool Term()
+            {
+                if (tokens[pos] == "(")
+                {
+                    pos++;
+                    bool v = Or();
+                    pos++;
+                    return v;
+                }
+                string left = item.Get(tokens[pos++].Replace("$_.", "")) ?? "", op = tokens[pos++].ToLowerInvariant(), right = tokens[pos++].Trim('\'', '"');
+                if (op == "-like")
+                    return Regex.IsMatch(left, "^" + Regex.Escape(right).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+                if (op == "-eq")
+                    return left.Equals(right, StringComparison.OrdinalIgnoreCase);
+                throw new InvalidOperationException("Unexpected token '" + op + "' in expression or statement.");
+            }
+        }
+    }
+
+    static class DictionaryExtensions
+    {
+        public static string Get(this Dictionary<string, string> d, string key) { return d.TryGetValue(key, out string v) ? v : null; }
+    }
+}
