@@ -147,14 +147,16 @@ namespace System.Management.Automation
 
         static IEnumerable<Dictionary<string, string>> Devices()
         {
-            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).Where(l => l != "").ToList();
+            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).ToList();
             for (int i = 0; i < lines.Count; i++)
             {
+                if (lines[i] == "" || lines[i].StartsWith("#"))
+                    continue;
                 var d = Fields(lines[i], '|');
                 if (!d.ContainsKey("id"))
-                    d["id"] = "ROOT\\" + d.Get("class").ToUpperInvariant() + "\\" + i.ToString("D4");
+                    d["id"] = (d.Get("class") ?? "UNKNOWN").ToUpperInvariant() + "\\STUB\\" + i;
                 string down = d.Get("modem") == null ? null : Fields(Read(State("modems/" + d["modem"])), '\n').Get("down_until");
-                if (down == null || long.Parse(down) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                if (down == null || double.Parse(down, Globalization.CultureInfo.InvariantCulture) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                     yield return d;
             }
         }
