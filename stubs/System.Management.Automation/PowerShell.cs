@@ -105,7 +105,7 @@ namespace System.Management.Automation
                 case "get-pnpdevice":
                     return Devices().Where(d => d.Get("class") != "Net" || Directory.Exists(Sys(d.Get("ifname"))))
                         .Select(d => Map("Class", d.Get("class"), "FriendlyName", d.Get("name"), "InstanceId", d.Get("id"),
-                            "Status", d.Get("status") ?? "OK", "Manufacturer", d.Get("manufacturer"))).ToList();
+                            "Status", d.Get("status") ?? "OK")).ToList();
                 case "get-netadapter":
                     return Devices().Where(d => d.Get("class") == "Net" && (d.Get("service") != null || Directory.Exists(Sys(d.Get("ifname")))))
                         .Select(d => Map("Name", d.Get("ifname") ?? d.Get("name"), "InterfaceDescription", d.Get("name"),
