@@ -34,7 +34,7 @@ namespace MxDeviceMgmtLib
             // later days keep writing to that first file.
             if (string.IsNullOrEmpty(LogPath) == true)
             {
-                LogPath = string.Format(@"{0}\{0:yyyy}\{0:MM}\{0:yyyy-MM-dd}.txt",
+                LogPath = string.Format(@"{0}\{1:yyyy}\{1:MM}\{1:yyyy-MM-dd}.txt",
                     Directory.GetCurrentDirectory(), DateTime.Now);
 
             }
