@@ -68,6 +68,8 @@ void *SetupDiGetClassDevs(const GUID *classGuid, const char *enumerator, void *h
         return set;
     for (char *line = strtok(text, "\r\n"); line; line = strtok(NULL, "\r\n")) {
         GUID g = class_guid(line);
+        if (*line == '#')
+            continue;
         if (!(flags & DIGCF_ALLCLASSES) && (!classGuid || memcmp(&g, classGuid, sizeof g) != 0))
             continue;
         if ((flags & DIGCF_PRESENT) && !present(line))
