@@ -399,7 +399,7 @@ namespace ComPortAccessLibWrap
             foreach (var pi in portLists)
             {
                 //Modem
-                if (pi.discription.Contains("Modem"))
+                if (pi.discription != null && pi.discription.Contains("Modem"))
                     _portInfoList.Add(pi);
             }
         }
