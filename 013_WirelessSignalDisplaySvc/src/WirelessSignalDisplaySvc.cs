@@ -486,7 +486,7 @@ namespace WirelessSignalDisplaySvc
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "MxWirelessSignalDisplaySvc";
         }
     }
 }
