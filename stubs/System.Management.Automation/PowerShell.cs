@@ -105,7 +105,7 @@ namespace System.Management.Automation
                 case "get-pnpdevice":
                     return Devices().Where(d => d.Get("class") != "Net" || Directory.Exists(Sys(d.Get("ifname"))))
                         .Select(d => Map("Class", d.Get("class"), "FriendlyName", d.Get("name"), "InstanceId", d.Get("id"),
-                            "Status", d.Get("status") ?? "OK", "Manufacturer", d.Get("manufacturer"))).ToList();
+                            "Status", d.Get("status") ?? "OK")).ToList();
                 case "get-netadapter":
                     return Devices().Where(d => d.Get("class") == "Net" && (d.Get("service") != null || Directory.Exists(Sys(d.Get("ifname")))))
                         .Select(d => Map("Name", d.Get("ifname") ?? d.Get("name"), "InterfaceDescription", d.Get("name"),
@@ -147,14 +147,16 @@ namespace System.Management.Automation
 
         static IEnumerable<Dictionary<string, string>> Devices()
         {
-            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).Where(l => l != "").ToList();
+            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).ToList();
             for (int i = 0; i < lines.Count; i++)
             {
+                if (lines[i] == "" || lines[i].StartsWith("#"))
+                    continue;
                 var d = Fields(lines[i], '|');
                 if (!d.ContainsKey("id"))
-                    d["id"] = "ROOT\\" + d.Get("class").ToUpperInvariant() + "\\" + i.ToString("D4");
+                    d["id"] = (d.Get("class") ?? "UNKNOWN").ToUpperInvariant() + "\\STUB\\" + i;
                 string down = d.Get("modem") == null ? null : Fields(Read(State("modems/" + d["modem"])), '\n').Get("down_until");
-                if (down == null || long.Parse(down) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                if (down == null || double.Parse(down, Globalization.CultureInfo.InvariantCulture) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                     yield return d;
             }
         }
