@@ -12,12 +12,13 @@ namespace Tests
     /// <summary>
     /// WirelessSignalDisplaySvc (013) over MxWirelessSignalLib (012). The DEMO-1000 LED profile puts
     /// the M.2B slot's LEDs 0-2 on bits 0-2 of i2c/0-34-0, the PCIE slot's on its bits 4-6 and the
-    /// M.2E slot's on bits 0-2 of i2c/0-34-1.
+    /// M.2E slot's on bits 0-2 of i2c/0-34-1. netsh wlan lists a Wi-Fi adapter while its interface
+    /// exists: a veth pair here.
     /// </summary>
     public class SignalLedTests
     {
         const string Cell = "class=Net|name=Telit FN990 Mobile Broadband Adapter|location=0000.0014.0000.004.000.000.000.000.000|modem=m1\n";
-        const string Wifi = "class=Net|name=Intel(R) Wi-Fi 6E AX211 160MHz|ifname=Wi-Fi|wlan=Primary|state=connected|signal=";
+        const string Wifi = "class=Net|name=Intel(R) Wi-Fi 6E AX211 160MHz|ifname=Wi-Fi-L1|wlan=Primary|state=connected|signal=";
         const string Modem = "state=Connected\nsim1=8988600000000000001\nprovider=Demo\nsignal=";
 
         static int Reg(StubState s, int port)
@@ -33,32 +34,44 @@ namespace Tests
             return false;
         }
 
+        static void Ip(string args) { Process.Start("ip", args).WaitForExit(); }
+
         [Fact]
         public void ServiceShowsEachSlotsSignalFollowsChangesAndTurnsAllOffOnStop()
         {
-            using (var s = new StubState())
+            Ip("link add Wi-Fi-L1 type veth peer name wfl1");
+            try
             {
-                s["services/Tca9535InitialService"] = "Status=Running\n";
-                s["modems/m1"] = Modem + "90\n";
-                s["devices"] = Cell + Wifi + "45\n";
-                s["i2c/0-34-0"] = "112\n";
-                s["i2c/0-34-1"] = "7\n";
-                var run = Task.Run(() => s.Run("WirelessSignalDisplaySvc", "", timeoutMs: 180000));
+                using (var s = new StubState())
+                {
+                    s["services/Tca9535InitialService"] = "Status=Running\n";
+                    s["modems/m1"] = Modem + "90\n";
+                    s["devices"] = Cell + Wifi + "45\n";
+                    s["i2c/0-34-0"] = "112\n";
+                    s["i2c/0-34-1"] = "7\n";
+                    var run = Task.Run(() => s.Run("WirelessSignalDisplaySvc", "", timeoutMs: 180000));
 
-                // 90 %: three LEDs; PCIE empty: off; 45 %: LED 0 only.
-                Assert.True(WaitFor(() => Reg(s, 0) == 7 && Reg(s, 1) == 1, 30), s["i2c/0-34-0"] + "/" + s["i2c/0-34-1"]);
+                    // 90 %: three LEDs; PCIE empty: off; 45 %: LED 0 only.
+                    Assert.True(WaitFor(() => Reg(s, 0) == 7 && Reg(s, 1) == 1, 30), s["i2c/0-34-0"] + "/" + s["i2c/0-34-1"]);
 
-                // The service reads the signals again every 30 s: 20 % blinks LED 0, 60 % lights two.
-                s["modems/m1"] = Modem + "20\n";
-                s["devices"] = Cell + Wifi + "60\n";
-                Assert.True(WaitFor(() => Reg(s, 1) == 3, 45));
-                Assert.True(WaitFor(() => Reg(s, 0) == 1, 3) && WaitFor(() => Reg(s, 0) == 0, 3) && WaitFor(() => Reg(s, 0) == 1, 3));
+                    // The service reads the signals again every 30 s: 20 % blinks LED 0, 60 % lights two.
+                    s["modems/m1"] = Modem + "20\n";
+                    s["devices"] = Cell + Wifi + "60\n";
+                    Assert.True(WaitFor(() => Reg(s, 1) == 3, 45));
+                    Assert.True(WaitFor(() => Reg(s, 0) == 1, 3) && WaitFor(() => Reg(s, 0) == 0, 3) && WaitFor(() => Reg(s, 0) == 1, 3));
 
-                Process.Start(Path.Combine(StubState.Root, "stubs", "bin", "sc.exe"), "stop MxWirelessSignalDisplaySvc").WaitForExit();
-                Assert.Equal(0, run.Result.Code);
-                Assert.Equal(0, Reg(s, 0));
-                Assert.Equal(0, Reg(s, 1));
-                Assert.Contains("Status=Stopped", s["services/MxWirelessSignalDisplaySvc"]);
+                    var sc = new ProcessStartInfo(Path.Combine(StubState.Root, "stubs", "bin", "sc.exe"), "stop MxWirelessSignalDisplaySvc")
+                    { UseShellExecute = false, RedirectStandardOutput = true };
+                    Process.Start(sc).StandardOutput.ReadToEnd();
+                    Assert.Equal(0, run.Result.Code);
+                    Assert.Equal(0, Reg(s, 0));
+                    Assert.Equal(0, Reg(s, 1));
+                    Assert.Contains("Status=Stopped", s["services/MxWirelessSignalDisplaySvc"]);
+                }
+            }
+            finally
+            {
+                Ip("link del Wi-Fi-L1");
             }
         }
 
