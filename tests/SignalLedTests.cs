@@ -37,7 +37,7 @@ namespace Tests
         static void Ip(string args) { Process.Start("ip", args).WaitForExit(); }
 
         [Fact]
-        public void ServiceShowsEachSlotsSignalFollowsChangesAndTurnsAllOffOnStop()
+        public async Task ServiceShowsEachSlotsSignalFollowsChangesAndTurnsAllOffOnStop()
         {
             Ip("link add Wi-Fi-L1 type veth peer name wfl1");
             try
@@ -63,7 +63,7 @@ namespace Tests
                     var sc = new ProcessStartInfo(Path.Combine(StubState.Root, "stubs", "bin", "sc.exe"), "stop MxWirelessSignalDisplaySvc")
                     { UseShellExecute = false, RedirectStandardOutput = true };
                     Process.Start(sc).StandardOutput.ReadToEnd();
-                    Assert.Equal(0, run.Result.Code);
+                    Assert.Equal(0, (await run).Code);
                     Assert.Equal(0, Reg(s, 0));
                     Assert.Equal(0, Reg(s, 1));
                     Assert.Contains("Status=Stopped", s["services/MxWirelessSignalDisplaySvc"]);
