@@ -14,17 +14,6 @@
 static char file[300];  /* "modems/<m>" of the open port, "" when closed */
 static int at_port;     /* the open port is one of the modem's AT (Modem-class) ports */
 
-static const char *field(const char *line, const char *key, char *buf, size_t size)
-{
-    size_t k = strlen(key);
-    for (const char *p = line; p; p = strchr(p, '|'), p = p ? p + 1 : NULL)
-        if (strncmp(p, key, k) == 0 && p[k] == '=') {
-            snprintf(buf, size, "%.*s", (int)strcspn(p + k + 1, "|\r\n"), p + k + 1);
-            return buf;
-        }
-    return NULL;
-}
-
 static int get(const char *key, char *v, size_t size)
 {
     return stub_get(file, key, v, size) && *v;
@@ -37,12 +26,12 @@ static int find_port(int port)
     int found = 0;
     snprintf(want, sizeof want, "COM%d", port);
     for (char *line = text ? strtok(text, "\r\n") : NULL; line && !found; line = strtok(NULL, "\r\n")) {
-        if (!field(line, "port", v, sizeof v) || strcasecmp(v, want) || !field(line, "modem", m, sizeof m))
+        if (!stub_field(line, "port", v, sizeof v) || strcasecmp(v, want) || !stub_field(line, "modem", m, sizeof m))
             continue;
         snprintf(file, sizeof file, "modems/%s", m);
         if (get("down_until", v, sizeof v) && atol(v) > (long)time(NULL))
             continue;
-        found = field(line, "class", c, sizeof c) && !strcasecmp(c, "Modem") ? 2 : 1;
+        found = stub_field(line, "class", c, sizeof c) && !strcasecmp(c, "Modem") ? 2 : 1;
     }
     free(text);
     if (!found)

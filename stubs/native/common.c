@@ -111,3 +111,14 @@ int stub_set(const char *name, const char *key, const char *value)
     free(text);
     return rc;
 }
+
+const char *stub_field(const char *line, const char *key, char *buf, size_t size)
+{
+    size_t k = strlen(key);
+    for (const char *p = line; p; p = strchr(p, '|'), p = p ? p + 1 : NULL)
+        if (strncmp(p, key, k) == 0 && p[k] == '=') {
+            snprintf(buf, size, "%.*s", (int)strcspn(p + k + 1, "|\r\n"), p + k + 1);
+            return buf;
+        }
+    return NULL;
+}

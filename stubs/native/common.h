@@ -14,5 +14,7 @@ int stub_write(const char *name, const char *text);
 int stub_get(const char *name, const char *key, char *value, size_t size);
 /* Sets "key=value" in a state file, keeping its other lines; 0 on success. */
 int stub_set(const char *name, const char *key, const char *value);
+/* Value of field key in a line of "devices" (key=value fields separated by |), or NULL. */
+const char *stub_field(const char *line, const char *key, char *buf, size_t size);
 
 #endif

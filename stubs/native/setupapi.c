@@ -28,23 +28,11 @@ static const struct { const char *name; GUID guid; } classes[] = {
 /* A device list: the matching lines of "devices", each a copy. */
 typedef struct { int count; char **lines; } DevSet;
 
-/* Value of field key in a device line, or NULL. */
-static const char *field(const char *line, const char *key, char *buf, size_t size)
-{
-    size_t k = strlen(key);
-    for (const char *p = line; p; p = strchr(p, '|'), p = p ? p + 1 : NULL)
-        if (strncmp(p, key, k) == 0 && p[k] == '=') {
-            snprintf(buf, size, "%.*s", (int)strcspn(p + k + 1, "|\r\n"), p + k + 1);
-            return buf;
-        }
-    return NULL;
-}
-
 static GUID class_guid(const char *line)
 {
     char c[64];
     GUID none = { 0 };
-    if (field(line, "class", c, sizeof c))
+    if (stub_field(line, "class", c, sizeof c))
         for (size_t i = 0; i < sizeof classes / sizeof *classes; i++)
             if (strcasecmp(c, classes[i].name) == 0)
                 return classes[i].guid;
@@ -54,7 +42,7 @@ static GUID class_guid(const char *line)
 static int present(const char *line)
 {
     char m[256], name[300], until[64];
-    if (!field(line, "modem", m, sizeof m))
+    if (!stub_field(line, "modem", m, sizeof m))
         return 1;
     snprintf(name, sizeof name, "modems/%s", m);
     return !stub_get(name, "down_until", until, sizeof until) || atol(until) <= (long)time(NULL);
@@ -131,7 +119,7 @@ int SetupDiGetDeviceRegistryProperty(DevSet *set, SP_DEVINFO_DATA *data, uint32_
         return 0;
     switch (property) {
     case 0x0: /* SPDRP_DEVICEDESC */
-        s = field(line, "desc", v, sizeof v) ? v : field(line, "name", v, sizeof v);
+        s = stub_field(line, "desc", v, sizeof v) ? v : stub_field(line, "name", v, sizeof v);
         break;
     case 0x8: { /* SPDRP_CLASSGUID */
         GUID g = data->ClassGuid;
@@ -141,13 +129,13 @@ int SetupDiGetDeviceRegistryProperty(DevSet *set, SP_DEVINFO_DATA *data, uint32_
         break;
     }
     case 0xB: /* SPDRP_MFG */
-        s = field(line, "manufacturer", v, sizeof v);
+        s = stub_field(line, "manufacturer", v, sizeof v);
         break;
     case 0xC: /* SPDRP_FRIENDLYNAME */
-        s = field(line, "name", v, sizeof v);
+        s = stub_field(line, "name", v, sizeof v);
         break;
     case 0xD: /* SPDRP_LOCATION_INFORMATION */
-        s = field(line, "location", v, sizeof v);
+        s = stub_field(line, "location", v, sizeof v);
         break;
     }
     if (!s)
@@ -164,5 +152,5 @@ void *SetupDiOpenDevRegKey(DevSet *set, SP_DEVINFO_DATA *data, uint32_t scope, u
 {
     char v[256];
     const char *line = (const char *)data->Reserved;
-    return strdup(line && field(line, "port", v, sizeof v) ? v : "");
+    return strdup(line && stub_field(line, "port", v, sizeof v) ? v : "");
 }
