@@ -29,7 +29,7 @@ static int find_port(int port)
         if (!stub_field(line, "port", v, sizeof v) || strcasecmp(v, want) || !stub_field(line, "modem", m, sizeof m))
             continue;
         snprintf(file, sizeof file, "modems/%s", m);
-        if (get("down_until", v, sizeof v) && atol(v) > (long)time(NULL))
+        if (!stub_present(line))
             continue;
         found = stub_field(line, "class", c, sizeof c) && !strcasecmp(c, "Modem") ? 2 : 1;
     }

@@ -4,6 +4,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 
 const char *stub_path(const char *name, char *buf, size_t size)
@@ -121,4 +122,13 @@ const char *stub_field(const char *line, const char *key, char *buf, size_t size
             return buf;
         }
     return NULL;
+}
+
+int stub_present(const char *line)
+{
+    char m[256], name[300], until[64];
+    if (!stub_field(line, "modem", m, sizeof m))
+        return 1;
+    snprintf(name, sizeof name, "modems/%s", m);
+    return !stub_get(name, "down_until", until, sizeof until) || atol(until) <= (long)time(NULL);
 }

@@ -7,7 +7,6 @@
 #include <string.h>
 #include <strings.h>
 #include <stdint.h>
-#include <time.h>
 #include <iconv.h>
 #include "common.h"
 
@@ -39,15 +38,6 @@ static GUID class_guid(const char *line)
     return none;
 }
 
-static int present(const char *line)
-{
-    char m[256], name[300], until[64];
-    if (!stub_field(line, "modem", m, sizeof m))
-        return 1;
-    snprintf(name, sizeof name, "modems/%s", m);
-    return !stub_get(name, "down_until", until, sizeof until) || atol(until) <= (long)time(NULL);
-}
-
 void *SetupDiGetClassDevs(const GUID *classGuid, const char *enumerator, void *hwnd, uint32_t flags)
 {
     DevSet *set = calloc(1, sizeof *set);
@@ -60,7 +50,7 @@ void *SetupDiGetClassDevs(const GUID *classGuid, const char *enumerator, void *h
             continue;
         if (!(flags & DIGCF_ALLCLASSES) && (!classGuid || memcmp(&g, classGuid, sizeof g) != 0))
             continue;
-        if ((flags & DIGCF_PRESENT) && !present(line))
+        if ((flags & DIGCF_PRESENT) && !stub_present(line))
             continue;
         set->lines = realloc(set->lines, sizeof(char *) * (set->count + 1));
         set->lines[set->count++] = strdup(line);
