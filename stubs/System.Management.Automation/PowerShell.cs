@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Stubs;
 
 namespace System.Management.Automation
 {
@@ -103,11 +104,11 @@ namespace System.Management.Automation
             switch (words[0].ToLowerInvariant())
             {
                 case "get-pnpdevice":
-                    return Devices().Where(d => d.Get("class") != "Net" || Directory.Exists(Sys(d.Get("ifname"))))
+                    return StateFolder.Devices().Where(d => d.Get("class") != "Net" || Directory.Exists(Sys(d.Get("ifname"))))
                         .Select(d => Map("Class", d.Get("class"), "FriendlyName", d.Get("name"), "InstanceId", d.Get("id"),
                             "Status", d.Get("status") ?? "OK")).ToList();
                 case "get-netadapter":
-                    return Devices().Where(d => d.Get("class") == "Net" && (d.Get("service") != null || Directory.Exists(Sys(d.Get("ifname")))))
+                    return StateFolder.Devices().Where(d => d.Get("class") == "Net" && (d.Get("service") != null || Directory.Exists(Sys(d.Get("ifname")))))
                         .Select(d => Map("Name", d.Get("ifname") ?? d.Get("name"), "InterfaceDescription", d.Get("name"),
                             "Status", (d.Get("service") != null ? ApUp(d.Get("service")) : Read(Sys(d.Get("ifname")) + "/operstate") == "up") ? "Up" : "Disconnected",
                             "MacAddress", (d.Get("mac") ?? Read(Sys(d.Get("ifname")) + "/address") ?? "").ToUpperInvariant().Replace(':', '-'))).ToList();
@@ -117,13 +118,13 @@ namespace System.Management.Automation
                         "Status", svc.Get("Status") ?? "Stopped", "StartType", svc.Get("StartType") ?? "Manual") };
                 case "set-service":
                     Service(name);
-                    SetKey("services/" + name, "StartType", args["-StartupType"]);
+                    StateFolder.Set("services/" + name, "StartType", args["-StartupType"]);
                     break;
                 case "start-service":
                 case "stop-service":
                 case "restart-service":
                     Service(name);
-                    SetKey("services/" + name, "Status", words[0].StartsWith("Stop", StringComparison.OrdinalIgnoreCase) ? "Stopped" : "Running");
+                    StateFolder.Set("services/" + name, "Status", words[0].StartsWith("Stop", StringComparison.OrdinalIgnoreCase) ? "Stopped" : "Running");
                     break;
                 default:
                     throw new InvalidOperationException("The term '" + words[0] + "' is not recognized as the name of a cmdlet, function, script file, or operable program.");
@@ -134,31 +135,15 @@ namespace System.Management.Automation
         // The Wi-Fi Direct virtual adapter is up while its service runs or an in-process AP (MxWiFiApLib) is started.
         static bool ApUp(string service)
         {
-            return Service(service).Get("Status") == "Running" || Fields(Read(State("wifiap")), '\n').Get("Status") == "Started";
+            return Service(service).Get("Status") == "Running" || (StateFolder.Read("wifiap") ?? new Dictionary<string, string>()).Get("Status") == "Started";
         }
 
         static Dictionary<string, string> Service(string name)
         {
-            string text = Read(State("services/" + name));
-            if (text == null)
+            var record = StateFolder.Read("services/" + name);
+            if (record == null)
                 throw new InvalidOperationException("Cannot find any service with service name '" + name + "'.");
-            return Fields(text, '\n');
-        }
-
-        static IEnumerable<Dictionary<string, string>> Devices()
-        {
-            var lines = (Read(State("devices")) ?? "").Split('\n').Select(l => l.Trim()).ToList();
-            for (int i = 0; i < lines.Count; i++)
-            {
-                if (lines[i] == "" || lines[i].StartsWith("#"))
-                    continue;
-                var d = Fields(lines[i], '|');
-                if (!d.ContainsKey("id"))
-                    d["id"] = (d.Get("class") ?? "UNKNOWN").ToUpperInvariant() + "\\STUB\\" + i;
-                string down = d.Get("modem") == null ? null : Fields(Read(State("modems/" + d["modem"])), '\n').Get("down_until");
-                if (down == null || double.Parse(down, Globalization.CultureInfo.InvariantCulture) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-                    yield return d;
-            }
+            return record;
         }
 
         static Dictionary<string, string> Map(params string[] kv)
@@ -169,22 +154,6 @@ namespace System.Management.Automation
             return d;
         }
 
-        static Dictionary<string, string> Fields(string text, char separator)
-        {
-            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string f in (text ?? "").Split(separator).Where(f => f.Contains('=')))
-                d[f.Substring(0, f.IndexOf('=')).Trim()] = f.Substring(f.IndexOf('=') + 1).Trim();
-            return d;
-        }
-
-        static void SetKey(string file, string key, string value)
-        {
-            var lines = File.ReadAllLines(State(file)).Where(l => !l.StartsWith(key + "=")).ToList();
-            lines.Add(key + "=" + value);
-            File.WriteAllLines(State(file), lines);
-        }
-
-        static string State(string name) { return Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE") ?? "state", name); }
         static string Sys(string ifname) { return "/sys/class/net/" + (ifname ?? "?"); }
         static string Read(string path) { return File.Exists(path) ? File.ReadAllText(path).Trim() : null; }
 

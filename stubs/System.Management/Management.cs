@@ -3,8 +3,6 @@
 // device list "devices" of the state folder (stubs/README.md), the one the setupapi stand-in reads.
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -85,7 +83,7 @@ namespace System.Management
             if (!Classes.TryGetValue(cls, out map))
                 throw new NotSupportedException("Invalid class: " + cls);
             Regex pattern = like ? new Regex("^" + Regex.Escape(whereValue).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline) : null;
-            foreach (var dev in Devices())
+            foreach (var dev in Stubs.StateFolder.Devices())
             {
                 // A POTS modem is a device of the Modem class; the signed driver's class is in capitals.
                 if (cls.Equals("Win32_POTSModem", StringComparison.OrdinalIgnoreCase) && dev["class"] != "Modem")
@@ -110,38 +108,6 @@ namespace System.Management
                         mo.Properties[p.Key] = p.Value;
                 yield return mo;
             }
-        }
-
-        /// <summary>The present devices: a device whose modem is rebooting (down_until ahead) is left out.</summary>
-        static IEnumerable<Dictionary<string, string>> Devices()
-        {
-            string dir = Environment.GetEnvironmentVariable("STUB_STATE");
-            dir = string.IsNullOrEmpty(dir) ? "state" : dir;
-            string file = Path.Combine(dir, "devices");
-            if (!File.Exists(file))
-                yield break;
-            foreach (string line in File.ReadAllLines(file))
-            {
-                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#"))
-                    continue;
-                var dev = line.Trim().Split('|').Where(f => f.Contains('=')).Select(f => f.Split(new[] { '=' }, 2))
-                    .GroupBy(f => f[0]).ToDictionary(g => g.Key, g => g.Last()[1]);
-                if (!dev.ContainsKey("class"))
-                    dev["class"] = "";
-                string modem, until;
-                if (dev.TryGetValue("modem", out modem) && (until = ReadKey(Path.Combine(dir, "modems", modem), "down_until")) != null
-                    && double.TryParse(until, NumberStyles.Float, CultureInfo.InvariantCulture, out double t) && t > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0)
-                    continue;
-                yield return dev;
-            }
-        }
-
-        static string ReadKey(string file, string key)
-        {
-            if (!File.Exists(file))
-                return null;
-            return File.ReadAllLines(file).Where(l => l.Contains('=')).Select(l => l.Split(new[] { '=' }, 2))
-                .Where(kv => kv[0].Trim() == key).Select(kv => kv[1].Trim()).LastOrDefault();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mono.Unix.Native;
+using Stubs;
 
 namespace System.ServiceProcess
 {
@@ -15,29 +16,19 @@ namespace System.ServiceProcess
     {
         internal static string FilePath(string name)
         {
-            return Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE") ?? "state", "services", name);
+            return StateFolder.FilePath(Path.Combine("services", name));
         }
 
         /// <summary>The service's keys; null when the service is not installed.</summary>
         internal static Dictionary<string, string> Read(string name)
         {
-            string path = FilePath(name);
-            if (!File.Exists(path)) return null;
-            return File.ReadAllLines(path).Where(l => l.Contains("=")).Select(l => l.Split(new[] { '=' }, 2))
-                .GroupBy(kv => kv[0].Trim()).ToDictionary(g => g.Key, g => g.Last()[1].Trim());
+            return StateFolder.Read(Path.Combine("services", name));
         }
 
         /// <summary>Sets one key, keeping the other lines; a null value drops the key.</summary>
         internal static void Set(string name, string key, string value)
         {
-            string path = FilePath(name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var lines = (File.Exists(path) ? File.ReadAllLines(path) : new string[0])
-                .Where(l => l.Split('=')[0].Trim() != key).ToList();
-            if (value != null) lines.Add(key + "=" + value);
-            string tmp = path + "." + System.Diagnostics.Process.GetCurrentProcess().Id + ".tmp";
-            File.WriteAllLines(tmp, lines);
-            Syscall.rename(tmp, path);
+            StateFolder.Set(Path.Combine("services", name), key, value);
         }
 
         /// <summary>Takes the pending requests of services/&lt;Name&gt;.control, oldest first.</summary>
