@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -13,8 +12,7 @@ namespace Tests
         static StubState NewState()
         {
             var s = new StubState();
-            string profile = "MxLBPprofile/MxLBPprofile[DEMO-1000].json";
-            s[profile] = File.ReadAllText(Path.Combine(StubState.Root, "bin", profile));
+            s.CopyFromBin("MxLBPprofile/MxLBPprofile[DEMO-1000].json");
             return s;
         }
 
@@ -48,9 +46,7 @@ namespace Tests
         {
             using (var s = NewState())
             {
-                var psi = new ProcessStartInfo("/bin/sh", "\"" + Path.Combine(StubState.Root, "stubs", "run") + "\" mx-lanbypass-ctl")
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = s.Dir };
-                using (var p = Process.Start(psi))
+                using (var p = s.Start("mx-lanbypass-ctl", "", true))
                 {
                     var output = p.StandardOutput.ReadToEndAsync();
                     p.StandardInput.Write("3\n1\n2\n");

@@ -11,8 +11,7 @@ namespace Tests
         static StubState NewState()
         {
             var s = new StubState();
-            string profile = "MxMFUProfile/MxMFUProfile[DEMO-1000].json";
-            s[profile] = File.ReadAllText(Path.Combine(StubState.Root, "bin", profile));
+            s.CopyFromBin("MxMFUProfile/MxMFUProfile[DEMO-1000].json");
             return s;
         }
 

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -29,24 +27,12 @@ namespace Tests
             return s;
         }
 
-        static void Sc(string args)
-        {
-            using (var p = Process.Start(new ProcessStartInfo(Path.Combine(StubState.Root, "stubs", "bin", "sc.exe"), args) { UseShellExecute = false, RedirectStandardOutput = true }))
-                p.StandardOutput.ReadToEnd();
-        }
-
-        static void WaitFor(Func<bool> done, int seconds)
-        {
-            for (int i = 0; i < seconds && !done(); i++) Thread.Sleep(1000);
-            Assert.True(done());
-        }
-
         static bool IniStatus(string status) => File.ReadAllText(Ini).Contains("Status=SVC_STATUS_" + status);
 
         static void StopService(StubState s)
         {
-            Sc("stop MxCellAsstService");
-            WaitFor(() => s["services/MxCellAsstService"].Contains("Status=Stopped"), 150);
+            StubState.Sc("stop MxCellAsstService");
+            Assert.True(StubState.WaitFor(() => s["services/MxCellAsstService"].Contains("Status=Stopped"), 150));
             Assert.True(IniStatus("STOP"));
         }
 
@@ -55,8 +41,8 @@ namespace Tests
         {
             using (var s = Module("", ""))
             {
-                Sc("start MxCellAsstService");
-                WaitFor(() => IniStatus("CHECK_ALIVE"), 150);
+                StubState.Sc("start MxCellAsstService");
+                Assert.True(StubState.WaitFor(() => IniStatus("CHECK_ALIVE"), 150));
                 Assert.Contains("+CGDCONT=1,\"IPv4\",\"demo.apn\"", s["modems/m1"]);
                 Assert.Contains("state=Connected", s["modems/m1"]);
                 StopService(s);
@@ -69,13 +55,13 @@ namespace Tests
         {
             using (var s = Module("1234", "1234"))
             {
-                Sc("start MxCellAsstService");
-                WaitFor(() => IniStatus("CHECK_ALIVE"), 150);
+                StubState.Sc("start MxCellAsstService");
+                Assert.True(StubState.WaitFor(() => IniStatus("CHECK_ALIVE"), 150));
                 Assert.Contains("state=Connected", s["modems/m1"]);
-                Sc("control MxCellAsstService 128");
-                WaitFor(() => IniStatus("CONNECT") && s["modems/m1"].Contains("state=Not connected"), 30);
-                WaitFor(() => s["modems/m1"].Contains("state=Connected"), 60);
-                Sc("control MxCellAsstService 133");
+                StubState.Sc("control MxCellAsstService 128");
+                Assert.True(StubState.WaitFor(() => IniStatus("CONNECT") && s["modems/m1"].Contains("state=Not connected"), 30));
+                Assert.True(StubState.WaitFor(() => s["modems/m1"].Contains("state=Connected"), 60));
+                StubState.Sc("control MxCellAsstService 133");
                 StopService(s);
                 Assert.Contains("state=Connected", s["modems/m1"]);
                 Assert.Equal(1, int.Parse(s["i2c/0-32-0"]) & 1);

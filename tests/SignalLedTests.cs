@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using MxWirelessSignalLib;
 using Xunit;
@@ -27,19 +25,10 @@ namespace Tests
             return int.TryParse(s["i2c/0-34-" + port], out value) ? value : -1;
         }
 
-        static bool WaitFor(Func<bool> done, int seconds)
-        {
-            for (var w = Stopwatch.StartNew(); w.Elapsed.TotalSeconds < seconds; Thread.Sleep(100))
-                if (done()) return true;
-            return false;
-        }
-
-        static void Ip(string args) { Process.Start("ip", args).WaitForExit(); }
-
         [Fact]
         public async Task ServiceShowsEachSlotsSignalFollowsChangesAndTurnsAllOffOnStop()
         {
-            Ip("link add Wi-Fi-L1 type veth peer name wfl1");
+            StubState.Ip("link add Wi-Fi-L1 type veth peer name wfl1");
             try
             {
                 using (var s = new StubState())
@@ -52,17 +41,15 @@ namespace Tests
                     var run = Task.Run(() => s.Run("WirelessSignalDisplaySvc", "", timeoutMs: 180000));
 
                     // 90 %: three LEDs; PCIE empty: off; 45 %: LED 0 only.
-                    Assert.True(WaitFor(() => Reg(s, 0) == 7 && Reg(s, 1) == 1, 30), s["i2c/0-34-0"] + "/" + s["i2c/0-34-1"]);
+                    Assert.True(StubState.WaitFor(() => Reg(s, 0) == 7 && Reg(s, 1) == 1, 30), s["i2c/0-34-0"] + "/" + s["i2c/0-34-1"]);
 
                     // The service reads the signals again every 30 s: 20 % blinks LED 0, 60 % lights two.
                     s["modems/m1"] = Modem + "20\n";
                     s["devices"] = Cell + Wifi + "60\n";
-                    Assert.True(WaitFor(() => Reg(s, 1) == 3, 45));
-                    Assert.True(WaitFor(() => Reg(s, 0) == 1, 3) && WaitFor(() => Reg(s, 0) == 0, 3) && WaitFor(() => Reg(s, 0) == 1, 3));
+                    Assert.True(StubState.WaitFor(() => Reg(s, 1) == 3, 45));
+                    Assert.True(StubState.WaitFor(() => Reg(s, 0) == 1, 3) && StubState.WaitFor(() => Reg(s, 0) == 0, 3) && StubState.WaitFor(() => Reg(s, 0) == 1, 3));
 
-                    var sc = new ProcessStartInfo(Path.Combine(StubState.Root, "stubs", "bin", "sc.exe"), "stop MxWirelessSignalDisplaySvc")
-                    { UseShellExecute = false, RedirectStandardOutput = true };
-                    Process.Start(sc).StandardOutput.ReadToEnd();
+                    StubState.Sc("stop MxWirelessSignalDisplaySvc");
                     Assert.Equal(0, (await run).Code);
                     Assert.Equal(0, Reg(s, 0));
                     Assert.Equal(0, Reg(s, 1));
@@ -71,7 +58,7 @@ namespace Tests
             }
             finally
             {
-                Ip("link del Wi-Fi-L1");
+                StubState.Ip("link del Wi-Fi-L1");
             }
         }
 

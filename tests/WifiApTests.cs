@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using MxWiFiApLibWrap;
 using Xunit;
@@ -20,8 +19,8 @@ namespace Tests
         {
             foreach (string f in new[] { "WiFiApSvcConfiguration.ini", "WiFiDirectConfig.cfg" })
                 File.Delete(Path.Combine(StubState.Root, "bin", f));
-            Ip("link add Wi-Fi-T1 type veth peer name wft1");
-            Ip("link add Wi-Fi-T2 type veth peer name wft2");
+            StubState.Ip("link add Wi-Fi-T1 type veth peer name wft1");
+            StubState.Ip("link add Wi-Fi-T2 type veth peer name wft2");
             s["devices"] = "class=Net|name=Wi-Fi-T1|ifname=Wi-Fi-T1|wlan=Primary\n" + Virtual + "class=Net|name=eth0|ifname=eth0\n";
             s["services/MxWiFiApService"] = "Status=Stopped\nStartType=Manual\n";
             Product("Windows 10 Enterprise LTSC 2021");
@@ -29,12 +28,10 @@ namespace Tests
 
         public void Dispose()
         {
-            Ip("link del Wi-Fi-T1");
-            Ip("link del Wi-Fi-T2");
+            StubState.Ip("link del Wi-Fi-T1");
+            StubState.Ip("link del Wi-Fi-T2");
             s.Dispose();
         }
-
-        static void Ip(string args) { Process.Start("ip", args).WaitForExit(); }
 
         void Product(string name)
         {
@@ -94,8 +91,8 @@ namespace Tests
                 "[Publisher]\nCurrentPublisher=WiFi1\n[WiFi1]\nFriendlyName=Intel(R) Wi-Fi 6E AX211\n");
             s["devices"] += "class=Net|name=Wi-Fi-T2|ifname=Wi-Fi-T2\n";
             Assert.Contains("Soft WiFi OFF!", Run("status"));
-            Ip("link set wft2 up");
-            Ip("link set Wi-Fi-T2 up");
+            StubState.Ip("link set wft2 up");
+            StubState.Ip("link set Wi-Fi-T2 up");
             Assert.Contains("Soft WiFi ON!", Run("status"));
         }
 
