@@ -31,6 +31,19 @@ namespace Tests
         }
 
         [Fact]
+        public void LoggerWritesToThePathItWasGiven()
+        {
+            using (var s = new StubState())
+            {
+                string path = System.IO.Path.Combine(s.Dir, "logs", "mylog.txt");
+                var logger = new Logger();
+                logger.SetLogPath(path);
+                logger.LogEvent("slot {0} up", 2);
+                Assert.EndsWith(" slot 2 up" + System.Environment.NewLine, System.IO.File.ReadAllText(path));
+            }
+        }
+
+        [Fact]
         public void DeviceListsHoldPresentDevicesOfTheirClass()
         {
             using (var s = new StubState())

@@ -53,8 +53,7 @@ namespace MxDeviceMgmtLib
         public void SetLogPath(string logPath)
         {
             Console.Write("Logger : SetLogPath");
-            // Sets only the private field; LogEvent reads LogPath, not this field.
-            this.logPath = logPath;
+            LogPath = logPath;
         }
         public void SetLogSize(int logSize)
         {
