@@ -13,12 +13,13 @@ namespace Tests
     public class WifiApTests : IDisposable
     {
         const string Virtual = "class=Net|name=Microsoft Wi-Fi Direct Virtual Adapter|service=MxWiFiApService\n";
+        static readonly string Ini = Path.Combine(StubState.Root, "bin", "WiFiApSvcConfiguration.ini");
         readonly StubState s = new StubState();
 
         public WifiApTests()
         {
-            foreach (string f in new[] { "WiFiApSvcConfiguration.ini", "WiFiDirectConfig.cfg" })
-                File.Delete(Path.Combine(StubState.Root, "bin", f));
+            File.Copy(Path.Combine(StubState.Root, "011_MxWiFiApLibWrap", "WiFiApSvcConfiguration.ini"), Ini, true);
+            File.Delete(Path.Combine(StubState.Root, "bin", "WiFiDirectConfig.cfg"));
             StubState.Ip("link add Wi-Fi-T1 type veth peer name wft1");
             StubState.Ip("link add Wi-Fi-T2 type veth peer name wft2");
             s["devices"] = "class=Net|name=Wi-Fi-T1|ifname=Wi-Fi-T1|wlan=Primary\n" + Virtual + "class=Net|name=eth0|ifname=eth0\n";
@@ -60,11 +61,16 @@ namespace Tests
         public void ModulesAreListedCachedRescannedAndPublished()
         {
             Assert.Equal("[1]\nName = Wi-Fi-T1\nFriendly Name = Wi-Fi-T1\n", Run("module_info").Trim('\n') + "\n");
-            s["devices"] += "class=Net|name=Wi-Fi-T2|ifname=Wi-Fi-T2\n";
+            s["devices"] += "class=Net|name=Wi-Fi-T2|ifname=Wi-Fi-T2|wlan=Secondary\n";
             Assert.DoesNotContain("Wi-Fi-T2", Run("module_info"));
             Assert.Contains("[2]\nName = Wi-Fi-T2", Run("rescan"));
-            Assert.Contains("Wi-Fi-T2 - Wi-Fi-T2\nto setup WiFi AP", Run("set_publisher -i 2"));
+            // No publisher yet: the module that shares the Wi-Fi Direct virtual adapter's MAC is found and stored.
+            s["devices"] = s["devices"].Replace(Virtual, Virtual.Replace("|service", "|ifname=Wi-Fi Direct|mac=" +
+                File.ReadAllText("/sys/class/net/Wi-Fi-T2/address").Trim() + "|service"));
             Assert.Contains("Current WiFi Publisher:\nWi-Fi-T2 - Wi-Fi-T2", Run("get_publisher"));
+            Assert.Contains("CurrentPublisher=WiFi2", File.ReadAllText(Ini));
+            Assert.Contains("Wi-Fi-T1 - Wi-Fi-T1\nto setup WiFi AP", Run("set_publisher -i 1"));
+            Assert.Contains("Current WiFi Publisher:\nWi-Fi-T1 - Wi-Fi-T1", Run("get_publisher"));
         }
 
         [Fact]
@@ -87,7 +93,7 @@ namespace Tests
             Assert.Contains("Soft WiFi OFF!", Run("status"));
             // 24H2 with a Wi-Fi 6E publisher: on when a Wi-Fi adapter that netsh does not list is up.
             Product("Windows 10 Enterprise LTSC 2024");
-            File.WriteAllText(Path.Combine(StubState.Root, "bin", "WiFiApSvcConfiguration.ini"),
+            File.WriteAllText(Ini,
                 "[Publisher]\nCurrentPublisher=WiFi1\n[WiFi1]\nFriendlyName=Intel(R) Wi-Fi 6E AX211\n");
             s["devices"] += "class=Net|name=Wi-Fi-T2|ifname=Wi-Fi-T2\n";
             Assert.Contains("Soft WiFi OFF!", Run("status"));
