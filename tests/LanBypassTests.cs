@@ -1,6 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
+using mx_lanbypass_ctl;
 using Xunit;
 
 namespace Tests
@@ -73,6 +77,41 @@ namespace Tests
         static string Kicks(StubState s)
         {
             return Regex.Match(s["mcu"], "kicks=\\d+").Value;
+        }
+
+        // The program's own hidden window; Mono does not send WM_QUERYENDSESSION, so the test calls its handling.
+        class SessionWindow : ShutDownEvent
+        {
+            public void QueryEndSession()
+            {
+                Message m = Message.Create(IntPtr.Zero, 0x0011, IntPtr.Zero, IntPtr.Zero);
+                WndProc(ref m);
+            }
+        }
+
+        [Fact]
+        public void SessionEndTurnsTheAppWdtOff()
+        {
+            using (var s = NewState())
+            using (var mcu = Process.Start(new ProcessStartInfo("python3", Path.Combine(StubState.Root, "stubs", "mcu", "mcu.py")) { WorkingDirectory = s.Dir, UseShellExecute = false }))
+            {
+                s["mcu"] = "app_wdt_mode=1\napp_wdt_timeout=3\n";
+                string dir = Directory.GetCurrentDirectory();
+                try
+                {
+                    Assert.True(StubState.WaitFor(() => File.Exists(Path.Combine(s.Dir, "COM3")), 10));
+                    Directory.SetCurrentDirectory(s.Dir);
+                    var window = new SessionWindow();
+                    window.QueryEndSession();
+                    Assert.Contains("app_wdt_mode=0\n", s["mcu"]);
+                    Assert.True(window.shutdown.WaitOne(0));
+                }
+                finally
+                {
+                    Directory.SetCurrentDirectory(dir);
+                    mcu.Kill();
+                }
+            }
         }
 
         [Fact]

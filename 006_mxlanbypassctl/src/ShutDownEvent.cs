@@ -5,7 +5,8 @@ namespace mx_lanbypass_ctl
 {
     /// <summary>
     /// A hidden window, run on its own thread, that notices the Windows session ending: Windows asks
-    /// every top-level window with WM_QUERYENDSESSION, and the answer sets shutdown.
+    /// every top-level window with WM_QUERYENDSESSION, and the answer turns the App WDT off and
+    /// sets shutdown.
     /// </summary>
     public class ShutDownEvent : Form
     {
@@ -17,6 +18,13 @@ namespace mx_lanbypass_ctl
         {
             if (m.Msg == WM_QUERYENDSESSION)
             {
+                // Waits out a kick in progress, as LockProcess does, then turns the App WDT off so
+                // that it does not run out while the machine shuts down.
+                while (Program.StopAck == false)
+                {
+                    Thread.Sleep(100);
+                }
+                Program._mxLBPLib.SetAppWDTMode(0, 0);
                 shutdown.Set();
             }
 
