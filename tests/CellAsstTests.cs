@@ -15,6 +15,9 @@ namespace Tests
     {
         static readonly string Ini = Path.Combine(StubState.Root, "bin", "CellularConfig.ini");
         const string Loc = "|location=0000.0014.0000.004.000.000.000.000.000|manufacturer=Telit|modem=m1\n";
+        // A Quectel RM520N in socket PCIE_1 (USB port 3): one modem port, COM9; its adapter is "Cellular 2".
+        const string Quectel = "class=Modem|name=Quectel RM520N Modem|port=COM9|location=0000.0014.0000.003.000.000.000.000.000|manufacturer=Quectel|modem=m2\n" +
+            "class=Net|name=Quectel RM520N Adapter|location=0000.0014.0000.003.000.000.000.000.000|manufacturer=Quectel|modem=m2\n";
 
         static CellAsstTests()
         {
@@ -24,11 +27,12 @@ namespace Tests
         }
 
         /// <summary>The machine above, its profile (SIM 1, PIN 0000) and check-alive target in the config, and a rescan.</summary>
-        static StubState Machine(string modem = "", string target = "10.77.0.1")
+        static StubState Machine(string modem = "", string target = "10.77.0.1", string more = "")
         {
             var s = new StubState();
             s["devices"] = "class=Modem|name=Telit FN990 Modem|port=COM5" + Loc + "class=Modem|name=Telit FN990 Modem #2|port=COM6" + Loc +
-                "class=Ports|name=Telit FN990 NMEA (COM7)|port=COM7" + Loc + "class=Net|name=Telit FN990 Adapter|ifname=Cellular" + Loc;
+                "class=Ports|name=Telit FN990 NMEA (COM7)|port=COM7" + Loc + "class=Net|name=Telit FN990 Adapter|ifname=Cellular" + Loc + more;
+            s["modems/m2"] = "manufacturer=Quectel\nmodel=RM520N-GL\nsim1=89886920000000000033\nreboot_seconds=1\n";
             s["modems/m1"] = "manufacturer=Telit\nmodel=FN990A28\nsim1=89886920000000000011\nsim2=89886920000000000022\npin2=1234\n" +
                 "provider=Demo Telecom\nsignal=72\nreboot_seconds=1\n" + modem;
             s["modems/m1.nmea"] = "$GPGGA,123519,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,*47\n$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A\n";
@@ -46,7 +50,6 @@ namespace Tests
         [InlineData("switch_sim -i Cellular", "Current SIM slot: 1")]
         [InlineData("switch_sim -i 5G -s 3", "SIM slot index error.")]
         [InlineData("gps_off -i Cellular", "GPS data is off.")]
-        [InlineData("reboot -i Cellular", "Reboot finished.")]
         [InlineData("cellular_diag -i Cellular", "| Ping Result: Pass")]
         [InlineData("unlock_pin -i Cellular2 -p 1234", "Interface Error!")]
         public void VerbPrintsWhatTheModuleHolds(string args, string expected)
@@ -58,14 +61,27 @@ namespace Tests
         [Fact]
         public void RescanWritesTheModuleAndModuleInfoRescansWhenItIsGone()
         {
-            using (var s = Machine())
+            using (var s = Machine(more: Quectel))
             {
-                foreach (var line in new[] { "CellName=Cellular", "Port1=5", "Port2=6", "GPS Port=7", "Slot interface=M.2B_1", "SIM switch method=AT CMD", "Model=FN990" })
+                foreach (var line in new[] { "CellName=Cellular", "Port1=5", "Port2=6", "GPS Port=7", "Slot interface=M.2B_1", "SIM switch method=AT CMD", "Model=FN990",
+                    "CellName=Cellular 2", "Port1=9", "Port2=9", "Slot interface=PCIE_1", "Manufacturer=Quectel", "Model=RM520N" })
                     Assert.Contains(line, File.ReadAllText(Ini));
                 s["devices"] = "";
                 Assert.Contains("Total Cellular Count: 0", s.Run("mx-cell-asst", "module_info").Out);
                 Assert.Contains("Count=0", File.ReadAllText(Ini));
                 Assert.Contains("Interface Error!", s.Run("mx-cell-asst", "status -i Cellular").Out);
+            }
+        }
+
+        [Fact]
+        public void RebootSendsEachMakersRebootCommand()
+        {
+            using (var s = Machine(more: Quectel))
+            {
+                Assert.Contains("Reboot finished.", s.Run("mx-cell-asst", "reboot -i Cellular").Out);
+                Assert.Contains("down_until=", s["modems/m1"]);
+                Assert.Contains("Reboot finished.", s.Run("mx-cell-asst", "reboot -i \"Cellular 2\"").Out);
+                Assert.Contains("down_until=", s["modems/m2"]);
             }
         }
 

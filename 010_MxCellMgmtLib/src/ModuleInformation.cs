@@ -89,19 +89,21 @@ namespace MxCellMgmtLib
 
         /// <summary>
         /// Returns true when the list needs a rescan, not when it is valid. That happens when any
-        /// module's cell name lacks "Cellular" or its model is not in the Telit support list. An
-        /// empty list returns false.
+        /// module's cell name lacks "Cellular" or its model is not in its manufacturer's support
+        /// list. An empty list returns false.
         /// </summary>
         public static bool CheckModuleInfoValid(List<ModuleInfo> _moduleInfoList)
         {
             var _list = _moduleInfoList.Where(module => !module.cellName.Contains("Cellular"));
 
-            List<string> supportModelList = new List<string>();
-            // Only the Telit model list is checked, so any model that list does not contain counts
-            // as a mismatch, including an empty model string.
-            MxModuleProfile.GetSupportModleList("Telit", ref supportModelList);
-
-            var _list2 = _moduleInfoList.Where(module => !supportModelList.Contains(module.model));
+            // Each module's model is checked against its own manufacturer's list, so a model that
+            // list does not contain counts as a mismatch, including an empty model string.
+            var _list2 = _moduleInfoList.Where(module =>
+            {
+                List<string> supportModelList = new List<string>();
+                MxModuleProfile.GetSupportModleList(module.manufacturer, ref supportModelList);
+                return !supportModelList.Contains(module.model);
+            });
 
             List<string> supportVender = new List<string>();
             MxModuleProfile.GetSupportVendorList(ref supportVender);
@@ -315,7 +317,7 @@ namespace MxCellMgmtLib
                     MxMbnControl.GetCellInterfaceInfoByDescription(tempModuleInfo.wwanAdapter, ref _cellInterfaceInfo);
                     tempModuleInfo.cellName = _cellInterfaceInfo.name;
 
-                    tempModuleInfo.model = GetModuleIdentificationFromAtCmd(tempModuleInfo.modemPort1);
+                    tempModuleInfo.model = GetModuleIdentificationFromAtCmd(tempModuleInfo.manufacturer, tempModuleInfo.modemPort1);
                     // On this model the GPS data comes through the first modem port rather than an
                     // NMEA port.
                     if(tempModuleInfo.model == "LE910C4-WWXD")
@@ -401,7 +403,7 @@ namespace MxCellMgmtLib
                     MxMbnControl.GetCellInterfaceInfoByDescription(tempModuleInfo.wwanAdapter, ref _cellInterfaceInfo);
                     tempModuleInfo.cellName = _cellInterfaceInfo.name;
 
-                    tempModuleInfo.model = GetModuleIdentificationFromAtCmd(tempModuleInfo.modemPort1);
+                    tempModuleInfo.model = GetModuleIdentificationFromAtCmd(tempModuleInfo.manufacturer, tempModuleInfo.modemPort1);
                     if (tempModuleInfo.model == "LE910C4-WWXD")
                     {
                         tempModuleInfo.gpsPort = tempModuleInfo.modemPort1;
@@ -506,16 +508,16 @@ namespace MxCellMgmtLib
         }
 
         /// <summary>
-        /// Works like GetModuleManufacturerFromAtCmd but matches against the Telit model list.
-        /// Matching is by substring, so an earlier, shorter model name can match a longer one in
-        /// the reply.
+        /// Works like GetModuleManufacturerFromAtCmd but matches against the manufacturer's model
+        /// list. Matching is by substring, so an earlier, shorter model name can match a longer one
+        /// in the reply.
         /// </summary>
-        public static string GetModuleIdentificationFromAtCmd(int modem_port)
+        public static string GetModuleIdentificationFromAtCmd(string manufacturer, int modem_port)
         {
             var content = string.Empty;
             var atCmdRetry = 0;
             List<string> atCmdModelList = new List<string>();
-            MxModuleProfile.GetSupportModleList("Telit", ref atCmdModelList);
+            MxModuleProfile.GetSupportModleList(manufacturer, ref atCmdModelList);
 
             do
             {

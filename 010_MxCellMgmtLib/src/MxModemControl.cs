@@ -456,8 +456,7 @@ namespace MxCellMgmtLib
         public static void SwRebootModule(ModuleInfo moduleInfo)
         {
             string cmd = MxModuleProfile.GetBasicAtCmd(moduleInfo.manufacturer, moduleInfo.model, "reboot");
-            // The "reboot" command is looked up, but a fixed "AT#REBOOT" is what gets sent.
-            MxModuleControl.SetAtCmd(moduleInfo.modemPort1, "AT#REBOOT");
+            MxModuleControl.SetAtCmd(moduleInfo.modemPort1, cmd);
             // The port is first waited on to disappear and then to reappear. Both loops have no
             // timeout and block for as long as the port stays in that state.
             WaitModemPortRelease(moduleInfo.modemPort1);

@@ -96,6 +96,10 @@ static const char *answer(char *cmd, char *info, size_t size)
     op = a + n;
     if (!*name && !*op)
         return "OK";
+    /* '#' and '$' commands are Telit's own and "+Q" ones Quectel's: the other maker's modem refuses them */
+    if (get("manufacturer", v, sizeof v) && ((name[0] && strchr("#$", name[0]) && !strstr(v, "Telit")) ||
+                                             (!strncmp(name, "+Q", 2) && !strstr(v, "Quectel"))))
+        return "ERROR";
     if (name[0] == 'E' && (!strcmp(name + 1, "0") || !strcmp(name + 1, "1")))
         return stub_set(file, "echo", name + 1), "OK";
     if (!strcmp(name, "+CGMI") || !strcmp(name, "+CGMM"))
