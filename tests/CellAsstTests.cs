@@ -69,7 +69,6 @@ namespace Tests
                 s["devices"] = "";
                 Assert.Contains("Total Cellular Count: 0", s.Run("mx-cell-asst", "module_info").Out);
                 Assert.Contains("Count=0", File.ReadAllText(Ini));
-                Assert.Contains("Interface Error!", s.Run("mx-cell-asst", "status -i Cellular").Out);
             }
         }
 

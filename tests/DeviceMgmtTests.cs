@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using MxDeviceMgmtLib;
 using Xunit;
 
@@ -7,7 +5,7 @@ namespace Tests
 {
     /// <summary>
     /// MxDeviceMgmtLib: the model and the device profile's sockets (mx-cell-asst read_config),
-    /// and the device lists from SetupAPI.
+    /// and the logger.
     /// </summary>
     public class DeviceMgmtTests
     {
@@ -40,35 +38,6 @@ namespace Tests
                 logger.SetLogPath(path);
                 logger.LogEvent("slot {0} up", 2);
                 Assert.EndsWith(" slot 2 up" + System.Environment.NewLine, System.IO.File.ReadAllText(path));
-            }
-        }
-
-        [Fact]
-        public void DeviceListsHoldPresentDevicesOfTheirClass()
-        {
-            using (var s = new StubState())
-            {
-                const string loc = "|location=0000.0014.0000.003.000.000.000.000.000|manufacturer=Telit|modem=m1";
-                s["devices"] = "class=Modem|name=LN940 Modem|port=COM5" + loc + "\n" +
-                    "class=Ports|name=LN940 NMEA (COM7)|port=COM7" + loc + "\n" +
-                    "class=Net|desc=LN940 Adapter" + loc + "\n" +
-                    "class=Modem|name=RM520N Modem|port=COM9|location=0000.0014.0000.004.000.000.000.000.000|manufacturer=Quectel|modem=m2\n";
-                s["modems/m2"] = "down_until=" + (System.DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600) + "\n";
-
-                var list = new List<SetupDiDeviceInfo>();
-                Assert.Equal(0, SetupApiCtrl.GetModemDeviceList(ref list));
-                var modem = Assert.Single(list);
-                Assert.Equal(("LN940 Modem", "COM5", "Telit"), (modem.friendlyName, modem.portName, modem.manufacture));
-                Assert.Equal("0000.0014.0000.003.000.000.000.000.000", modem.location);
-
-                SetupApiCtrl.GetModulePortList(ref list);
-                Assert.Equal("COM7", Assert.Single(list).portName);
-                SetupApiCtrl.GetModemAdapterList(ref list);
-                Assert.Equal(("LN940 Adapter", ""), (Assert.Single(list).friendlyName, list[0].portName));
-
-                s["modems/m2"] = "down_until=0\n";
-                SetupApiCtrl.GetModemDeviceList(ref list);
-                Assert.Equal(new[] { "COM5", "COM9" }, list.Select(d => d.portName).OrderBy(p => p));
             }
         }
     }

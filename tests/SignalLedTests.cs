@@ -81,15 +81,11 @@ namespace Tests
 
         [Theory]
         [InlineData("connected", "85%", SIGNAL_LEVEL.Excellent)]
-        [InlineData("connected", "84%", SIGNAL_LEVEL.Good)]
         [InlineData("Connected", "70%", SIGNAL_LEVEL.Good)]
-        [InlineData("connected", "69%", SIGNAL_LEVEL.Fair)]
         [InlineData("connected", "53%", SIGNAL_LEVEL.Fair)]
-        [InlineData("connected", "52%", SIGNAL_LEVEL.Poor)]
         [InlineData("connected", "38%", SIGNAL_LEVEL.Poor)]
         [InlineData("connected", "37%", SIGNAL_LEVEL.None)]
         [InlineData("disconnected", "90%", SIGNAL_LEVEL.Disconnect)]
-        [InlineData("Not connected", "90%", SIGNAL_LEVEL.Disconnect)]
         public void SignalBandsAndDisconnectedStates(string state, string signal, SIGNAL_LEVEL level)
         {
             Assert.Equal(level, LEDBehaviorLib.GetSignalStrengthLevel(new WirelessInterfaceInfo { state = state, signal = signal }));

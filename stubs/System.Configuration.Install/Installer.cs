@@ -5,7 +5,7 @@ using System.ComponentModel;
 namespace System.Configuration.Install
 {
     /// <summary>
-    /// Stand-in for the framework's Installer: Install, Commit, Rollback and Uninstall run the same
+    /// Stand-in for the framework's Installer: Install, Commit and Rollback run the same
     /// step of each of its Installers in turn, as installutil drives only the top installer.
     /// </summary>
     public class Installer : Component
@@ -19,7 +19,6 @@ namespace System.Configuration.Install
         public virtual void Install(IDictionary stateSaver) { Each(i => i.Install(stateSaver)); }
         public virtual void Commit(IDictionary savedState) { Each(i => i.Commit(savedState)); }
         public virtual void Rollback(IDictionary savedState) { Each(i => i.Rollback(savedState)); }
-        public virtual void Uninstall(IDictionary savedState) { Each(i => i.Uninstall(savedState)); }
 
         // installutil calls these around the steps; no handlers are attached here.
         protected virtual void OnBeforeInstall(IDictionary savedState) { }

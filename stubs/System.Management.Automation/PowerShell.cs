@@ -114,8 +114,7 @@ namespace System.Management.Automation
                             "MacAddress", (d.Get("mac") ?? Read(Sys(d.Get("ifname")) + "/address") ?? "").ToUpperInvariant().Replace(':', '-'))).ToList();
                 case "get-service":
                     var svc = Service(name);
-                    return new List<Dictionary<string, string>> { Map("Name", name, "DisplayName", svc.Get("DisplayName") ?? name,
-                        "Status", svc.Get("Status") ?? "Stopped", "StartType", svc.Get("StartType") ?? "Manual") };
+                    return new List<Dictionary<string, string>> { Map("StartType", svc.Get("StartType") ?? "Manual") };
                 case "set-service":
                     Service(name);
                     StateFolder.Set("services/" + name, "StartType", args["-StartupType"]);

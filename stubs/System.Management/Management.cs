@@ -72,7 +72,7 @@ namespace System.Management
     {
         static readonly Dictionary<string, string[]> Classes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
-            { "Win32_PnPEntity", new[] { "Caption=name", "Name=name", "Manufacturer=manufacturer" } },
+            { "Win32_PnPEntity", new[] { "Caption=name" } },
             { "Win32_PnPSignedDriver", new[] { "FriendlyName=name", "Location=location", "Manufacturer=manufacturer", "DeviceClass=class" } },
             { "Win32_POTSModem", new[] { "AttachedTo=port", "Name=name" } },
         };

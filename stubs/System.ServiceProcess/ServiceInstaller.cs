@@ -7,7 +7,7 @@ namespace System.ServiceProcess
     /// <summary>
     /// Stand-in for the framework's ServiceInstaller: Install (run by its parent installer's Install)
     /// registers the service as services/&lt;ServiceName&gt; (stopped, with its start type, names and
-    /// the program of the parent installer), Uninstall removes it.
+    /// the program of the parent installer).
     /// </summary>
     public class ServiceInstaller : ComponentInstaller
     {
@@ -29,12 +29,6 @@ namespace System.ServiceProcess
             ServiceState.Set(ServiceName, "DisplayName", DisplayName ?? ServiceName);
             ServiceState.Set(ServiceName, "Description", Description);
             ServiceState.Set(ServiceName, "Path", Context != null ? Context.Parameters["assemblypath"] : Parent.GetType().Assembly.Location);
-        }
-
-        public override void Uninstall(IDictionary savedState)
-        {
-            base.Uninstall(savedState);
-            IO.File.Delete(ServiceState.FilePath(ServiceName));
         }
     }
 

@@ -29,12 +29,6 @@ void *IcmpCreateFile(void)
     return calloc(1, sizeof(uint16_t));
 }
 
-int IcmpCloseHandle(void *handle)
-{
-    free(handle);
-    return 1;
-}
-
 static uint16_t checksum(const uint8_t *p, size_t n)
 {
     uint32_t sum = 0;
