@@ -86,6 +86,7 @@ namespace Tests
         [InlineData("connected", "38%", SIGNAL_LEVEL.Poor)]
         [InlineData("connected", "37%", SIGNAL_LEVEL.None)]
         [InlineData("disconnected", "90%", SIGNAL_LEVEL.Disconnect)]
+        [InlineData("associating", "", SIGNAL_LEVEL.None)]
         public void SignalBandsAndDisconnectedStates(string state, string signal, SIGNAL_LEVEL level)
         {
             Assert.Equal(level, LEDBehaviorLib.GetSignalStrengthLevel(new WirelessInterfaceInfo { state = state, signal = signal }));

@@ -64,6 +64,12 @@ namespace Tests
             s["devices"] += "class=Net|name=Wi-Fi-T2|ifname=Wi-Fi-T2|wlan=Secondary\n";
             Assert.DoesNotContain("Wi-Fi-T2", Run("module_info"));
             Assert.Contains("[2]\nName = Wi-Fi-T2", Run("rescan"));
+            // A Wi-Fi device that no network interface describes is listed without a name.
+            const string Unnamed = "class=Net|name=Intel(R) Wi-Fi 6E AX211|ifname=Wi-Fi-T2|wlan=Secondary\n";
+            s["devices"] += Unnamed;
+            Assert.Contains("Name = \nFriendly Name = Intel(R) Wi-Fi 6E AX211", Run("rescan"));
+            s["devices"] = s["devices"].Replace(Unnamed, "");
+            Run("rescan");
             // No publisher yet: the module that shares the Wi-Fi Direct virtual adapter's MAC is found and stored.
             s["devices"] = s["devices"].Replace(Virtual, Virtual.Replace("|service", "|ifname=Wi-Fi Direct|mac=" +
                 File.ReadAllText("/sys/class/net/Wi-Fi-T2/address").Trim() + "|service"));

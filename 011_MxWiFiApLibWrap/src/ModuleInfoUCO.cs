@@ -68,8 +68,12 @@ namespace MxWiFiApLibWrap
 
             if (wifiModuleInfos.Count != 0)
             {
-                // index is 1-based, as shown by the console listing; 0 or a value above Count
-                // throws ArgumentOutOfRangeException.
+                // index is 1-based, as shown by the console listing.
+                if (index < 1 || index > wifiModuleInfos.Count)
+                {
+                    Console.WriteLine("Module index must be 1 to {0}", wifiModuleInfos.Count);
+                    return;
+                }
                 _wifiInfo = wifiModuleInfos[index - 1];
                 svcConfig.SetPublisherToConfig(index);
                 Console.WriteLine("Set");
@@ -151,9 +155,11 @@ namespace MxWiFiApLibWrap
         private string GetMacAddress(NetworkInterface[] nics, string friendlyName)
         {
             // Adapters are matched on Description against the PnP FriendlyName; when none matches,
-            // nic_info is null and the next line throws NullReferenceException.
+            // the MAC address is empty.
             var tempInfo = from nic in nics where nic.Description == friendlyName select nic;
             NetworkInterface nic_info = tempInfo.FirstOrDefault();
+            if (nic_info == null)
+                return string.Empty;
             PhysicalAddress mac_info = nic_info.GetPhysicalAddress();
             byte[] tmp = mac_info.GetAddressBytes();
             // The first byte is zeroed so that a physical adapter and the virtual adapter derived
@@ -168,7 +174,7 @@ namespace MxWiFiApLibWrap
         {
             var tempInfo = from nic in nics where nic.Description == friendlyName select nic;
             NetworkInterface nic_info = tempInfo.FirstOrDefault();
-            return nic_info.Name;
+            return nic_info?.Name ?? string.Empty;
         }
         public void GetWiFiInterfaceList(ref List<string> _wifiInfoList)
         {

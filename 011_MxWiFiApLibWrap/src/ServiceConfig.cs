@@ -117,10 +117,9 @@ namespace MxWiFiApLibWrap
             GetPrivateProfileString("Publisher", "CurrentPublisher", "", currPublisher, 255, configPath);
             wifiSection = currPublisher.ToString();
 
-            // Only the literal text "null" counts as no publisher. A missing key reads as an empty
-            // string, passes this test, and fills every field with an empty string while still
-            // returning true.
-            if (wifiSection!= "null")
+            // The literal text "null", or a missing key that reads as an empty string, counts as
+            // no publisher.
+            if (wifiSection!= "null" && wifiSection != "")
             {
                 StringBuilder nameVal = new StringBuilder(256);
                 StringBuilder friendlyNameVal = new StringBuilder(256);

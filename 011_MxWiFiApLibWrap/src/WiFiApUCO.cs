@@ -100,6 +100,7 @@ namespace MxWiFiApLibWrap
             RegistryKey opsVer = local_machine.OpenSubKey(opsVerKeyPath);
 
             string osVerVal = opsVer.GetValue("ProductName").ToString();
+            opsVer.Close();
 
             // IndexOf returns -1 for an unlisted product name, which casts to OS_VERSION.None.
             retval = (OS_VERSION)db_os_version_list.IndexOf(osVerVal);
@@ -357,6 +358,7 @@ namespace MxWiFiApLibWrap
                 exam.Kill();
                 strTimeoutMessage = "Timeout";
             }
+            exam.Dispose();
 
             return strTimeoutMessage;
         }

@@ -208,10 +208,10 @@ namespace MxWirelessSignalLib
             else
             {
                 int signal = -1;
-                // Any text after the first '%' is dropped before parsing. If there is no '%',
-                // IndexOf returns -1 and Remove throws. If the number does not parse, TryParse
-                // leaves signal at 0, which lands in the blinking band.
-                Int32.TryParse(_wirelessInfo.signal.Remove(_wirelessInfo.signal.IndexOf('%')), out signal);
+                // Any text after the first '%' is dropped before parsing. If the number does not
+                // parse, as for an empty or missing signal, TryParse leaves signal at 0, which
+                // lands in the blinking band.
+                Int32.TryParse((_wirelessInfo.signal ?? string.Empty).Split('%')[0], out signal);
 
                 // The bands run 0–37 blink, 38–52 Poor, 53–69 Fair, 70–84 Good and 85 and up
                 // Excellent. Every int falls in one of these, so the Disconnect branch at the end

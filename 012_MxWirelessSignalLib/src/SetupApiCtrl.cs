@@ -21,6 +21,8 @@ namespace MxWirelessSignalLib
         private static extern IntPtr SetupDiGetClassDevs(ref Guid ClassGuid, string Enumerator, IntPtr hwndParent, uint Flags);
         [DllImport("setupapi.dll", SetLastError = true)]
         private static extern bool SetupDiEnumDeviceInfo(IntPtr DeviceInfoSet, uint MemberIndex, ref SP_DEVINFO_DATA DeviceInfoData);
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet);
         [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool SetupDiGetDeviceRegistryProperty(
             IntPtr DeviceInfoSet,
@@ -51,7 +53,7 @@ namespace MxWirelessSignalLib
             Guid portsGuid = new Guid("4d36e972-e325-11ce-bfc1-08002be10318");
             IntPtr deviceInfoSet =
                 SetupDiGetClassDevs(ref portsGuid, null, IntPtr.Zero, DIGCF_PRESENT);
-            if (deviceInfoSet == IntPtr.Zero)
+            if (deviceInfoSet == IntPtr.Zero || deviceInfoSet == new IntPtr(-1))
             {
                 Console.WriteLine("Can't get device Location Info.");
                 return -1;
@@ -108,6 +110,10 @@ namespace MxWirelessSignalLib
                 logger.LogEvent(string.Format("xxxx [Exception] Get Modem Device List Exception: "));
                 logger.LogEvent(ex.ToString());
                 return -1;
+            }
+            finally
+            {
+                SetupDiDestroyDeviceInfoList(deviceInfoSet);
             }
 
 

@@ -450,9 +450,9 @@ namespace MxWirelessSignalLib
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                // The read error is printed and passed on, not parsed as an empty string.
+                throw;
             }
-            // If the file cannot be read, the error is only printed and parsing runs on the empty
-            // string.
             return JToken.Parse(jsonString);
         }
 
