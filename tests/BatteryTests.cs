@@ -67,6 +67,7 @@ namespace Tests
                 Assert.Contains("is not detected", s.Run("mx-batdet-ctl", "-o 3").Out);
                 var again = s.Run("mx-batdet-ctl", "-o 2");
                 Assert.Contains("Stop detecting RTC battery fail", again.Out);
+                Assert.DoesNotContain("Unhandled", again.Out);
                 Assert.NotEqual(0, again.Code);
             }
         }

@@ -92,6 +92,8 @@ namespace Tests
                 Assert.Contains("\nOK", s.Run("mx-cell-asst", "at -a \"'at+cgdcont=1,\\\"IP\\\",\\\"internet\\\"'\" -p 5").Out);
                 Assert.Contains("+CGDCONT: 1,\"IP\",\"internet\"", s.Run("mx-cell-asst", "at -p 6 -a \"'AT+CGDCONT?'\"").Out);
                 Assert.Contains("AT ERROR: Open port fail!", s.Run("mx-cell-asst", "at -p 8 -a \"'AT'\"").Out);
+                // Without single quotes the parsed value is sent.
+                Assert.Contains("+CPIN: READY", s.Run("mx-cell-asst", "at -p 5 -a AT+CPIN?").Out);
             }
         }
 

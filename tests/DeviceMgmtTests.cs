@@ -38,6 +38,14 @@ namespace Tests
                 logger.SetLogPath(path);
                 logger.LogEvent("slot {0} up", 2);
                 Assert.EndsWith(" slot 2 up" + System.Environment.NewLine, System.IO.File.ReadAllText(path));
+
+                // Without a path, a dated file under the current folder.
+                string folder = System.Environment.CurrentDirectory;
+                System.Environment.CurrentDirectory = s.Dir;
+                try { new Logger().LogEvent("dated"); }
+                finally { System.Environment.CurrentDirectory = folder; }
+                var now = System.DateTime.Now;
+                Assert.True(System.IO.File.Exists(System.IO.Path.Combine(s.Dir, now.ToString("yyyy"), now.ToString("MM"), now.ToString("yyyy-MM-dd") + ".txt")));
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Tests
             using (var s = NewState())
             {
                 s["mcu"] = "version=V1.2.3.456\n";
-                string output = s.Run("mx-lanbypass-ctl", "", "0\n2\n0\n-1\n1\n1\n2\n1\n4\n1\n5\n2\n6\n1\n7\nx\n-1\n").Out;
+                string output = s.Run("mx-lanbypass-ctl", "", "0\n2\n0\n-1\n1\n1\n2\n1\n4\n1\n5\n2\n6\n1\n7\n9\nx\n-1\n").Out;
 
                 Assert.Contains("Current Relay Mode is Connect.", output);
                 Assert.Contains("Set OK.", output);
@@ -38,7 +38,7 @@ namespace Tests
                 Assert.Contains("Current Power Off Relay Mode is Disconnect.", output);
                 Assert.Contains("Current Power Off Relay Mode is By Pass.", output);
                 Assert.Contains("MCU Firmware Version is V1.2.3.456", output);
-                Assert.Contains("[ERROR] Wrong action!", output);
+                Assert.Equal(2, Regex.Matches(output, "\\[ERROR\\] Wrong action!").Count);
                 foreach (string line in new[] { "relay_mode=2", "wdt_reset_mode=1", "wdt_relay_mode=1",
                     "app_wdt_reset_mode=1", "app_wdt_relay_mode=2", "power_off_relay_mode=2" })
                     Assert.Contains(line + "\n", s["mcu"]);
@@ -65,6 +65,18 @@ namespace Tests
                     string after = Kicks(s);
                     Thread.Sleep(2000);
                     Assert.Equal(after, Kicks(s));
+                    // Enabled with a kick every 3 s, then, just after a kick, disabled and enabled
+                    // again with a 10 s timeout: the first kick thread sends its pending kick and ends.
+                    string before = Kicks(s);
+                    p.StandardInput.Write("3\n1\n4\n");
+                    p.StandardInput.Flush();
+                    Assert.True(StubState.WaitFor(() => Kicks(s) != before, 8));
+                    p.StandardInput.Write("3\n0\n3\n1\n10\n");
+                    p.StandardInput.Flush();
+                    Thread.Sleep(500);
+                    int kicks = int.Parse(Kicks(s).Substring(6));
+                    Thread.Sleep(6500);
+                    Assert.InRange(int.Parse(Kicks(s).Substring(6)), kicks, kicks + 1);
                     p.StandardInput.Write("-1\n");
                     p.StandardInput.Close();
                     Assert.True(p.WaitForExit(20000));

@@ -42,6 +42,9 @@ namespace Tests
             using (var s = Module("", ""))
             {
                 StubState.Sc("start MxCellAsstService");
+                // A check-alive restart before the first connect pass has ended.
+                Assert.True(StubState.WaitFor(() => s["services/MxCellAsstService"].Contains("Status=Running"), 30));
+                StubState.Sc("control MxCellAsstService 129");
                 Assert.True(StubState.WaitFor(() => IniStatus("CHECK_ALIVE"), 150));
                 Assert.Contains("+CGDCONT=1,\"IPv4\",\"demo.apn\"", s["modems/m1"]);
                 Assert.Contains("state=Connected", s["modems/m1"]);

@@ -150,9 +150,8 @@ namespace mx_batdet_ctl
             catch (Exception e)
             {
                 Console.WriteLine($"Stop detecting RTC battery fail: {e.Message}");
-                // Unlike the create paths, a failed delete is rethrown after the message, so it
-                // escapes the Main lambda instead of ending quietly.
-                throw;
+                // Unlike the create paths, a failed delete also ends the tool with exit code 1.
+                Environment.ExitCode = 1;
             }
         }
         private static bool CheckTaskManager()

@@ -244,13 +244,13 @@ namespace mx_cell_asst
 					{
 						// The AT text is taken from the raw command line, not opts.AtCmd, so
 						// quotes and commas inside the command survive shell splitting; it spans
-						// from the first to the last single quote. With no quote, IndexOf returns
-						// -1 and Substring throws.
+						// from the first to the last single quote. With no single quote, the
+						// parsed -a value is sent as it is.
 						int at_idx = cmd_line.LastIndexOf('\'') - cmd_line.IndexOf('\'');
 						// Length is last-quote minus first-quote, so the closing quote is excluded
 						// and the opening one is kept; the Replace below turns it into a space
 						// that Trim removes.
-						string at_tmp = cmd_line.Substring(cmd_line.IndexOf('\''), at_idx);
+						string at_tmp = cmd_line.IndexOf('\'') < 0 ? opts.AtCmd : cmd_line.Substring(cmd_line.IndexOf('\''), at_idx);
 						// Every single quote becomes a space, so a command that needs a literal
 						// single quote cannot be sent this way.
 						at_tmp = at_tmp.Replace('\'', ' ').Trim();

@@ -17,6 +17,14 @@ namespace mx_lanbypass_ctl
         /// </summary>
         static volatile bool StopThread = false;
         static public volatile bool StopAck = true;
+        /// <summary>
+        /// The kick thread started last; an older one ends at its next check.
+        /// </summary>
+        static volatile Thread KickThread;
+        /// <summary>
+        /// Held while a kick, a menu command or the session-end handler uses _mxLBPLib.
+        /// </summary>
+        static public readonly object LBPLock = new object();
 
         struct Send_arguments
         {
@@ -39,8 +47,8 @@ namespace mx_lanbypass_ctl
         }
 
         /// <summary>
-        /// One instance shared by the menu thread and the kick thread; only StopAck keeps their
-        /// calls apart.
+        /// One instance shared by the menu thread and the kick thread; LBPLock keeps their calls
+        /// apart.
         /// </summary>
         public static MxLBP _mxLBPLib = new MxLBP(new RealMCU());
         /// <summary>
@@ -69,18 +77,21 @@ namespace mx_lanbypass_ctl
             Send_arguments mygenericlist = (Send_arguments)genericlist;
             MxLBP mxLBP = mygenericlist.mxLBP;
             int timeout = mygenericlist.timeout;
-            // StopThread is checked only after each sleep and kick, so setting it ends the loop
-            // after the current sleep and kick.
-            while (StopThread == false)
+            // StopThread is checked only after each sleep and kick, so setting it, or starting a
+            // newer kick thread, ends the loop after the current sleep and kick.
+            while (StopThread == false && KickThread == Thread.CurrentThread)
             {
                 // Kicks one second before the App WDT timeout would run out; a 10 s timeout gives
                 // a kick every 9 s, and a 1 s timeout gives no sleep at all.
                 Thread.Sleep((timeout - 1) * 1000);
-                // StopAck is false only while a kick is being sent. LockProcess waits for it to be
-                // true, so menu commands and kicks never use mxLBP at the same time.
-                StopAck = false;
-                mxLBP.SendAppWDTKick();
-                StopAck = true;
+                // StopAck is false only while a kick is being sent; LBPLock, which LockProcess
+                // also takes, keeps menu commands and kicks from using mxLBP at the same time.
+                lock (LBPLock)
+                {
+                    StopAck = false;
+                    mxLBP.SendAppWDTKick();
+                    StopAck = true;
+                }
             }
         }
 
@@ -266,8 +277,9 @@ namespace mx_lanbypass_ctl
                             // The struct is boxed for Start, so the thread gets its own copy of
                             // the mxLBP reference and the timeout.
                             sendarugments.timeout = action.timeout;
-                            Kick_thread.Start(sendarugments);
                             StopThread = false;
+                            KickThread = Kick_thread;
+                            Kick_thread.Start(sendarugments);
                         }
                     }
                     else
@@ -342,7 +354,8 @@ namespace mx_lanbypass_ctl
         }
 
         /// <summary>
-        /// Polls every 100 ms until no kick is in progress, then runs the command once.
+        /// Polls every 100 ms until no kick is in progress, then runs the command once, holding
+        /// LBPLock.
         /// </summary>
         static void LockProcess(Action_Struct action)
         {
@@ -350,7 +363,10 @@ namespace mx_lanbypass_ctl
             {
                 if (StopAck == true)
                 {
-                    DoAction(_mxLBPLib, action);
+                    lock (LBPLock)
+                    {
+                        DoAction(_mxLBPLib, action);
+                    }
                     break;
                 }
                 else
@@ -468,7 +484,8 @@ namespace mx_lanbypass_ctl
                         action.mode = -1;
                     }
                     Console.WriteLine("");
-                    LockProcess(action);
+                    if ((action.command >= 0) && (action.command <= 7))
+                        LockProcess(action);
 
                     // 0, 2 and 5 are RELAYMODE, WDTRELAYMODE and APPWDTRELAYMODE, which share the
                     // Connect/Disconnect/ByPass choices; 1 and 4 below are the two reset modes.

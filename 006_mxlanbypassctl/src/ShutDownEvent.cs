@@ -18,13 +18,12 @@ namespace mx_lanbypass_ctl
         {
             if (m.Msg == WM_QUERYENDSESSION)
             {
-                // Waits out a kick in progress, as LockProcess does, then turns the App WDT off so
-                // that it does not run out while the machine shuts down.
-                while (Program.StopAck == false)
+                // Waits out a kick or command in progress, as LockProcess does, then turns the App
+                // WDT off so that it does not run out while the machine shuts down.
+                lock (Program.LBPLock)
                 {
-                    Thread.Sleep(100);
+                    Program._mxLBPLib.SetAppWDTMode(0, 0);
                 }
-                Program._mxLBPLib.SetAppWDTMode(0, 0);
                 shutdown.Set();
             }
 

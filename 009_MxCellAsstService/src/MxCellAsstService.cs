@@ -34,7 +34,7 @@ namespace MxCellAsstService
 
         BwPowerOnOffStruct[] bw_powerOnSocketList;
         BwPowerOnOffStruct[] bw_powerOffSocketList;
-        BwCheckAliveStruct[] bw_checkAliveList;
+        BwCheckAliveStruct[] bw_checkAliveList = new BwCheckAliveStruct[0];
 
         List<ModuleInfo> moduleInfoList = new List<ModuleInfo>();
         List<SOCKET_INFO> socketInfoList = new List<SOCKET_INFO>();
@@ -261,8 +261,8 @@ namespace MxCellAsstService
         private void StopConnectBW()
         {
             // bw_connect is created in StartConnectBW, so this assumes OnStart has already run;
-            // the wait returns only after DoWork exits, which can take as long as StartNetwork
-            // keeps running, because the connect loop does not check for cancellation.
+            // the wait returns only after DoWork exits, which can take as long as the StartNetwork
+            // call in progress, because the connect loop checks for cancellation between modules.
             bw_connect.CancelAsync();
 
             while (bw_connect.IsBusy)
@@ -286,7 +286,7 @@ namespace MxCellAsstService
 
         /// <summary>
         /// Cancels every per-module ping worker and waits until none is busy, then cancels the
-        /// worker that started them; bw_checkAliveList is null until StartCheckAlive has built it.
+        /// worker that started them; bw_checkAliveList is empty until StartCheckAlive has built it.
         /// </summary>
         private void StopCheckAliveBW()
         {
@@ -919,8 +919,7 @@ namespace MxCellAsstService
         }
         /// <summary>
         /// Starts the network on every module in moduleInfoList with its saved profile; a failure
-        /// on one module is logged and the rest still run, and cancellation is not checked in this
-        /// loop.
+        /// on one module is logged and the rest still run, and a cancelled worker starts no more.
         /// </summary>
         private void bw_connect_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -932,6 +931,10 @@ namespace MxCellAsstService
 
             foreach (ModuleInfo module in moduleInfoList)
             {
+                if ((sender as BackgroundWorker).CancellationPending)
+                {
+                    break;
+                }
                 var linqConnectProfile = connectProfileList.Where(prfile => prfile.cellName == module.cellName);
                 
                 
@@ -952,8 +955,8 @@ namespace MxCellAsstService
 
 
 
-            // Signals check-alive after every module has had one StartNetwork call, whether or not
-            // the connection succeeded.
+            // Signals check-alive after every module has had one StartNetwork call, or the worker
+            // was cancelled, whether or not the connection succeeded.
             ev_ConnectionReady.Set();
         }
 
@@ -987,6 +990,12 @@ namespace MxCellAsstService
             MxCellConfig.ReadCheckAliveConfig(ref checkAliveConfig);
 
             ev_ConnectionReady.WaitOne();
+
+            // A check-alive worker cancelled while it waited starts no ping workers.
+            if (bw_startCheckAlive.IsBusy && bw_startCheckAlive.CancellationPending)
+            {
+                return;
+            }
 
             // timeoutMs is computed here but only CheckAliveByRetry's own conversion is used.
             int timeoutMs = 1000 * checkAliveConfig.pingTimeout;
