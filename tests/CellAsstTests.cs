@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using ComPortAccessLibWrap;
 using Xunit;
 
@@ -61,6 +63,11 @@ namespace Tests
         [Fact]
         public void RescanWritesTheModuleAndModuleInfoRescansWhenItIsGone()
         {
+            // The Quectel module on USB port 6, which no slot of the device profile has, is listed without a slot.
+            using (var s = Machine(more: Quectel.Replace("0000.003.", "0000.006.")))
+            {
+                Assert.Contains("Model=RM520N", File.ReadAllText(Ini));
+            }
             using (var s = Machine(more: Quectel))
             {
                 foreach (var line in new[] { "CellName=Cellular", "Port1=5", "Port2=6", "GPS Port=7", "Slot interface=M.2B_1", "SIM switch method=AT CMD", "Model=FN990",
@@ -81,6 +88,9 @@ namespace Tests
                 Assert.Contains("down_until=", s["modems/m1"]);
                 Assert.Contains("Reboot finished.", s.Run("mx-cell-asst", "reboot -i \"Cellular 2\"").Out);
                 Assert.Contains("down_until=", s["modems/m2"]);
+                // A reboot whose ports never vanish ends after the wait for them.
+                s["modems/m1"] = s["modems/m1"].Replace("reboot_seconds=1", "reboot_seconds=0");
+                Assert.Contains("Reboot finished.", s.Run("mx-cell-asst", "reboot -i Cellular", timeoutMs: 90000).Out);
             }
         }
 
@@ -136,6 +146,47 @@ namespace Tests
                 Assert.Equal(2, ComPortAccess.ReadGpsData(7));
                 s.Run("mx-cell-asst", "gps_off -i Cellular");
                 Assert.Equal(0, ComPortAccess.ReadGpsData(7));
+            }
+        }
+
+        // The two sample blocks of MxMbnControl's netsh reading: the first of 14 lines, the second without a connection State line.
+        const string MbnSample =
+            "Name                   : Cellular\nDescription            : NETGEAR MR6150 SDX55 Module\nAdapter Id             : {D045D3FE-01D6-4929-BE0B-C5B93E64B62F}\n" +
+            "LUID                   : 0x000608204A020000\nGUID                   : {cdbc1adc-974d-11e9-19b5-de8808862e77}\nState                  : Connected\n" +
+            "bInterfaceNumber       : 0x0\nDevice Type            : GSM\nDevice State           : READY\nState                  : Operational\n" +
+            "Manufacturer           : NETGEAR\nModel                  : MR6150\nFirmware Version       : EM060KGLBMR6\nProvider               : Verizon\n\n" +
+            "Name                   : Cellular 2\nDescription            : NETGEAR MR6150 SDX55 Module\nAdapter Id             : {ACA7810F-7CB5-436B-89AF-A419E5A272A4}\n" +
+            "LUID                   : 0x000608204A020001\nGUID                   : {f02cbb5d-974d-11e9-19b5-de8808862e77}\nbInterfaceNumber       : 0x0\n" +
+            "Device Type            : GSM\nDevice State           : READY\nState                  : Operational\nManufacturer           : NETGEAR\n" +
+            "Model                  : MR6150\nFirmware Version       : EM060KGLBMR6\nProvider               : Verizon\n";
+
+        // A netsh on PATH that prints the sample and refuses a connect with a capitalised "Error".
+        [Fact]
+        public void MbnBlocksAreReadByTheirTitlesAndAFailedConnectIsReported()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "netsh-" + Guid.NewGuid().ToString("N"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "netsh.exe"), "#!/bin/sh\ncase \"$2\" in connect) echo 'Connection request failed: Error 0x8054820A';; *) cat \"$0.out\";; esac\n");
+                File.WriteAllText(Path.Combine(dir, "netsh.exe.out"), MbnSample);
+                Process.Start("chmod", "+x " + Path.Combine(dir, "netsh.exe")).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+
+                var cells = new List<MxCellMgmtLib.CellInterfaceInfo>();
+                MxCellMgmtLib.MxMbnControl.GetCellInterfaceInfoList(ref cells);
+                Assert.Equal(new[] { "Cellular Connected MR6150 Verizon", "Cellular 2 Operational MR6150 Verizon" },
+                    cells.Select(c => c.name + " " + c.state + " " + c.model + " " + c.providerName));
+                var signalCells = new List<MxWirelessSignalLib.CellInterfaceInfo>();
+                new MxWirelessSignalLib.MxNetshControl().GetCellInterfaceInfoList(ref signalCells);
+                Assert.Equal(new[] { "Cellular Connected", "Cellular 2 Operational" }, signalCells.Select(c => c.name + " " + c.state));
+                Assert.False(MxCellMgmtLib.MxMbnControl.Connect("Cellular", "MxProfile_internet_Cellular"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
             }
         }
 

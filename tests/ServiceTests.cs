@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using MxCellMgmtLib;
 using Xunit;
 
 namespace Tests
@@ -68,6 +72,23 @@ namespace Tests
                 StopService(s);
                 Assert.Contains("state=Connected", s["modems/m1"]);
                 Assert.Equal(1, int.Parse(s["i2c/0-32-0"]) & 1);
+            }
+        }
+
+        // A PCIE module whose alive pin is low after the shutdown command has its power removed.
+        [Fact]
+        public void SoftPowerOffRemovesPowerOnceTheModuleIsOff()
+        {
+            using (var s = new StubState())
+            {
+                s["i2c/0-32-0"] = "9";  // PCIE_1 powered and selected, alive low
+                var model = new MxDeviceMgmtLib.DeviceInfo.ModelInfo();
+                MxDeviceMgmtLib.DeviceInfo.GetModelSerial(ref model);
+                var sockets = new List<SOCKET_INFO>();
+                MxDeviceProfile.GetTotalDeviceProfileInfo(model, ref sockets);
+                var module = new ModuleInfo { manufacturer = "Telit", model = "LN940", modemPort1 = 5, modemPort2 = 6 };
+                Assert.True(Task.Run(() => MxModulePowerCtrl.SoftPowerOffLte(sockets.Single(x => x.method == "PCIE").pcie, module)).Wait(20000));
+                Assert.Equal(0, int.Parse(s["i2c/0-32-0"]) & 1);
             }
         }
     }

@@ -51,6 +51,7 @@ namespace Tests
                 ModuleInformation.GetModemDeviceList(ref modems);
                 Assert.Equal(4, modems.Count);
                 Assert.Equal("0000.0014.0000.003.000.000.000.000.000", modems.Single(m => m.friendlyName == "Telit LN940 Modem").location);
+                Assert.Equal(2, MxModulePowerCtrl.GetUsbPortInt("USB (1, 0. 1, 2)"));
 
                 Assert.Equal(new[] { "Quectel RM520N Mobile Broadband Adapter 4", "Telit LN940 Mobile Broadband Adapter 3" },
                     new WirelessInfo().GetModemPnpDeviceList().Select(d => d.friendlyName + " " + d.usbPort));

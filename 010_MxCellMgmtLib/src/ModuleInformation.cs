@@ -308,10 +308,10 @@ namespace MxCellMgmtLib
 
                     tempModuleInfo.slotInterface = GetModuleSlotInterface(json_device, tempModuleInfo.usbPort);
                     // The slot name from GetModuleSlotInterface is the key into the device JSON,
-                    // so an unmatched USB port looks up an empty-string key.
-                    tempModuleInfo.sim_slot_count = json_device[tempModuleInfo.slotInterface]["NUM_OF_SIM_SLOT"];
-                    tempModuleInfo.sim_switch_method = json_device[tempModuleInfo.slotInterface]["SIM_SWITCH_METHOD"];
-                    tempModuleInfo.print = json_device[tempModuleInfo.slotInterface]["PRINT"];
+                    // so an unmatched USB port looks up an empty-string key and leaves these null.
+                    tempModuleInfo.sim_slot_count = json_device[tempModuleInfo.slotInterface]?["NUM_OF_SIM_SLOT"];
+                    tempModuleInfo.sim_switch_method = json_device[tempModuleInfo.slotInterface]?["SIM_SWITCH_METHOD"];
+                    tempModuleInfo.print = json_device[tempModuleInfo.slotInterface]?["PRINT"];
 
                     var _cellInterfaceInfo = new CellInterfaceInfo();
                     MxMbnControl.GetCellInterfaceInfoByDescription(tempModuleInfo.wwanAdapter, ref _cellInterfaceInfo);
@@ -395,9 +395,9 @@ namespace MxCellMgmtLib
                     }
 
                     tempModuleInfo.slotInterface = GetModuleSlotInterface(json_device, tempModuleInfo.usbPort);
-                    tempModuleInfo.sim_slot_count = json_device[tempModuleInfo.slotInterface]["NUM_OF_SIM_SLOT"];
-                    tempModuleInfo.sim_switch_method = json_device[tempModuleInfo.slotInterface]["SIM_SWITCH_METHOD"];
-                    tempModuleInfo.print = json_device[tempModuleInfo.slotInterface]["PRINT"];
+                    tempModuleInfo.sim_slot_count = json_device[tempModuleInfo.slotInterface]?["NUM_OF_SIM_SLOT"];
+                    tempModuleInfo.sim_switch_method = json_device[tempModuleInfo.slotInterface]?["SIM_SWITCH_METHOD"];
+                    tempModuleInfo.print = json_device[tempModuleInfo.slotInterface]?["PRINT"];
 
                     var _cellInterfaceInfo = new CellInterfaceInfo();
                     MxMbnControl.GetCellInterfaceInfoByDescription(tempModuleInfo.wwanAdapter, ref _cellInterfaceInfo);

@@ -38,11 +38,9 @@ namespace MxCellMgmtLib
             // argument early.
             string cmdStr = string.Format("mbn connect interface=\"{0}\" connmode=name name=\"{1}\"", EscapeArg(_cellName), EscapeArg(_profileName));
 
-            RunNetshCmd(cmdStr, ref outStr);
-
-            // Success is judged only by a lowercase "error" in the output. The exit code and a
-            // RunNetshCmd timeout are ignored.
-            if (outStr.Contains("error"))
+            // Success is judged by "error" in the output, in any case, and by netsh ending in
+            // time; the exit code is ignored.
+            if (!RunNetshCmd(cmdStr, ref outStr) || outStr.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return false;
             }
@@ -57,9 +55,7 @@ namespace MxCellMgmtLib
             string outStr = string.Empty;
             string cmdStr = string.Format("mbn disconnect interface=\"{0}\"", EscapeArg(_cellName));
 
-            RunNetshCmd(cmdStr, ref outStr);
-
-            if (outStr.Contains("error"))
+            if (!RunNetshCmd(cmdStr, ref outStr) || outStr.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return false;
             }
@@ -82,8 +78,8 @@ namespace MxCellMgmtLib
             List<CellInterfaceInfo> cellInfoList = new List<CellInterfaceInfo>();
             GetCellInterfaceInfoList(ref cellInfoList);
 
-            // Throws NullReferenceException when no interface has this exact name, because Find
-            // returns null for a class element.
+            // CellInterfaceInfo is a struct, so when no interface has this exact name Find gives
+            // a default one and the state is null.
             return cellInfoList.Find(cell => cell.name == cellInterface).state;
         }
 
@@ -368,29 +364,34 @@ namespace MxCellMgmtLib
                 // throws.
                 string lineTitle = interfaceInfo[i].Remove(interfaceInfo[i].IndexOf(':')).Trim();
 
-                // Fields are taken at fixed offsets from the "Name" line, following the first
-                // sample block. For example, i + 6 is "State" only when that block's layout is
-                // present. The second sample has no connection "State" line, so there the offsets
-                // land on different fields.
+                // Each field is the first line of the block, up to the next "Name" line, whose
+                // title starts with the field's title, as blocks differ in their lines (the second
+                // sample has no connection "State" line); a field the block lacks stays empty.
                 if (lineTitle.CompareTo("Name") == 0)
                 {
+                    string Field(string title)
+                    {
+                        for (int j = i + 1; j < lineCount; j++)
+                        {
+                            string fieldTitle = interfaceInfo[j].Remove(interfaceInfo[j].IndexOf(':')).Trim();
+                            if (fieldTitle == "Name")
+                                break;
+                            if (fieldTitle.StartsWith(title))
+                                return interfaceInfo[j].Remove(0, interfaceInfo[j].IndexOf(':') + 1).Trim();
+                        }
+                        return string.Empty;
+                    }
+
                     CellInterfaceInfo info = new CellInterfaceInfo();
                     info.name = interfaceInfo[i].Remove(0, interfaceInfo[i].IndexOf(':') + 1).Trim();
-                    info.description = interfaceInfo[i + 1].Remove(0, interfaceInfo[i + 1].IndexOf(':') + 1).Trim();
-                    info.state = interfaceInfo[i + 6].Remove(0, interfaceInfo[i + 6].IndexOf(':') + 1).Trim();
-                    info.manufacturer = interfaceInfo[i + 10].Remove(0, interfaceInfo[i + 10].IndexOf(':') + 1).Trim();
-                    // This takes the colon position from the Description line (i + 1), not from
-                    // the Model line. The parse is correct only when both colons are in the same
-                    // column.
-                    info.model = interfaceInfo[i + 11].Remove(0, interfaceInfo[i + 1].IndexOf(':') + 1).Trim();
-                    info.fwVersion = interfaceInfo[i + 12].Remove(0, interfaceInfo[i + 12].IndexOf(':') + 1).Trim();
-                    info.providerName = interfaceInfo[i + 13].Remove(0, interfaceInfo[i + 13].IndexOf(':') + 1).Trim();
+                    info.description = Field("Description");
+                    info.state = Field("State");
+                    info.manufacturer = Field("Manufacturer");
+                    info.model = Field("Model");
+                    info.fwVersion = Field("Firmware Version");
+                    info.providerName = Field("Provider");
 
                     _cellInfoList.Add(info);
-                    // Together with the loop's i++, this moves 16 lines ahead to the next "Name"
-                    // line of a 16-line block. A block with fewer lines will have fields read past
-                    // its end, or the next Name missed.
-                    i += 15;
                 }
             }
         }

@@ -457,8 +457,8 @@ namespace MxCellMgmtLib
         {
             string cmd = MxModuleProfile.GetBasicAtCmd(moduleInfo.manufacturer, moduleInfo.model, "reboot");
             MxModuleControl.SetAtCmd(moduleInfo.modemPort1, cmd);
-            // The port is first waited on to disappear and then to reappear. Both loops have no
-            // timeout and block for as long as the port stays in that state.
+            // The port is first waited on to disappear and then to reappear, for about 30 and 60
+            // seconds at most; after either the reboot goes on as if the port had changed.
             WaitModemPortRelease(moduleInfo.modemPort1);
             WaitModemPortComeBack(moduleInfo.modemPort1);
             // The 2 s pause lets the re-enumerated port settle before the handle is refreshed and
@@ -470,7 +470,8 @@ namespace MxCellMgmtLib
 
         static void WaitModemPortRelease(int modemPort)
         {
-            while (CheckModemPort(modemPort))
+            int waitCount = 0;
+            while (CheckModemPort(modemPort) && waitCount++ < 30)
             {
                 Thread.Sleep(1000);
             }
@@ -478,7 +479,8 @@ namespace MxCellMgmtLib
 
         static void WaitModemPortComeBack(int modemPort)
         {
-            while (!CheckModemPort(modemPort))
+            int waitCount = 0;
+            while (!CheckModemPort(modemPort) && waitCount++ < 60)
             {
                 Thread.Sleep(1000);
             }

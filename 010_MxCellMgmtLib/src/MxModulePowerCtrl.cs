@@ -49,10 +49,10 @@ namespace MxCellMgmtLib
 
         public static int GetUsbPortInt(string location) //location is actually the comx info in registry. e.g. "USB (1, 0. 1, 2)"
         {
-            // Splitting on '.' as well as newlines yields four pieces from "USB (1, 0. 1, 2)", and
-            // the fourth piece holds the port. Fewer than four pieces makes words[3] throw
-            // IndexOutOfRangeException.
-            string[] words = location.Split(new char[] { '\n', '\r', '.' }, StringSplitOptions.RemoveEmptyEntries);
+            // Splitting on ',', '.' and ')' as well as newlines yields four pieces from
+            // "USB (1, 0. 1, 2)", and the fourth piece holds the port. Fewer than four pieces makes
+            // words[3] throw IndexOutOfRangeException.
+            string[] words = location.Split(new char[] { '\n', '\r', '.', ',', ')' }, StringSplitOptions.RemoveEmptyEntries);
             int port = -1; //1, 0, 1, 2 where "2" = usb port number 
 
             // TryParse writes 0 to port when it fails, so a piece it cannot parse returns 0 rather
@@ -194,10 +194,10 @@ namespace MxCellMgmtLib
             SetGpioValue(pcie.w_disable, pcie.w_disable.active, pcie.method);
             MxModuleControl.SetModuleShutdown(moduleInfo);//AT OFF
 
-            // This loop has no timeout. It waits until GetLteModuleStatus reads 1, and a read of
-            // -1 (WLMC low) keeps it polling every 200 ms.
+            // This loop has no timeout. It polls every 200 ms while GetLteModuleStatus reads 1,
+            // the module still alive; 0 (shut down) or -1 (WLMC low) ends it.
             var gpio_value = GetLteModuleStatus(pcie);
-            while (gpio_value != 1)
+            while (gpio_value == 1)
             {
                 gpio_value = GetLteModuleStatus(pcie);
                 System.Threading.Thread.Sleep(200);

@@ -97,17 +97,26 @@ namespace MxWirelessSignalLib {
                     // merely contain "Name" are skipped.
                     if (( o_strRssArr[ i ].Contains(":") == true ) &&
                         ( o_strRssArr[ i ].Remove(o_strRssArr[ i ].IndexOf(':')).Trim().CompareTo("Name") == 0 )) {
+                        // Each field is the first line of the block, up to the next "Name" line,
+                        // whose title starts with the field's title, so blocks may differ in their
+                        // lines; a field the block lacks stays empty.
+                        string Field ( string title ) {
+                            for ( int j = i + 1; j < nRssArrCount; j++ ) {
+                                string fieldTitle = o_strRssArr[ j ].Remove(o_strRssArr[ j ].IndexOf(':')).Trim();
+                                if ( fieldTitle == "Name" )
+                                    break;
+                                if ( fieldTitle.StartsWith(title) )
+                                    return o_strRssArr[ j ].Remove(0, o_strRssArr[ j ].IndexOf(':') + 1).Trim();
+                            }
+                            return string.Empty;
+                        }
+
                         CellInterfaceInfo tWig = new CellInterfaceInfo();
                         tWig.name = o_strRssArr[ i ].Remove(0, o_strRssArr[ i ].IndexOf(':') + 1).Trim();
-                        tWig.description = o_strRssArr[ i + 1 ].Remove(0, o_strRssArr[ i + 1 ].IndexOf(':') + 1).Trim();
-                        // State and signal are read at fixed offsets of 6 and 15 lines from Name,
-                        // so they depend on the exact line layout of the output; a shorter block
-                        // throws and is logged.
-                        tWig.state = o_strRssArr[ i + 6 ].Remove(0, o_strRssArr[ i + 6 ].IndexOf(':') + 1).Trim();
-                        tWig.signal = o_strRssArr[ i + 15 ].Remove(0, o_strRssArr[ i + 15 ].IndexOf(':') + 1).Trim();
+                        tWig.description = Field("Description");
+                        tWig.state = Field("State");
+                        tWig.signal = Field("Signal");
                         _cellInfoList.Add(tWig);
-                        // Skips the rest of this block; the loop's own increment adds one more.
-                        i += 16;
                     }
                 }
             } catch ( Exception e ) {
