@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ComPortAccessLibWrap;
 using Xunit;
 
@@ -200,6 +201,17 @@ namespace Tests
                 Console.SetIn(new StringReader("6\n\n"));
                 Assert.Equal(6, ComPortAccess.SelectModemComPort());
                 Assert.Equal(7, ComPortAccess.SetPortNum(7));
+                // A holder that died with the port mutex leaves it to the next caller, who sends and frees it.
+                var holder = new Thread(() => new Mutex(false, @"Global\MxLibComAccess").WaitOne());
+                holder.Start();
+                holder.Join();
+                string reply = "";
+                Assert.Equal(AT_STATUS.OK, ComPortAccess.WriteAtCmdToComPort(5, "AT+CPIN?", ref reply));
+                var after = AT_STATUS.DEFAULT;
+                var other = new Thread(() => after = ComPortAccess.WriteAtCmdToComPort(5, "AT+CPIN?", ref reply));
+                other.Start();
+                other.Join();
+                Assert.Equal(AT_STATUS.OK, after);
                 s["devices"] = "";
                 Assert.Equal(-1, ComPortAccess.AutoSelectModemComPort());
                 Assert.Equal(-1, ComPortAccess.RescanModem());

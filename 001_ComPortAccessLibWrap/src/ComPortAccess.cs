@@ -157,8 +157,16 @@ namespace ComPortAccessLibWrap
                     try
                     {
                         // Waits at most 300 ms. If another holder keeps the mutex longer, nothing
-                        // is sent, outMsg is left unchanged and DEFAULT is returned.
-                        acquired = configMutex.WaitOne(300);
+                        // is sent, outMsg is left unchanged and DEFAULT is returned. A holder that
+                        // died with it leaves it owned by this thread, which goes on and frees it.
+                        try
+                        {
+                            acquired = configMutex.WaitOne(300);
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                            acquired = true;
+                        }
                         if (acquired)
                         {
                             // OpenPort returns 0 on success. On failure ClosePort still runs so
@@ -241,9 +249,10 @@ namespace ComPortAccessLibWrap
             string input = Console.ReadLine();
             if (string.IsNullOrWhiteSpace(input))
                 return defaultPortNum;
-            // Non-numeric input, or a value outside the Int16 range, throws instead of falling
-            // back to the default.
-            short portNum = Int16.Parse(input);
+            // Non-numeric input, or a value outside the Int16 range, also gives the default.
+            short portNum;
+            if (!Int16.TryParse(input, out portNum))
+                return defaultPortNum;
             return portNum;
         }
 
@@ -263,8 +272,10 @@ namespace ComPortAccessLibWrap
             string input = Console.ReadLine();
             if (string.IsNullOrWhiteSpace(input))
                 return 1;
-            // Only blank input returns the default port 1. Non-numeric input throws.
-            short portNum = Int16.Parse(input);
+            // Blank or non-numeric input returns the default port 1.
+            short portNum;
+            if (!Int16.TryParse(input, out portNum))
+                return 1;
             return portNum;
         }
 
@@ -350,10 +361,9 @@ namespace ComPortAccessLibWrap
 
                     foreach (var name in portnames)
                     {
-                        // The description is the first PnP caption that contains the port name. It
-                        // may be null when no caption matches, and a plain substring test lets
-                        // "COM1" also match a caption containing "COM10".
-                        PortInfo pi = new PortInfo(name, ports.FirstOrDefault(p => p.Contains(name)));
+                        // The description is the first PnP caption that ends in "(port name)", so
+                        // "COM1" does not match "(COM10)". It may be null when no caption matches.
+                        PortInfo pi = new PortInfo(name, ports.FirstOrDefault(p => p.Contains("(" + name + ")")));
                         portLists.Add(pi);
                     }
                 }

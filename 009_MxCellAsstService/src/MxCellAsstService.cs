@@ -377,6 +377,9 @@ namespace MxCellAsstService
 
         private void CustomCmd_StartCheckAlive()
         {
+            // Ping workers still running are stopped first, since StartCheckAlive replaces them.
+            StopCheckAliveBW();
+
             // Runs StartCheckAlive directly on the command thread, so the command does not return
             // until ev_ConnectionReady is set.
             StartCheckAlive();
@@ -1161,12 +1164,15 @@ namespace MxCellAsstService
         {
             // Connect and check-alive workers are cancelled first so no ping or connect call runs
             // against a module while it is being powered down.
-            bw_cancelAllBw.RunWorkerAsync();
+            // A second pass (OnStop after OnShutdown) waits for a worker still busy from the first.
+            if (!bw_cancelAllBw.IsBusy)
+                bw_cancelAllBw.RunWorkerAsync();
             System.Threading.Thread.Sleep(300);
 
             // bw_powerOffCellular is created once in the constructor and disposed when it
             // completes, so this call can run only once per service instance.
-            bw_powerOffCellular.RunWorkerAsync();
+            if (!bw_powerOffCellular.IsBusy)
+                bw_powerOffCellular.RunWorkerAsync();
             {
                 int retry = 0;
                 while (bw_powerOffCellular.IsBusy)

@@ -633,7 +633,7 @@ namespace MxCellMgmtLib
 
                             _signedModemDevice.friendlyName = obj["FriendlyName"].ToString();
                             _signedModemDevice.location = obj["Location"].ToString();
-                            _signedModemDevice.manufacturer = obj["Manufacturer"].ToString();
+                            _signedModemDevice.manufacturer = obj["Manufacturer"]?.ToString();
 
                             Console.WriteLine("  Add {0} - {1}", _signedModemDevice.friendlyName, _signedModemDevice.location);
                             modemDeviceList.Add(_signedModemDevice);

@@ -229,9 +229,12 @@ namespace MxCellMgmtLib
 			try
 			{
 				StringBuilder outStr = new StringBuilder(256);
-				// An unknown cellName gives idx -1, so the value is written under "Cellular-1
-				// Profile".
+				// An unknown cellName gives idx -1, and nothing is written.
 				int idx = GetConfigCellIndex(cellName);
+				if (idx == -1)
+				{
+					return false;
+				}
 				string sectionStr = string.Format("Cellular{0} Profile", idx);
 				// SIM slot
 				MxDeviceMgmtLib.DeviceInfo.WritePrivateProfileString(sectionStr, "SIM slot", sim_slot.ToString(), MxCellConfig.cellConfigPath);

@@ -193,10 +193,10 @@ namespace MxCellMgmtLib
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                // The read error is printed and passed on, not parsed as an empty string.
+                throw;
             }
 
-            // When the file cannot be read the error is only printed and json stays empty, so
-            // parsing throws here instead of returning an empty object.
             return JToken.Parse(json);
         }
     }

@@ -486,8 +486,9 @@ namespace MxCellMgmtLib
             string[] allCells = outStr.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var cell in allCells)
             {
-                // This is a substring match, so "Cellular" also matches the line for "Cellular 2".
-                if (cell.Contains("Name") && cell.Contains(cellInterface))
+                // The value after the colon must be the whole name, so "Cellular" does not match
+                // the line for "Cellular 2".
+                if (cell.Contains("Name") && cell.Substring(cell.IndexOf(':') + 1).Trim() == cellInterface)
                 {
                     return true;
                 }
@@ -524,6 +525,7 @@ namespace MxCellMgmtLib
             {
                 Console.WriteLine("process time out, process kill");
                 proc.Kill();
+                proc.Close();
                 return false;
             }
 

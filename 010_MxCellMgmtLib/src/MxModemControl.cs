@@ -171,11 +171,16 @@ namespace MxCellMgmtLib
             {
                 string sim_slot_cmd = MxModuleProfile.GetBasicAtCmd(moduleInfo.manufacturer, moduleInfo.model, "sim-switch");
                 string ret = MxModuleControl.SetAtCmd(moduleInfo.modemPort1, moduleInfo.modemPort2, String.Format("{0}={1}", sim_slot_cmd, slot));
-                // The write is tried once more if the first reply lacks "OK". A second failure is
-                // not reported.
+                // The write is tried once more if the first reply lacks "OK". A second failure
+                // leaves the config and the module as they are.
                 if (!ret.Contains("OK"))
                 {
                     ret = MxModuleControl.SetAtCmd(moduleInfo.modemPort1, moduleInfo.modemPort2, String.Format("{0}={1}", sim_slot_cmd, slot));
+                }
+                if (!ret.Contains("OK"))
+                {
+                    Console.WriteLine("Set SIM slot fail!");
+                    return;
                 }
             }
             else if (moduleInfo.sim_switch_method == "gpio")

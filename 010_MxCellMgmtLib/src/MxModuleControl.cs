@@ -222,11 +222,13 @@ namespace MxCellMgmtLib
             MxModuleProfile.GetBasicAtCmdList(moduleInfo.manufacturer, moduleInfo.model, "gps-gsv", ref gpsOnCmdList);
             for (int i = 0; i < gpsOnCmdList.Count; i++)
             {
+                if (gpsOnCmdList[i].Contains("REBOOT"))
+                    continue;
                 MxModuleControl.SetAtCmd(moduleInfo.modemPort1, moduleInfo.modemPort2, gpsOnCmdList[i]);
                 Thread.Sleep(100);
             }
-            // The reboot is done through SwRebootModule, which waits for the ports to come back,
-            // because the command list itself contains a reboot.
+            // The list's reboot command is not sent in the loop: the reboot is done through
+            // SwRebootModule, which waits for the ports to come back.
             var reboot_test = gpsOnCmdList.Where(cmd => cmd.Contains("REBOOT"));
             if (reboot_test.Count() > 0)
             {

@@ -86,7 +86,7 @@ namespace MxCellMgmtLib
                 IntPtr apccontext,
                 uint sourceAddress,
                 uint destinationAddress,
-                [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8)]Byte[] requestData,
+                [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7)]Byte[] requestData,
                 short requestSize,
                 ref Option requestOptions,
                 IntPtr replyBuffer,
@@ -135,7 +135,7 @@ namespace MxCellMgmtLib
 
         /// <summary>
         /// Always waits 5000 ms, and it checks only the managed status. A source address that is
-        /// empty or cannot be parsed makes Parse throw, and that exception is swallowed, so the
+        /// empty or cannot be parsed makes Parse throw, and that exception is logged, so the
         /// method returns false.
         /// </summary>
         public static bool GetNetConnectionStatusByPing(string netInterface, string hostAddr)
@@ -158,8 +158,10 @@ namespace MxCellMgmtLib
                         return true;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    logger.LogEvent("GetNetConnectionStatusByPing-{0}-{1} Ex:", netInterface, hostAddr);
+                    logger.LogEvent(ex.Message);
                 }
             }
             return false;

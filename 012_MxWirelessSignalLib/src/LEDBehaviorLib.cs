@@ -309,8 +309,16 @@ namespace MxWirelessSignalLib
                     try
                     {
                         // This waits at most 1.5 s. On timeout the register write is skipped
-                        // without logging, so the LED keeps its previous state.
-                        acquired = mutex.WaitOne(1500, false);
+                        // without logging, so the LED keeps its previous state. A holder that
+                        // died with the mutex leaves it owned by this thread, which goes on.
+                        try
+                        {
+                            acquired = mutex.WaitOne(1500, false);
+                        }
+                        catch (AbandonedMutexException)
+                        {
+                            acquired = true;
+                        }
                         if (acquired)
                         {
                             SetCP2112Tca9535Registry(cp2112_index, i2c_address, port, bit, status);

@@ -39,7 +39,14 @@ namespace MxDeviceMgmtLib
         {
             using (Mutex mutex = new Mutex(false, mutexName))
             {
-                mutex.WaitOne();
+                try
+                {
+                    mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // A holder that died with the mutex leaves it owned by this thread.
+                }
                 try
                 {
                     return SetCP2112Tca9535Registry(gpio.cp2112Index, gpio.address, gpio.port, gpio.bit, value);
@@ -58,7 +65,14 @@ namespace MxDeviceMgmtLib
         {
             using (Mutex mutex = new Mutex(false, mutexName))
             {
-                mutex.WaitOne();
+                try
+                {
+                    mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // A holder that died with the mutex leaves it owned by this thread.
+                }
                 try
                 {
                     return GetCP2112Tca9535Registry(gpio.cp2112Index, gpio.address, gpio.port, gpio.bit, gpio.RW);
