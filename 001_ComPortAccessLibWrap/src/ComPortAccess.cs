@@ -361,7 +361,7 @@ namespace ComPortAccessLibWrap
 
                     foreach (var name in portnames)
                     {
-                        // The description is the first PnP caption that ends in "(port name)", so
+                        // The description is the first PnP caption that holds "(port name)", so
                         // "COM1" does not match "(COM10)". It may be null when no caption matches.
                         PortInfo pi = new PortInfo(name, ports.FirstOrDefault(p => p.Contains("(" + name + ")")));
                         portLists.Add(pi);
