@@ -18,7 +18,7 @@ namespace Tests
 
         public WifiApTests()
         {
-            File.Copy(Path.Combine(StubState.Root, "011_MxWiFiApLibWrap", "WiFiApSvcConfiguration.ini"), Ini, true);
+            File.Copy(Path.Combine(StubState.Root, "MxWiFiApLibWrap", "WiFiApSvcConfiguration.ini"), Ini, true);
             File.Delete(Path.Combine(StubState.Root, "bin", "WiFiDirectConfig.cfg"));
             StubState.Ip("link add Wi-Fi-T1 type veth peer name wft1");
             StubState.Ip("link add Wi-Fi-T2 type veth peer name wft2");
