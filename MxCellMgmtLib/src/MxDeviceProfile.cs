@@ -3,6 +3,8 @@ using static MxDeviceMgmtLib.DeviceInfo;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Runtime;
+using YamlDotNet.Core.Tokens;
 
 namespace MxCellMgmtLib
 {
