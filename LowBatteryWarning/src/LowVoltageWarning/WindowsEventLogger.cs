@@ -26,7 +26,7 @@ namespace LowVoltageWarning
         }
 
         /// <summary>
-        /// The source ‡ Almost always your EXE name without the extension.
+        /// The source: almost always your EXE name without the extension.
         /// </summary>
        public string LogSource
         {
@@ -61,7 +61,7 @@ namespace LowVoltageWarning
         /// Deletes the given source, not LogSource; later writes under a deleted source fail until
         /// it is registered again.
         /// </summary>
-        public void DelectEventLogger(string logSource)
+        public void DeleteEventLogger(string logSource)
         {
             if (System.Diagnostics.EventLog.SourceExists(logSource))
                 System.Diagnostics.EventLog.DeleteEventSource(logSource);
