@@ -467,7 +467,7 @@ namespace MxCellAsstService
         {
             // -1 stays the result when the socket method is neither "M2B" nor "PCIE", since Status
             // stays 0 only for those, and for all other cases it is set per read.
-            int zeroCnt = -1;
+            int pinStatus = -1;
             try
             {
                 for (int i = 0; i < 5; i++)
@@ -485,7 +485,7 @@ namespace MxCellAsstService
                     if (Status == 1)
                         return 1;
                     else if (Status == 0)
-                        zeroCnt = 0;
+                        pinStatus = 0;
                 }
             }
             catch (Exception ex)
@@ -493,7 +493,7 @@ namespace MxCellAsstService
                 logger.LogEvent(string.Format("CheckSocketModuleStatusPin Ex - {0}", socket.method));
                 logger.LogEvent(ex.Message.ToString());
             }
-            return zeroCnt;
+            return pinStatus;
         }
 
         /// <summary>
@@ -836,7 +836,7 @@ namespace MxCellAsstService
             {
                 foreach (ModuleInfo moduleInfo in moduleInfoList)
                 {
-                    var linqConnectProfile = connectProfileList.Where(prfile => prfile.cellName == moduleInfo.cellName);
+                    var linqConnectProfile = connectProfileList.Where(profile => profile.cellName == moduleInfo.cellName);
                     // FirstOrDefault yields null when no saved profile has the module's cellName,
                     // and that null is passed on to InitialModuleConfig.
                     ConnectProfile connectProfile = linqConnectProfile.FirstOrDefault();
@@ -938,7 +938,7 @@ namespace MxCellAsstService
                 {
                     break;
                 }
-                var linqConnectProfile = connectProfileList.Where(prfile => prfile.cellName == module.cellName);
+                var linqConnectProfile = connectProfileList.Where(profile => profile.cellName == module.cellName);
                 
                 
                 
@@ -1061,7 +1061,7 @@ namespace MxCellAsstService
             BackgroundWorker bw;
             bw = sender as BackgroundWorker;
 
-            int retry_cnt = 0;
+            int sleep_cnt = 0;
             // The interval is counted in 10 s sleeps, so checkInterval is in seconds and rounded
             // down: 65 gives 6 sleeps, a 60 s wait; a value under 10 gives no wait and pings back
             // to back.
@@ -1077,10 +1077,10 @@ namespace MxCellAsstService
             while (!bw.CancellationPending)
             {
 
-                if (retry_cnt < (checkAliveConfig.checkInterval / cycle))
+                if (sleep_cnt < (checkAliveConfig.checkInterval / cycle))
                 {
                     System.Threading.Thread.Sleep(1000 * cycle);
-                    retry_cnt++;
+                    sleep_cnt++;
                 }
                 else
                 {
@@ -1099,7 +1099,7 @@ namespace MxCellAsstService
                     {
 
                     }
-                    retry_cnt = 0;
+                    sleep_cnt = 0;
                 }
 
                 if (bw.CancellationPending)
@@ -1352,10 +1352,10 @@ namespace MxCellAsstService
 
 
             int retryCnt = 0;
-            bool poweroff = true;
+            bool retryPowerOff = true;
             do
             {
-                poweroff = true;
+                retryPowerOff = true;
 
                 if (retryCnt == 0)
                 {
@@ -1374,9 +1374,8 @@ namespace MxCellAsstService
                 {
                     if (CheckAllNrModulePowerOffStatus())
                     {
-                        // poweroff means "still needs retrying": false here ends the outer loop
-                        // because every NR module reads off.
-                        poweroff = false;
+                        // false here ends the outer loop because every NR module reads off.
+                        retryPowerOff = false;
                         break;
                     }
                     System.Threading.Thread.Sleep(3000);
@@ -1390,7 +1389,7 @@ namespace MxCellAsstService
                     break;
                 }
 
-            } while (poweroff);
+            } while (retryPowerOff);
 
 
             PowerOffAllM2bSlot();
@@ -1715,8 +1714,7 @@ namespace MxCellAsstService
             logger.LogEvent(string.Format("------------------- [PrintCellSocketInfoList] -------------------"));
             foreach (CellSocketInfo _cellSocketInfo in _cellSocketInfoList)
             {
-                CellSocketInfo _t = _cellSocketInfo;
-                logger.LogEvent(string.Format("Socket = {0}, Usb = {1}, Name = {2}", _t.socketInfo.method, _t.socketInfo.usb2_port, _t.moduleInfo.cellName));
+                logger.LogEvent(string.Format("Socket = {0}, Usb = {1}, Name = {2}", _cellSocketInfo.socketInfo.method, _cellSocketInfo.socketInfo.usb2_port, _cellSocketInfo.moduleInfo.cellName));
             }
         }
 
