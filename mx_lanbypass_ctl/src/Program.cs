@@ -272,14 +272,14 @@ namespace mx_lanbypass_ctl
                             // for the kicker.
                             Kick_thread.IsBackground = true;
 
-                            Send_arguments sendarugments;
-                            sendarugments.mxLBP = mxLBPLib;
+                            Send_arguments sendArguments;
+                            sendArguments.mxLBP = mxLBPLib;
                             // The struct is boxed for Start, so the thread gets its own copy of
                             // the mxLBP reference and the timeout.
-                            sendarugments.timeout = action.timeout;
+                            sendArguments.timeout = action.timeout;
                             StopThread = false;
                             KickThread = Kick_thread;
-                            Kick_thread.Start(sendarugments);
+                            Kick_thread.Start(sendArguments);
                         }
                     }
                     else
@@ -487,9 +487,9 @@ namespace mx_lanbypass_ctl
                     if ((action.command >= 0) && (action.command <= 7))
                         LockProcess(action);
 
-                    // 0, 2 and 5 are RELAYMODE, WDTRELAYMODE and APPWDTRELAYMODE, which share the
-                    // Connect/Disconnect/ByPass choices; 1 and 4 below are the two reset modes.
-                    if ((action.command == 0) || (action.command == 2) || (action.command == 5))
+                    // RELAYMODE, WDTRELAYMODE and APPWDTRELAYMODE share the Connect/Disconnect/ByPass
+                    // choices; WDTRESETMODE and APPWDTRESETMODE below are the two reset modes.
+                    if ((action.command == (int)Uart_Command.RELAYMODE) || (action.command == (int)Uart_Command.WDTRELAYMODE) || (action.command == (int)Uart_Command.APPWDTRELAYMODE))
                     {
                         Console.WriteLine("\n===========================\n" +
                         "0 --> [Setting] Connect\n" +
@@ -508,7 +508,7 @@ namespace mx_lanbypass_ctl
                         "===========================\n" +
                         "Select item: ");
                     }
-                    else if ((action.command == 1) || (action.command == 4))
+                    else if ((action.command == (int)Uart_Command.WDTRESETMODE) || (action.command == (int)Uart_Command.APPWDTRESETMODE))
                     {
                         Console.WriteLine("\n===========================\n" +
                         "0 --> [Setting] Not Reset\n" +
@@ -551,11 +551,11 @@ namespace mx_lanbypass_ctl
                         {
                             action.mode = int.Parse(value);
                             Console.WriteLine("\nEnter App WDT Timeout Setting(sec) : ");
-                            string atremoveTimeout;
-                            atremoveTimeout = Console.ReadLine();
+                            string timeoutValue;
+                            timeoutValue = Console.ReadLine();
                             try
                             {
-                                action.timeout = int.Parse(atremoveTimeout);
+                                action.timeout = int.Parse(timeoutValue);
                                 // DoAction writes the mode and timeout, then starts the kick
                                 // thread with the timeout just entered.
                                 LockProcess(action);
