@@ -40,23 +40,23 @@ namespace MxWiFiApLibWrap
         }
         public WiFiDeviceInfo GetCurrPublisher()
         {
-            WiFiDeviceInfo moduleToGms = new WiFiDeviceInfo();
-            if (svcConfig.GetPublisherFromConfig(ref moduleToGms) == false)
+            WiFiDeviceInfo publisher = new WiFiDeviceInfo();
+            if (svcConfig.GetPublisherFromConfig(ref publisher) == false)
             {
                 // This can return a default struct, with all fields null, when no module MAC
                 // matches the virtual adapter.
-                moduleToGms = GetCurrPublisherByMacAddr();
+                publisher = GetCurrPublisherByMacAddr();
                 wifiModuleInfos.Clear();
                 wifiModuleInfos = GetModuleInfoList(0);
                 // IndexOf uses struct value equality on all four fields, so it returns -1 if the
                 // publisher is missing from the list or any field differs; the stored position is
                 // then 0.
-                int index = wifiModuleInfos.IndexOf(moduleToGms);
+                int index = wifiModuleInfos.IndexOf(publisher);
                 // The stored publisher position is 1-based; SetWiFiPublisher reads it back with
                 // index - 1.
                 svcConfig.SetPublisherToConfig(index+1);
             }
-            return moduleToGms;
+            return publisher;
         }
 
         public void SetWiFiPublisher(int index)
@@ -312,8 +312,7 @@ namespace MxWiFiApLibWrap
 
             // Output is read to the end before WaitForExit; waiting first could block if netsh
             // fills the pipe buffer.
-            string idAddr = procNetsh.StandardOutput.ReadToEnd();
-            outStr = idAddr;
+            outStr = procNetsh.StandardOutput.ReadToEnd();
 
             // The timeout is 5000 ms; ReadToEnd has already returned by then, so it only applies
             // after the output stream closes.

@@ -28,7 +28,7 @@ namespace MxWiFiApLibWrap
         public static extern long GetPrivateProfileString(string section,string key, string def, StringBuilder retVal, int size, string filePath);
       
         /// <summary>
-        /// Not used by the code shown; login data is stored as "SSID=" and "PASS=" lines instead.
+        /// Not used; login data is stored as "SSID=" and "PASS=" lines instead.
         /// </summary>
         struct SensitiveConfig
         { 
@@ -79,18 +79,18 @@ namespace MxWiFiApLibWrap
                     ModuleInfoUCO.WiFiDeviceInfo wifiInfo = new ModuleInfoUCO.WiFiDeviceInfo();
                     StringBuilder nameVal = new StringBuilder(256);
                     StringBuilder friendlyNameVal = new StringBuilder(256);
-                    StringBuilder insaceIdVal = new StringBuilder(256);
+                    StringBuilder instanceIdVal = new StringBuilder(256);
                     StringBuilder macVal = new StringBuilder(256);
 
                     // Each value is cut to 255 characters by the size given to the API.
                     GetPrivateProfileString("WiFi" + (i + 1).ToString(), "Name", "", nameVal, 255, configPath);
                     GetPrivateProfileString("WiFi" + (i + 1).ToString(), "FriendlyName", "", friendlyNameVal, 255, configPath);
-                    GetPrivateProfileString("WiFi" + (i + 1).ToString(), "InstanceId", "", insaceIdVal, 255, configPath);
+                    GetPrivateProfileString("WiFi" + (i + 1).ToString(), "InstanceId", "", instanceIdVal, 255, configPath);
                     GetPrivateProfileString("WiFi" + (i + 1).ToString(), "Mac", "", macVal, 255, configPath);
 
                     wifiInfo.Name = nameVal.ToString();
                     wifiInfo.FriendlyName = friendlyNameVal.ToString();
-                    wifiInfo.InstanceId = insaceIdVal.ToString();
+                    wifiInfo.InstanceId = instanceIdVal.ToString();
                     wifiInfo.MacAddress = macVal.ToString();
                     wifiInfos.Add(wifiInfo);
                 }
@@ -123,17 +123,17 @@ namespace MxWiFiApLibWrap
             {
                 StringBuilder nameVal = new StringBuilder(256);
                 StringBuilder friendlyNameVal = new StringBuilder(256);
-                StringBuilder insaceIdVal = new StringBuilder(256);
+                StringBuilder instanceIdVal = new StringBuilder(256);
                 StringBuilder macVal = new StringBuilder(256);
 
                 GetPrivateProfileString(wifiSection, "Name", "", nameVal, 255, configPath);
                 GetPrivateProfileString(wifiSection, "FriendlyName", "", friendlyNameVal, 255, configPath);
-                GetPrivateProfileString(wifiSection, "InstanceId", "", insaceIdVal, 255, configPath);
+                GetPrivateProfileString(wifiSection, "InstanceId", "", instanceIdVal, 255, configPath);
                 GetPrivateProfileString(wifiSection, "Mac", "", macVal, 255, configPath);
 
                 wifiInfo.Name = nameVal.ToString();
                 wifiInfo.FriendlyName = friendlyNameVal.ToString();
-                wifiInfo.InstanceId = insaceIdVal.ToString();
+                wifiInfo.InstanceId = instanceIdVal.ToString();
                 wifiInfo.MacAddress = macVal.ToString();
                 return true;
             }

@@ -336,31 +336,31 @@ namespace MxWiFiApLibWrap
 
             var exeName = System.IO.Path.Combine(Environment.SystemDirectory, "sc.exe");
 
-            System.Diagnostics.Process exam = new System.Diagnostics.Process();
-            exam.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            exam.StartInfo.FileName = exeName;
-            exam.StartInfo.Arguments = arguments;
-            exam.StartInfo.UseShellExecute = false;
-            exam.StartInfo.CreateNoWindow = true;
-            exam.StartInfo.RedirectStandardOutput = true;
-            exam.StartInfo.RedirectStandardInput = true;
-            exam.Start();
+            System.Diagnostics.Process procSc = new System.Diagnostics.Process();
+            procSc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            procSc.StartInfo.FileName = exeName;
+            procSc.StartInfo.Arguments = arguments;
+            procSc.StartInfo.UseShellExecute = false;
+            procSc.StartInfo.CreateNoWindow = true;
+            procSc.StartInfo.RedirectStandardOutput = true;
+            procSc.StartInfo.RedirectStandardInput = true;
+            procSc.Start();
 
-            string strTimeoutMessage = "";
+            string scOutput = "";
             // Waits up to 30 seconds for sc.exe; on timeout the process is killed and "Timeout" is
             // returned in place of its output.
-            if (exam.WaitForExit(30000) == true)
+            if (procSc.WaitForExit(30000) == true)
             {
-                strTimeoutMessage += exam.StandardOutput.ReadToEnd();
+                scOutput += procSc.StandardOutput.ReadToEnd();
             }
             else
             {
-                exam.Kill();
-                strTimeoutMessage = "Timeout";
+                procSc.Kill();
+                scOutput = "Timeout";
             }
-            exam.Dispose();
+            procSc.Dispose();
 
-            return strTimeoutMessage;
+            return scOutput;
         }
 
         /// <summary>
