@@ -20,11 +20,11 @@ namespace MxCellMgmtLib {
 
 			// The SIM line's "DEFAULT" entry is read as an integer level, so this throws at
 			// runtime if the SIM section or its DEFAULT value is missing.
-			int simActiveLevel = ( int )json_device[ "SIM" ][ "DEFAULT" ];
+			int simDefaultLevel = ( int )json_device[ "SIM" ][ "DEFAULT" ];
 
 			// The active level is the opposite of the default level, e.g. default 1 gives active
 			// 0. This overrides the active value that ReadGpioConfig just set for the SIM line.
-			socket_info.simCtrl.active = simActiveLevel ^ 1;
+			socket_info.simCtrl.active = simDefaultLevel ^ 1;
 		}
 	}
 }

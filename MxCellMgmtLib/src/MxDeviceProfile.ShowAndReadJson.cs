@@ -174,9 +174,7 @@ namespace MxCellMgmtLib
 
             // Re-reads with the possibly replaced serial; if "SERIAL0" is also absent the result
             // is null and callers get a null device.
-            var _Device = jsonData[_modelInfo.modelName][_modelInfo.serialNumber];
-
-            return _Device;
+            return jsonData[_modelInfo.modelName][_modelInfo.serialNumber];
         }
 
         public static dynamic ReadJson(string filePath)

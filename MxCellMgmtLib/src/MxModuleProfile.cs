@@ -26,8 +26,8 @@ namespace MxCellMgmtLib
             foreach (var file in files)
             {
                 string fileName = Path.GetFileName(file); //i.e. ModuleProfile[FN980].yml
-                int posBegin = fileName.IndexOf(']') - fileName.IndexOf('[');
-                fileName = fileName.Substring(fileName.IndexOf('[') + 1, posBegin - 1);
+                int bracketDistance = fileName.IndexOf(']') - fileName.IndexOf('[');
+                fileName = fileName.Substring(fileName.IndexOf('[') + 1, bracketDistance - 1);
 
                 vendorList.Add(fileName);
             }

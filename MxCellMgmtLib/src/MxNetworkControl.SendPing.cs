@@ -21,13 +21,13 @@ namespace MxCellMgmtLib
         /// Sends one ICMP echo from srcAddress to destAddress through the shared ICMP handle and
         /// waits up to timeout ms. Without pingData 32 bytes are sent; without options TTL 128.
         /// </summary>
-        static PingReply SendPing(IPAddress srcAddress, IPAddress destAddress, int timeout, byte[] pingData, Interop.Option? optionsptr)
+        static PingReply SendPing(IPAddress srcAddress, IPAddress destAddress, int timeout, byte[] pingData, Interop.Option? requestOptions)
         {
             if (pingData == null)
             {
                 pingData = new byte[32];
             }
-            Interop.Option options = optionsptr ?? new Interop.Option { Ttl = 128 };
+            Interop.Option options = requestOptions ?? new Interop.Option { Ttl = 128 };
 
             // The reply buffer holds one reply, its data and room for an ICMP error message.
             int replySize = Interop.ReplyMarshalLength + pingData.Length + 8;

@@ -116,7 +116,7 @@ namespace MxCellMgmtLib
                     IPAddress ip = IPAddress.Parse(sourceIpString);
                     IPAddress dip = IPAddress.Parse(destinationIpString);
 
-                    var reply = SendPing(ip, dip, timeout, pingData: null, optionsptr: null);
+                    var reply = SendPing(ip, dip, timeout, pingData: null, requestOptions: null);
 
                     // Both a native result of 1 and a Success status are required for true.
                     if (reply.NativeCode == 0x01 && reply.Status == System.Net.NetworkInformation.IPStatus.Success)
@@ -124,10 +124,10 @@ namespace MxCellMgmtLib
                         return true;
                     }
                 }
-                catch (Exception status)
+                catch (Exception ex)
                 {
                     logger.LogEvent("GetInterfaceNetConnectionStatusByPing-{0}-{1} Ex:", netInterface, destination);
-                    logger.LogEvent(string.Format("{0}", status.Message.ToString()));
+                    logger.LogEvent(string.Format("{0}", ex.Message.ToString()));
                 }
             }
             return false;
@@ -151,7 +151,7 @@ namespace MxCellMgmtLib
                     IPAddress ip = IPAddress.Parse(sourceIp);
                     IPAddress dip = IPAddress.Parse(ipAddr);
 
-                    var reply = SendPing(ip, dip, 5000, pingData: null, optionsptr: null);
+                    var reply = SendPing(ip, dip, 5000, pingData: null, requestOptions: null);
 
                     if (reply.Status == IPStatus.Success)
                     {
@@ -173,8 +173,8 @@ namespace MxCellMgmtLib
         public static bool GetInterfaceConnectState(string modemInterface)
         {
             NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            var result_KVP = from nic in networkInterfaces where nic.Name == modemInterface select nic;
-            NetworkInterface matchObj = result_KVP.FirstOrDefault();
+            var matchingNics = from nic in networkInterfaces where nic.Name == modemInterface select nic;
+            NetworkInterface matchObj = matchingNics.FirstOrDefault();
 
             return false;
         }
@@ -190,8 +190,8 @@ namespace MxCellMgmtLib
             {
                 string IP4Address = string.Empty;
                 NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-                var result_KVP = from nic in networkInterfaces where nic.Name == targetInterface select nic;
-                NetworkInterface matchObj = result_KVP.FirstOrDefault();
+                var matchingNics = from nic in networkInterfaces where nic.Name == targetInterface select nic;
+                NetworkInterface matchObj = matchingNics.FirstOrDefault();
                 IPInterfaceProperties modemIpProperties = matchObj.GetIPProperties();
                 UnicastIPAddressInformationCollection ipAddrCollection = modemIpProperties.UnicastAddresses;
 
@@ -229,8 +229,8 @@ namespace MxCellMgmtLib
             string nwDnservers = "";
 
             NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            var result_KVP = from nic in networkInterfaces where nic.Name == modemInterface select nic;
-            NetworkInterface matchObj = result_KVP.FirstOrDefault();
+            var matchingNics = from nic in networkInterfaces where nic.Name == modemInterface select nic;
+            NetworkInterface matchObj = matchingNics.FirstOrDefault();
 
             nwName = matchObj.Name;
             nwDescription = matchObj.Description;
