@@ -94,11 +94,11 @@ namespace MxCellMgmtLib
         /// </summary>
         public static bool CheckModuleInfoValid(List<ModuleInfo> _moduleInfoList)
         {
-            var _list = _moduleInfoList.Where(module => !module.cellName.Contains("Cellular"));
+            var _nonCellularList = _moduleInfoList.Where(module => !module.cellName.Contains("Cellular"));
 
             // Each module's model is checked against its own manufacturer's list, so a model that
             // list does not contain counts as a mismatch, including an empty model string.
-            var _list2 = _moduleInfoList.Where(module =>
+            var _unsupportedModelList = _moduleInfoList.Where(module =>
             {
                 List<string> supportModelList = new List<string>();
                 MxModuleProfile.GetSupportModleList(module.manufacturer, ref supportModelList);
@@ -108,7 +108,7 @@ namespace MxCellMgmtLib
             List<string> supportVender = new List<string>();
             MxModuleProfile.GetSupportVendorList(ref supportVender);
 
-            if (_list.Count() > 0 || _list2.Count() > 0)
+            if (_nonCellularList.Count() > 0 || _unsupportedModelList.Count() > 0)
             {
                 return true;
             }
@@ -182,13 +182,11 @@ namespace MxCellMgmtLib
                     _moduleInfo.modemName2 = buf2.ToString();
 
                     GetPrivateProfileString("Cellular" + (i + 1).ToString(), "Port1", "", buf2, 255, cellConfigPath);
-                    string port = buf2.ToString();
                     // A missing or bad port value parses as 0.
-                    int.TryParse(port, out _moduleInfo.modemPort1);
+                    int.TryParse(buf2.ToString(), out _moduleInfo.modemPort1);
 
                     GetPrivateProfileString("Cellular" + (i + 1).ToString(), "Port2", "", buf2, 255, cellConfigPath);
-                    string port2 = buf2.ToString();
-                    int.TryParse(port2, out _moduleInfo.modemPort2);
+                    int.TryParse(buf2.ToString(), out _moduleInfo.modemPort2);
 
                     GetPrivateProfileString("Cellular" + (i + 1).ToString(), "Slot interface", "", buf2, 255, cellConfigPath);
                     _moduleInfo.slotInterface = buf2.ToString();
@@ -200,9 +198,7 @@ namespace MxCellMgmtLib
                     _moduleInfo.sim_switch_method = buf2.ToString();
 
                     GetPrivateProfileString("Cellular" + (i + 1).ToString(), "GPS Port", "", buf2, 255, cellConfigPath);
-                    int gpsPort = 0;
-                    int.TryParse(buf2.ToString(), out gpsPort);
-                    _moduleInfo.gpsPort = gpsPort;
+                    int.TryParse(buf2.ToString(), out _moduleInfo.gpsPort);
 
                     GetPrivateProfileString("Cellular" + (i + 1).ToString(), "Manufacturer", "", buf2, 255, cellConfigPath);
                     _moduleInfo.manufacturer = buf2.ToString();
@@ -264,9 +260,9 @@ namespace MxCellMgmtLib
 
             foreach (var _modem in _setupDiModemList)
             {
-                var _temp = _moduleList.Where(module => module.modemName2 == _modem.friendlyName);
+                var _modem2Matches = _moduleList.Where(module => module.modemName2 == _modem.friendlyName);
 
-                if (_moduleList.Count == 0 || _temp.Count() == 0)
+                if (_moduleList.Count == 0 || _modem2Matches.Count() == 0)
                 {
                     var tempModuleInfo = new ModuleInfo();
 
@@ -368,9 +364,9 @@ namespace MxCellMgmtLib
 
             foreach (var _modem in _wmiModemList)
             {
-                var _temp = _moduleList.Where(module => module.modemName2 == _modem.friendlyName);
+                var _modem2Matches = _moduleList.Where(module => module.modemName2 == _modem.friendlyName);
 
-                if (_moduleList.Count == 0 || _temp.Count() == 0)
+                if (_moduleList.Count == 0 || _modem2Matches.Count() == 0)
                 {
                     ModuleInfo tempModuleInfo = new ModuleInfo();
 
@@ -552,10 +548,10 @@ namespace MxCellMgmtLib
         {
             string retVal = string.Empty;
 
-            int pcie_port = json_device["NUM_OF_PCIE_PORTS"];
-            int m2_port = json_device["NUM_OF_M2B_PORTS"];
+            int pcie_port_count = json_device["NUM_OF_PCIE_PORTS"];
+            int m2_port_count = json_device["NUM_OF_M2B_PORTS"];
 
-            for (int i = 1; i < pcie_port + 1; i++)
+            for (int i = 1; i < pcie_port_count + 1; i++)
             {
                 int port = json_device["PCIE_" + i.ToString()]["USB2_PORT"];
                 if (usbPort == port)
@@ -564,7 +560,7 @@ namespace MxCellMgmtLib
                 }
             }
 
-            for (int i = 1; i < m2_port + 1; i++)
+            for (int i = 1; i < m2_port_count + 1; i++)
             {
                 int usb2_port = json_device["M.2B_" + i.ToString()]["USB2_PORT"];
                 int usb3_port = json_device["M.2B_" + i.ToString()]["USB3_PORT"];
@@ -711,10 +707,10 @@ namespace MxCellMgmtLib
         /// </summary>
         public static int GetUsbPortInt(string location)
         {
-            var temp = location.Split(new char[] { '\n', '\r', '.' }, StringSplitOptions.RemoveEmptyEntries);
+            var locationParts = location.Split(new char[] { '\n', '\r', '.' }, StringSplitOptions.RemoveEmptyEntries);
 
             int usb_port = -1;
-            int.TryParse(temp[3], out usb_port);
+            int.TryParse(locationParts[3], out usb_port);
 
             return usb_port;
         }

@@ -57,12 +57,12 @@ namespace MxCellMgmtLib
 
                         Console.WriteLine($"PCIE cp2112_tca9535 Socket:");
                         logger.LogEvent($"PCIE cp2112_tca9535 Socket:");
-                        ShowCp2332Tca9535Info("  Power       ", _socket.pcie.power.cp2112_tca9535, _socket.pcie.power.active);
-                        ShowCp2332Tca9535Info("  Reset       ", _socket.pcie.reset.cp2112_tca9535, _socket.pcie.reset.active);
-                        ShowCp2332Tca9535Info("  w_disable   ", _socket.pcie.w_disable.cp2112_tca9535, _socket.pcie.w_disable.active);
-                        ShowCp2332Tca9535Info("  wlmc        ", _socket.pcie.wlmc.cp2112_tca9535, _socket.pcie.wlmc.active);
-                        ShowCp2332Tca9535Info("  alive       ", _socket.pcie.alive.cp2112_tca9535, _socket.pcie.alive.active);
-                        ShowCp2332Tca9535Info("  simCtrl     ", _socket.pcie.simCtrl.cp2112_tca9535, _socket.pcie.simCtrl.active);
+                        ShowCp2112Tca9535Info("  Power       ", _socket.pcie.power.cp2112_tca9535, _socket.pcie.power.active);
+                        ShowCp2112Tca9535Info("  Reset       ", _socket.pcie.reset.cp2112_tca9535, _socket.pcie.reset.active);
+                        ShowCp2112Tca9535Info("  w_disable   ", _socket.pcie.w_disable.cp2112_tca9535, _socket.pcie.w_disable.active);
+                        ShowCp2112Tca9535Info("  wlmc        ", _socket.pcie.wlmc.cp2112_tca9535, _socket.pcie.wlmc.active);
+                        ShowCp2112Tca9535Info("  alive       ", _socket.pcie.alive.cp2112_tca9535, _socket.pcie.alive.active);
+                        ShowCp2112Tca9535Info("  simCtrl     ", _socket.pcie.simCtrl.cp2112_tca9535, _socket.pcie.simCtrl.active);
                     }
                     else if (_socket.pcie.method == "sio_gpio")
                     {
@@ -86,20 +86,20 @@ namespace MxCellMgmtLib
                         // first missing index.
                         for (int i = 0; i <= 3; i++)
                         {
-                            ShowCp2332Tca9535Info($"    CFG{i}      ", _socket.m2b.CFG[i].cp2112_tca9535, _socket.m2b.CFG[i].active);
+                            ShowCp2112Tca9535Info($"    CFG{i}      ", _socket.m2b.CFG[i].cp2112_tca9535, _socket.m2b.CFG[i].active);
                         }
-                        ShowCp2332Tca9535Info("  Power       ", _socket.m2b.power.cp2112_tca9535, _socket.m2b.power.active);
-                        ShowCp2332Tca9535Info("  ModuleOnOff ", _socket.m2b.moduleOnOff.cp2112_tca9535, _socket.m2b.moduleOnOff.active);
-                        ShowCp2332Tca9535Info("  Reset       ", _socket.m2b.reset.cp2112_tca9535, _socket.m2b.reset.active);
-                        ShowCp2332Tca9535Info("  w_disable   ", _socket.m2b.w_disable.cp2112_tca9535, _socket.m2b.w_disable.active);                     
-                        ShowCp2332Tca9535Info("  simCtrl     ", _socket.m2b.simCtrl.cp2112_tca9535, _socket.m2b.simCtrl.active);
+                        ShowCp2112Tca9535Info("  Power       ", _socket.m2b.power.cp2112_tca9535, _socket.m2b.power.active);
+                        ShowCp2112Tca9535Info("  ModuleOnOff ", _socket.m2b.moduleOnOff.cp2112_tca9535, _socket.m2b.moduleOnOff.active);
+                        ShowCp2112Tca9535Info("  Reset       ", _socket.m2b.reset.cp2112_tca9535, _socket.m2b.reset.active);
+                        ShowCp2112Tca9535Info("  w_disable   ", _socket.m2b.w_disable.cp2112_tca9535, _socket.m2b.w_disable.active);                     
+                        ShowCp2112Tca9535Info("  simCtrl     ", _socket.m2b.simCtrl.cp2112_tca9535, _socket.m2b.simCtrl.active);
 
                         // Lists one alive pin per module entry; an empty module_status prints
                         // nothing, while a null one throws.
                         foreach (var status in _socket.m2b.module_status)
                         {
                             string title = $"Module - {status.module} ";
-                            ShowCp2332Tca9535Info(title, status.alive.cp2112_tca9535, status.alive.active);
+                            ShowCp2112Tca9535Info(title, status.alive.cp2112_tca9535, status.alive.active);
                         }
 
                     }
@@ -131,7 +131,7 @@ namespace MxCellMgmtLib
         /// Writes one line to both the console and the event log, so the two outputs stay
         /// identical.
         /// </summary>
-        public static void ShowCp2332Tca9535Info(string title, CP2112_TCA9535_GPIO cp2112_tca9535, int active)
+        public static void ShowCp2112Tca9535Info(string title, CP2112_TCA9535_GPIO cp2112_tca9535, int active)
         {
 
             string gpio_info = $"{title}: index={cp2112_tca9535.cp2112Index}, addr={cp2112_tca9535.address}, port={cp2112_tca9535.port}, bit={cp2112_tca9535.bit}, RW={cp2112_tca9535.RW}, active={active}";

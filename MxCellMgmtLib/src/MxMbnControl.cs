@@ -131,7 +131,7 @@ namespace MxCellMgmtLib
             }
             else
             {
-                returnApn = (string)(lineQuery.FirstOrDefault());
+                returnApn = lineQuery.FirstOrDefault();
                 // Keeps the text after the first colon. For example, "Access Point Name :
                 // internet" gives "internet".
                 returnApn = returnApn.Remove(0, returnApn.IndexOf(':') + 1).Trim();
@@ -304,8 +304,7 @@ namespace MxCellMgmtLib
 
             // Returns null in _cellInfo when no interface has this exact description. With
             // duplicate descriptions, the first match wins.
-            CellInterfaceInfo cellInfo = cellInterfaceInfoList.Find(cell => (cell.description == _description));
-            _cellInfo = cellInfo;
+            _cellInfo = cellInterfaceInfoList.Find(cell => (cell.description == _description));
         }
 
         public static void GetCellInterfaceInfoList(ref List<CellInterfaceInfo> _cellInfoList)
@@ -463,7 +462,6 @@ namespace MxCellMgmtLib
              * Name                   : Cellular       
              * Name                   : Cellular 2
             */
-            int count = 0;
             string outStr = string.Empty;
             string cmdStr = "mbn show interface";
             RunNetshCmd(cmdStr, ref outStr);
@@ -472,9 +470,8 @@ namespace MxCellMgmtLib
             // Counts lines that contain both "Name" and "Cellular". An interface with a name not
             // containing "Cellular" is not counted.
             IEnumerable<string> lineQuery = from line in content where (line.Contains("Name") && line.Contains("Cellular")) select line;
-            count = lineQuery.Count();
 
-            return count;
+            return lineQuery.Count();
         }
 
         public static bool CheckCellularExist(string cellInterface)
@@ -516,8 +513,7 @@ namespace MxCellMgmtLib
             proc.Start();
             // Output is read completely before waiting. Waiting first could deadlock once the
             // redirected pipe buffer fills.
-            string outPut = proc.StandardOutput.ReadToEnd();
-            outStr = outPut;
+            outStr = proc.StandardOutput.ReadToEnd();
 
             // The 5000 ms limit only starts after stdout has closed. By then outStr is already
             // set, even on timeout.

@@ -608,11 +608,11 @@ namespace MxCellMgmtLib
                 return "";
             }
             string[] result = ret.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            var ccid = result.Where(str => str.Contains("CCID:"));
-            string ciccid = ccid.FirstOrDefault();
+            var iccidLines = result.Where(str => str.Contains("CCID:"));
+            string iccid = iccidLines.FirstOrDefault();
             // Skips the ':' and the space after it. For example "+ICCID: 8988..." gives "8988...".
-            ciccid = ciccid.Remove(0, (ciccid.IndexOf(':') + 2)).Trim();
-            return ciccid;
+            iccid = iccid.Remove(0, (iccid.IndexOf(':') + 2)).Trim();
+            return iccid;
         }
 
         public static bool GetLteModuleStatusBySocket(PCIE_SOCKET_INFO pcie)
