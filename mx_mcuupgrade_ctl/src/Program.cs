@@ -51,7 +51,7 @@ namespace mx_mcuupgrade_ctl
             Console.WriteLine("MCU Firmware version is: " + fwver);
             return;
         }
-        static void FWUpgradeAction(MxMFU mxMFULib, string fileName)
+        static void FWUpgadeAction(MxMFU mxMFULib, string fileName)
         {
             if (!File.Exists(fileName))
             {
@@ -135,7 +135,7 @@ namespace mx_mcuupgrade_ctl
                     // -f takes priority; any other arguments that parse cleanly, such as -v,
                     // report the version, and no arguments at all print the usage text.
                     if (opts.FWfile != null)
-                        FWUpgradeAction(mxMFULib, opts.FWfile);
+                        FWUpgadeAction(mxMFULib, opts.FWfile);
                     else if (args.Length != 0)
                         MCUFWVersion(mxMFULib);
                     else

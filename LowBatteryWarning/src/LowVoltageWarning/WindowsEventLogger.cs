@@ -61,7 +61,7 @@ namespace LowVoltageWarning
         /// Deletes the given source, not LogSource; later writes under a deleted source fail until
         /// it is registered again.
         /// </summary>
-        public void DeleteEventLogger(string logSource)
+        public void DelectEventLogger(string logSource)
         {
             if (System.Diagnostics.EventLog.SourceExists(logSource))
                 System.Diagnostics.EventLog.DeleteEventSource(logSource);
