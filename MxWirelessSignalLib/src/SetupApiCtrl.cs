@@ -41,7 +41,7 @@ namespace MxWirelessSignalLib
         private const uint SPDRP_FRIENDLYNAME = 0x0000000C;
         private const uint SPDRP_LOCATION_INFORMATION = 0x0000000D;
         /// <summary>
-        /// This fills the list with a ModemDevice for each present device in the ports class.
+        /// This fills the list with a ModemDevice for each present device in the network class.
         /// Devices whose location is unavailable or contains "bus" are skipped. It returns 0 on
         /// success and -1 if enumeration cannot start or throws. The list is cleared first, so a
         /// failure leaves it partly filled.
@@ -50,9 +50,9 @@ namespace MxWirelessSignalLib
         {
             _modemDeviceList.Clear();
             Guid modemGuid = new Guid("4d36e96d-e325-11ce-bfc1-08002be10318");
-            Guid portsGuid = new Guid("4d36e972-e325-11ce-bfc1-08002be10318");
+            Guid netGuid = new Guid("4d36e972-e325-11ce-bfc1-08002be10318");
             IntPtr deviceInfoSet =
-                SetupDiGetClassDevs(ref portsGuid, null, IntPtr.Zero, DIGCF_PRESENT);
+                SetupDiGetClassDevs(ref netGuid, null, IntPtr.Zero, DIGCF_PRESENT);
             if (deviceInfoSet == IntPtr.Zero || deviceInfoSet == new IntPtr(-1))
             {
                 Console.WriteLine("Can't get device Location Info.");

@@ -199,17 +199,17 @@ namespace MxWirelessSignalLib
         public List<ModemPnpDevice> GetModemPnpDeviceList()
         {
             List<ModemPnpDevice> modemDeviceList = new List<ModemPnpDevice>();
-            List<PnpDevice> modemSearphDevice = GetPnPSignedDriverInfo("MODEM");
-            List<PnpDevice> usbNetSearphDevice = GetPnPSignedDriverInfo("NET");
+            List<PnpDevice> modemSearchDevice = GetPnPSignedDriverInfo("MODEM");
+            List<PnpDevice> usbNetSearchDevice = GetPnPSignedDriverInfo("NET");
 
-            IEnumerable<PnpDevice> query_mbb = usbNetSearphDevice.Where(
+            IEnumerable<PnpDevice> query_mbb = usbNetSearchDevice.Where(
                 device => device.location.Contains("0000."));
 
             List<PnpDevice> filteredList_mbb = query_mbb.ToList();
 
             foreach (var usbNet in filteredList_mbb)
             {
-                var query_search = modemSearphDevice.Where(
+                var query_search = modemSearchDevice.Where(
                     modemDevice => modemDevice.location == usbNet.location);
 
                 if (query_search.Count() > 0)

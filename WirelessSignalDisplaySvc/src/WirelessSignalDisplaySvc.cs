@@ -96,16 +96,16 @@ namespace WirelessSignalDisplaySvc
             // to show. With an empty list that cycle would start no tasks and only sleep.
             GetWirelessInfo();
 
-            // Starting BGW_ledAction to run it beginning
+            // Starting bw_ledAction first
             bw_ledAction.RunWorkerAsync();
 
             // Each worker start is staggered by one second.
             Thread.Sleep(1000);
 
-            // Starting BGW_WirelessInfoUpdate
+            // Starting bw_getWirelessInfo
             bw_getWirelessInfo.RunWorkerAsync();
 
-            // Starting BGW_monitor
+            // Starting bw_main
             Thread.Sleep(1000);
             // The main worker starts last. From then on it calls RunWorkerAsync only on workers
             // that are not busy, since calling it on a busy BackgroundWorker throws
@@ -197,7 +197,7 @@ namespace WirelessSignalDisplaySvc
         }
         #endregion
 
-        #region BW Wrieless Info
+        #region BW Wireless Info
         /// <summary>
         /// A refresh happens only on every third pass. With a 10 s sleep the passes run 1 sleep, 2
         /// sleep, 3 refresh, so the list is rebuilt about every 30 s, the first time after 20 s.
@@ -420,7 +420,7 @@ namespace WirelessSignalDisplaySvc
         }
         #endregion
 
-        #region Deubg use, not use
+        #region Debug use, not used
         private void ShowAllWirelessSlotInfo(List<SlotWirelessInfo> _wirelessSlotList)
         {
             logger.LogEvent("-+-+-+-+- All Wireless Slot Info -+-+-+-+-");
