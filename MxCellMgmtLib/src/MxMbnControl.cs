@@ -185,7 +185,7 @@ namespace MxCellMgmtLib
                 DeleteProfile("attach", _cellName, dm_profile_name);
                 AddProfile("attach", _cellName, dm_profile_path);
 
-                // shiow new apn
+                // show new apn
                 string newDmApn = GetApnFromProfile("attach", dm_profile_name);
                 if (newDmApn == "")
                 {
@@ -508,7 +508,7 @@ namespace MxCellMgmtLib
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.RedirectStandardOutput = true;
             proc.StartInfo.RedirectStandardInput = true;
-            proc.StartInfo.CreateNoWindow = true; //fixed none windows popup
+            proc.StartInfo.CreateNoWindow = true; // no console window pops up
 
             proc.Start();
             // Output is read completely before waiting. Waiting first could deadlock once the
