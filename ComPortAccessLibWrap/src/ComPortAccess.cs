@@ -150,8 +150,8 @@ namespace ComPortAccessLibWrap
             // closes the port itself, so no port handle is kept between calls.
             lock (thisLock)
             {
-                bool lockIsHave = false;
-                using (Mutex configMutex = new Mutex(false, mutexName, out lockIsHave))
+                bool createdNew = false;
+                using (Mutex comMutex = new Mutex(false, mutexName, out createdNew))
                 {
                     bool acquired = false;
                     try
@@ -161,7 +161,7 @@ namespace ComPortAccessLibWrap
                         // died with it leaves it owned by this thread, which goes on and frees it.
                         try
                         {
-                            acquired = configMutex.WaitOne(300);
+                            acquired = comMutex.WaitOne(300);
                         }
                         catch (AbandonedMutexException)
                         {
@@ -234,7 +234,7 @@ namespace ComPortAccessLibWrap
                         // unowned mutex throws. Any exception from the native calls is swallowed,
                         // and then ret keeps its last assigned value.
                         if (acquired)
-                            configMutex.ReleaseMutex();
+                            comMutex.ReleaseMutex();
                     }
                 }
             }
@@ -315,16 +315,16 @@ namespace ComPortAccessLibWrap
                 return -1;
             }
 
-            int previousPort = -1;
+            int modemPort = -1;
 
             if (portLists.Count > 0)
             {
                 // Same parsing as AutoSelectModemComPort: the first modem by friendly name, "COMn"
                 // gives n.
-                previousPort = Int16.Parse(portLists[0].portName.Remove(0, 3));
+                modemPort = Int16.Parse(portLists[0].portName.Remove(0, 3));
             }
 
-            return previousPort;
+            return modemPort;
         }
 
         // To query the driver.inf - get modem's COM port number.
@@ -370,19 +370,19 @@ namespace ComPortAccessLibWrap
 
                 //With POTSModem
                 string comName = string.Empty;
-                string distrp = string.Empty;
+                string description = string.Empty;
 
-                using (var modemDevList = new System.Management.ManagementClass("Win32_POTSModem"))
+                using (var modemClass = new System.Management.ManagementClass("Win32_POTSModem"))
                 {
-                    System.Management.ManagementObjectCollection moc = modemDevList.GetInstances();
+                    System.Management.ManagementObjectCollection moc = modemClass.GetInstances();
                     foreach (System.Management.ManagementObject mo in moc)
                     {
-                        // comName and distrp are declared outside the loop, so a modem that lacks
+                        // comName and description are declared outside the loop, so a modem that lacks
                         // one of these properties carries over the value from the previous modem.
                         if (mo["AttachedTo"] != null) { comName = mo["AttachedTo"].ToString(); }
-                        if (mo["Name"] != null) { distrp = mo["Name"].ToString(); }
+                        if (mo["Name"] != null) { description = mo["Name"].ToString(); }
 
-                        PortInfo pi = new PortInfo(comName, distrp);
+                        PortInfo pi = new PortInfo(comName, description);
                         //--- Remove duplicate data
                         PortInfo dupData = portLists.Find(p => p.portName == comName);
                         // A POTS modem entry replaces any serial-port entry with the same name, so
@@ -393,7 +393,7 @@ namespace ComPortAccessLibWrap
                     }
 
                     moc.Dispose();
-                    modemDevList.Dispose();
+                    modemClass.Dispose();
                 }
 
                 //Sort with port name

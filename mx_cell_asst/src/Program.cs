@@ -246,11 +246,11 @@ namespace mx_cell_asst
 						// quotes and commas inside the command survive shell splitting; it spans
 						// from the first to the last single quote. With no single quote, the
 						// parsed -a value is sent as it is.
-						int at_idx = cmd_line.LastIndexOf('\'') - cmd_line.IndexOf('\'');
+						int at_len = cmd_line.LastIndexOf('\'') - cmd_line.IndexOf('\'');
 						// Length is last-quote minus first-quote, so the closing quote is excluded
 						// and the opening one is kept; the Replace below turns it into a space
 						// that Trim removes.
-						string at_tmp = cmd_line.IndexOf('\'') < 0 ? opts.AtCmd : cmd_line.Substring(cmd_line.IndexOf('\''), at_idx);
+						string at_tmp = cmd_line.IndexOf('\'') < 0 ? opts.AtCmd : cmd_line.Substring(cmd_line.IndexOf('\''), at_len);
 						// Every single quote becomes a space, so a command that needs a literal
 						// single quote cannot be sent this way.
 						at_tmp = at_tmp.Replace('\'', ' ').Trim();
@@ -394,7 +394,7 @@ namespace mx_cell_asst
 		{
 			ServiceController svc = new ServiceController("MxCellAsstService");
 
-			svc.ExecuteCommand(133);
+			svc.ExecuteCommand((int)SVC_CUSTOM_CMD.Set_PowerOffModule_Disable);
 			svc.Stop();
 
 			while (svc.Status != ServiceControllerStatus.Stopped)
@@ -858,20 +858,20 @@ namespace mx_cell_asst
 
 		private static void ShowModuleInfo(List<ModuleInfo> moduleInfoList)
 		{
-			int ModelCount = moduleInfoList.Count;
+			int ModuleCount = moduleInfoList.Count;
 			// The first pass queries every module's active slot and its profile slot before
 			// anything is printed, so the modem calls do not interleave with the output. A value
 			// of -1 in either array is shown as an error or a blank field.
-			int[] AvtiveSimIndex = new int[ModelCount];
-			int[] ProfileSimIndex = new int[ModelCount];
+			int[] ActiveSimIndex = new int[ModuleCount];
+			int[] ProfileSimIndex = new int[ModuleCount];
 
-			for (int i = 0; i < ModelCount; i++)
+			for (int i = 0; i < ModuleCount; i++)
 			{
-				AvtiveSimIndex[i] = MxModemControl.GetSimSlot(moduleInfoList[i]);
+				ActiveSimIndex[i] = MxModemControl.GetSimSlot(moduleInfoList[i]);
 				MxCellConfig.ReadProfileSimSlotFromConfig(moduleInfoList[i].cellName, ref ProfileSimIndex[i]);
 			}
 
-			for (int idx = 0; idx < ModelCount; idx++)
+			for (int idx = 0; idx < ModuleCount; idx++)
 			{
 				Console.WriteLine("[{0}]", moduleInfoList[idx].print);
 				Console.WriteLine("  Interface         : {0}", moduleInfoList[idx].cellName);
@@ -891,10 +891,10 @@ namespace mx_cell_asst
 				Console.WriteLine("  GPS port          : {0}", moduleInfoList[idx].gpsPort);
 				Console.WriteLine("  SIM Slot Count    : {0}", moduleInfoList[idx].sim_slot_count);
 
-				if (AvtiveSimIndex[idx] == -1)
+				if (ActiveSimIndex[idx] == -1)
                     Console.WriteLine("  Curr SIM slot     : SIM slot error");
 				else
-					Console.WriteLine("  Curr SIM slot     : {0}", AvtiveSimIndex[idx]);
+					Console.WriteLine("  Curr SIM slot     : {0}", ActiveSimIndex[idx]);
 				if (ProfileSimIndex[idx] == -1)
                     Console.WriteLine("  Profile SIM slot  : ");
 				else
@@ -1056,13 +1056,13 @@ namespace mx_cell_asst
 					ping_result = "Fail";
 				}
 
-				string[] srtTable = new string[6];
-				srtTable[0] = " ---------------------------------------------------------------------";
-				srtTable[1] = " | Profile setting            | Diagnostic Result                    |";
-				srtTable[2] = " ---------------------------------------------------------------------";
-				srtTable[3] = " |-------------------------------------------------------------------|";
-				srtTable[4] = " |-------------------------------------------------------------------|";
-				srtTable[5] = " ---------------------------------------------------------------------";
+				string[] strTable = new string[6];
+				strTable[0] = " ---------------------------------------------------------------------";
+				strTable[1] = " | Profile setting            | Diagnostic Result                    |";
+				strTable[2] = " ---------------------------------------------------------------------";
+				strTable[3] = " |-------------------------------------------------------------------|";
+				strTable[4] = " |-------------------------------------------------------------------|";
+				strTable[5] = " ---------------------------------------------------------------------";
 
 
 				string s1 = " | SIM slot:                  | SIM                                  |";
@@ -1080,13 +1080,13 @@ namespace mx_cell_asst
 
 				// Change status
 				s1 = s1.Remove(s1.LastIndexOf('M') + 1, sim_status.Length);
-				s1 = s1.Insert(s1.LastIndexOf('M') + 2, sim_status.ToString());
+				s1 = s1.Insert(s1.LastIndexOf('M') + 2, sim_status);
 
 				// Change verified mode
 				s2 = s2.Remove(s2.IndexOf(':') + 1, pinCode.Length);
 				s2 = s2.Insert(s2.IndexOf(':') + 2, pinCode);
 				s2 = s2.Remove(s2.LastIndexOf('d') + 1, pin_status.Length);
-				s2 = s2.Insert(s2.LastIndexOf('d') + 2, pin_status.ToString());
+				s2 = s2.Insert(s2.LastIndexOf('d') + 2, pin_status);
 
 				// Change internet APN
 				s3 = s3.Remove(s3.IndexOf(':') + 1, internet_apn.Length);
@@ -1094,7 +1094,7 @@ namespace mx_cell_asst
 
 				// Change module APN
 				s3 = s3.Remove(s3.LastIndexOf('m') + 1, module_apn.Length);
-				s3 = s3.Insert(s3.LastIndexOf('m') + 2, module_apn.ToString());
+				s3 = s3.Insert(s3.LastIndexOf('m') + 2, module_apn);
 
 				// Change signal level
 				s4 = s4.Remove(s4.IndexOf(':') + 1, signal_level.ToString().Length);
@@ -1108,19 +1108,19 @@ namespace mx_cell_asst
 				s6 = s6.Remove(s6.IndexOf(':') + 1, ping_result.Length);
 				s6 = s6.Insert(s6.IndexOf(':') + 2, ping_result);
 
-				Console.WriteLine(srtTable[0]);
-				Console.WriteLine(srtTable[1]);
-				Console.WriteLine(srtTable[2]);
+				Console.WriteLine(strTable[0]);
+				Console.WriteLine(strTable[1]);
+				Console.WriteLine(strTable[2]);
 
 				Console.WriteLine(s1);
 				Console.WriteLine(s2);
 				Console.WriteLine(s3);
-				Console.WriteLine(srtTable[3]);
+				Console.WriteLine(strTable[3]);
 				Console.WriteLine(s4);
-				Console.WriteLine(srtTable[4]);
+				Console.WriteLine(strTable[4]);
 				Console.WriteLine(s5);
 				Console.WriteLine(s6);
-				Console.WriteLine(srtTable[5]);
+				Console.WriteLine(strTable[5]);
 			}
 		}
 
