@@ -335,7 +335,7 @@ namespace mx_cell_asst
 			// Get registry from configuration file
 			ModuleInformation.GetModuleInfoListFromConfig(ref moduleInfoList);
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			var result = moduleInfoList.Where(module => (cellInterface == module.cellName) || (cellInterface == module.print));
 
 			// An empty list from the config also lands here, so every command reports "Interface
@@ -411,7 +411,7 @@ namespace mx_cell_asst
         {
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -431,7 +431,7 @@ namespace mx_cell_asst
         {
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -445,7 +445,7 @@ namespace mx_cell_asst
         {
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(opts.cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -488,7 +488,7 @@ namespace mx_cell_asst
         {
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(opts.cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -504,7 +504,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(opt.cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -519,7 +519,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(opt.cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -534,7 +534,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -550,7 +550,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -955,7 +955,7 @@ namespace mx_cell_asst
         {
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -971,7 +971,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -988,7 +988,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -1141,7 +1141,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
@@ -1158,7 +1158,7 @@ namespace mx_cell_asst
 		{
 			ModuleInfo moduleInfo = new ModuleInfo();
 
-			// Check exit connection profile with interface name
+			// Check existing connection profile with interface name
 			if (!GetInterfaceModuleInfo(cellInterface, ref moduleInfo))
 			{
 				Console.WriteLine("Interface Error!");
