@@ -49,7 +49,7 @@ namespace Stubs
 
         /// <summary>
         /// The present devices, one field map a line of "devices" (id defaults to CLASS\STUB\line,
-        /// class to ""); a device whose modem is rebooting (down_until ahead) is left out.
+        /// class to ""); a device whose modem is off (off=1) or rebooting (down_until ahead) is left out.
         /// </summary>
         internal static IEnumerable<Dictionary<string, string>> Devices()
         {
@@ -66,9 +66,11 @@ namespace Stubs
                 if (!d.ContainsKey("id"))
                     d["id"] = (cls ?? "UNKNOWN").ToUpperInvariant() + "\\STUB\\" + i;
                 d["class"] = cls ?? "";
-                string modem, until;
+                string modem, until, off;
                 double t;
                 var modemState = d.TryGetValue("modem", out modem) ? Read("modems/" + modem) : null;
+                if (modemState != null && modemState.TryGetValue("off", out off) && off == "1")
+                    continue;
                 if (modemState != null && modemState.TryGetValue("down_until", out until)
                     && double.TryParse(until, NumberStyles.Float, CultureInfo.InvariantCulture, out t)
                     && t > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0)

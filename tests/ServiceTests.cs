@@ -24,7 +24,7 @@ namespace Tests
                 $"class=Net|name=Telit LN940 Mobile Broadband Adapter|{Loc}\n";
             s["modems/m1"] = $"manufacturer=Telit\nmodel=LN940\nprovider=Demo\nsim1=8988600000000000001\npin1={simPin}\nsignal=80\n";
             s["i2c/0-32-0"] = "9";  // PCIE_1 powered, module selected
-            s["i2c/follow"] = "0-32-0.4 = 0-32-0.0";
+            s["i2c/follow"] = "0-32-0.4 = 0-32-0.0 & m1";  // alive follows power while the modem is not shut down
             s["services/MxCellAsstService"] = "StartType=Automatic\nPath=MxCellAsstService.exe\n";
             File.WriteAllText(Ini, $"[Cellular1 Profile]\nInternet APN=demo.apn\nSIM slot=1\nPin code={profilePin}\nIP method=ipv4\n" +
                 "[CheckAliveConfig]\nTargetHost=127.0.0.1\nPingTimeout=1\nCheckInterval=10\nRetryThreshold=1\n");
@@ -75,13 +75,12 @@ namespace Tests
             }
         }
 
-        // A PCIE module whose alive pin is low after the shutdown command has its power removed.
+        // A powered PCIE module whose alive pin drops on the shutdown command has its power removed.
         [Fact]
         public void SoftPowerOffRemovesPowerOnceTheModuleIsOff()
         {
-            using (var s = new StubState())
+            using (var s = Module("", ""))
             {
-                s["i2c/0-32-0"] = "9";  // PCIE_1 powered and selected, alive low
                 var model = new MxDeviceMgmtLib.DeviceInfo.ModelInfo();
                 MxDeviceMgmtLib.DeviceInfo.GetModelSerial(ref model);
                 var sockets = new List<SOCKET_INFO>();

@@ -52,7 +52,7 @@ def set_kv(name, **changes):
 
 def devices(present_only=True):
     """The device list: one dict a line of the file "devices", in order; a device whose modem is
-    rebooting (down_until in the future) is left out unless present_only is False."""
+    off (off=1) or rebooting (down_until in the future) is left out unless present_only is False."""
     result = []
     for number, line in enumerate((read_text('devices') or '').splitlines()):
         if not line.strip() or line.lstrip().startswith('#'):
@@ -70,7 +70,10 @@ def devices(present_only=True):
 def modem_down(modem):
     if not modem:
         return False
-    until = read_kv('modems/' + modem).get('down_until')
+    state = read_kv('modems/' + modem)
+    if state.get('off') == '1':
+        return True
+    until = state.get('down_until')
     try:
         return until is not None and float(until) > time.time()
     except ValueError:

@@ -138,8 +138,9 @@ static const char *answer(char *cmd, char *info, size_t size)
         stub_set(file, "unlocked", "");
         return stub_set(file, "down_until", v), "OK";
     }
+    /* the module shuts down: its alive pin reads 0 until its socket's power is removed (mxlibi2c) */
     if ((!strcmp(name, "#SHDN") || !strcmp(name, "+QPOWD")) && !*op)
-        return "OK";
+        return stub_set(file, "off", "1"), "OK";
     if (!strcmp(name, "+QGPSEND") && !*op)
         return stub_set(file, "+QGPS", "0"), "OK";
     if (!strchr("+#$", name[0]) || !name[1] || !*op)

@@ -126,9 +126,11 @@ const char *stub_field(const char *line, const char *key, char *buf, size_t size
 
 int stub_present(const char *line)
 {
-    char m[256], name[300], until[64];
+    char m[256], name[300], until[64], off[16];
     if (!stub_field(line, "modem", m, sizeof m))
         return 1;
     snprintf(name, sizeof name, "modems/%s", m);
+    if (stub_get(name, "off", off, sizeof off) && atoi(off) == 1)
+        return 0;
     return !stub_get(name, "down_until", until, sizeof until) || atol(until) <= (long)time(NULL);
 }

@@ -16,7 +16,7 @@ int stub_get(const char *name, const char *key, char *value, size_t size);
 int stub_set(const char *name, const char *key, const char *value);
 /* Value of field key in a line of "devices" (key=value fields separated by |), or NULL. */
 const char *stub_field(const char *line, const char *key, char *buf, size_t size);
-/* 0 for a device line whose modem is rebooting (modems/<m> has down_until= in the future). */
+/* 0 for a device line whose modem is off (off=1) or rebooting (modems/<m> has down_until= in the future). */
 int stub_present(const char *line);
 
 #endif

@@ -1,7 +1,8 @@
 /* Stand-in for the maker's mxlibi2c.dll: bits of TCA9535 port registers behind a CP2112 bridge.
  * Each register is the state folder's file i2c/<index>-<address>-<port> (its 8 bits as one
  * decimal number, default 0): a bit written is read back, except that a bit named on the left
- * of a line of i2c/follow reads as the AND of the bits on its right (see stubs/README.md). */
+ * of a line of i2c/follow reads as the AND of the terms on its right: bits, and modems that read 0
+ * while off (see stubs/README.md). */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -34,19 +35,63 @@ static int read_register(int index, int address, int port)
     return value;
 }
 
+/* Next term right of a follow line's '=': 1 for a bit I-A-P.BIT (into t), 2 for a modem name
+ * (into m), 0 at the end. */
+static int next_term(char **s, int t[4], char m[64])
+{
+    int n = 0;
+    *s += strspn(*s, " &");
+    if (sscanf(*s, "%d-%d-%d.%d%n", &t[0], &t[1], &t[2], &t[3], &n) == 4)
+        return *s += n, 1;
+    if (sscanf(*s, "%63[^ &]%n", m, &n) == 1)
+        return *s += n, 2;
+    return 0;
+}
+
+/* A module is off while modems/<m> has off=1 (its shutdown command, or its power removed). */
+static int modem_off(const char *m)
+{
+    char name[80], v[16];
+    snprintf(name, sizeof name, "modems/%s", m);
+    return stub_get(name, "off", v, sizeof v) && atoi(v) == 1;
+}
+
 static int read_bit(int index, int address, int port, int bit, int depth)
 {
-    char *text = depth < 8 ? stub_read("i2c/follow") : NULL, *save;
-    int i, a, p, b, n, value = -1;
+    char *text = depth < 8 ? stub_read("i2c/follow") : NULL, *save, m[64];
+    int i, a, p, b, n, t[4], kind, value = -1;
     for (char *line = text ? strtok_r(text, "\r\n", &save) : NULL; line && value < 0; line = strtok_r(NULL, "\r\n", &save)) {
         if (sscanf(line, " %d-%d-%d.%d =%n", &i, &a, &p, &b, &n) != 4 || i != index || a != address || p != port || b != bit)
             continue;
         value = 1;
-        for (char *s = line + n; sscanf(s, " %d-%d-%d.%d%n", &i, &a, &p, &b, &n) == 4; s += n, s += strspn(s, " &"))
-            value &= read_bit(i, a, p, b, depth + 1);
+        for (char *s = line + n; (kind = next_term(&s, t, m)); )
+            value &= kind == 1 ? read_bit(t[0], t[1], t[2], t[3], depth + 1) : !modem_off(m);
     }
     free(text);
     return value >= 0 ? value : (read_register(index, address, port) >> bit) & 1;
+}
+
+/* A bit written that turns the bits right of a follow line's '=' from all 1 to not (its socket's power
+ * removed) takes the modems named there off; the other way round (power applied) they boot. */
+static void power_modems(int index, int address, int port, int bit, int value)
+{
+    char *text = stub_read("i2c/follow"), *save, m[64], name[80];
+    int t[4], kind, holds, rest;
+    for (char *line = text ? strtok_r(text, "\r\n", &save) : NULL; line; line = strtok_r(NULL, "\r\n", &save)) {
+        char *right = strchr(line, '=');
+        if (!right)
+            continue;
+        holds = 0, rest = 1;
+        for (char *s = right + 1; (kind = next_term(&s, t, m)); )
+            if (kind == 1 && t[0] == index && t[1] == address && t[2] == port && t[3] == bit)
+                holds = 1;
+            else if (kind == 1)
+                rest &= read_bit(t[0], t[1], t[2], t[3], 1);
+        for (char *s = right + 1; holds && rest && (kind = next_term(&s, t, m)); )
+            if (kind == 2)
+                snprintf(name, sizeof name, "modems/%s", m), stub_set(name, "off", value ? "" : "1");
+    }
+    free(text);
 }
 
 int SetCP2112Tca9535Registry(int deviceIndex, int address, int port, int bit, int value)
@@ -55,11 +100,13 @@ int SetCP2112Tca9535Registry(int deviceIndex, int address, int port, int bit, in
     if (bit < 0 || bit > 7)
         return -1;
     int fd = lock_i2c();
-    int reg = read_register(deviceIndex, address, port);
+    int reg = read_register(deviceIndex, address, port), old = (reg >> bit) & 1;
     reg = value ? reg | (1 << bit) : reg & ~(1 << bit);
     snprintf(name, sizeof name, "i2c/%d-%d-%d", deviceIndex, address, port);
     snprintf(text, sizeof text, "%d\n", reg);
     int rc = stub_write(name, text);
+    if (old != (value != 0))
+        power_modems(deviceIndex, address, port, bit, value != 0);
     if (fd >= 0)
         close(fd);
     return rc;
