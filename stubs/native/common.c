@@ -124,13 +124,20 @@ const char *stub_field(const char *line, const char *key, char *buf, size_t size
     return NULL;
 }
 
+int stub_modem_off(const char *m)
+{
+    char name[300], off[16];
+    snprintf(name, sizeof name, "modems/%s", m);
+    return stub_get(name, "off", off, sizeof off) && atoi(off) == 1;
+}
+
 int stub_present(const char *line)
 {
-    char m[256], name[300], until[64], off[16];
+    char m[256], name[300], until[64];
     if (!stub_field(line, "modem", m, sizeof m))
         return 1;
-    snprintf(name, sizeof name, "modems/%s", m);
-    if (stub_get(name, "off", off, sizeof off) && atoi(off) == 1)
+    if (stub_modem_off(m))
         return 0;
+    snprintf(name, sizeof name, "modems/%s", m);
     return !stub_get(name, "down_until", until, sizeof until) || atol(until) <= (long)time(NULL);
 }

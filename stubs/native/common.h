@@ -16,6 +16,8 @@ int stub_get(const char *name, const char *key, char *value, size_t size);
 int stub_set(const char *name, const char *key, const char *value);
 /* Value of field key in a line of "devices" (key=value fields separated by |), or NULL. */
 const char *stub_field(const char *line, const char *key, char *buf, size_t size);
+/* 1 while modem m's module is off (modems/<m> has off=1: its shutdown command, or its power removed). */
+int stub_modem_off(const char *m);
 /* 0 for a device line whose modem is off (off=1) or rebooting (modems/<m> has down_until= in the future). */
 int stub_present(const char *line);
 

@@ -48,14 +48,6 @@ static int next_term(char **s, int t[4], char m[64])
     return 0;
 }
 
-/* A module is off while modems/<m> has off=1 (its shutdown command, or its power removed). */
-static int modem_off(const char *m)
-{
-    char name[80], v[16];
-    snprintf(name, sizeof name, "modems/%s", m);
-    return stub_get(name, "off", v, sizeof v) && atoi(v) == 1;
-}
-
 static int read_bit(int index, int address, int port, int bit, int depth)
 {
     char *text = depth < 8 ? stub_read("i2c/follow") : NULL, *save, m[64];
@@ -65,7 +57,7 @@ static int read_bit(int index, int address, int port, int bit, int depth)
             continue;
         value = 1;
         for (char *s = line + n; (kind = next_term(&s, t, m)); )
-            value &= kind == 1 ? read_bit(t[0], t[1], t[2], t[3], depth + 1) : !modem_off(m);
+            value &= kind == 1 ? read_bit(t[0], t[1], t[2], t[3], depth + 1) : !stub_modem_off(m);
     }
     free(text);
     return value >= 0 ? value : (read_register(index, address, port) >> bit) & 1;
